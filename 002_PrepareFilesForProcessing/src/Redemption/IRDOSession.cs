@@ -1,0 +1,27 @@
+namespace Redemption
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Only a COM type identifier: the interface GUID must stay as given and declared members bind
+    /// by dispatch ID, so only the members Redemption actually uses need to be declared.
+    /// </summary>
+    [ComImport, TypeIdentifier]
+    [Guid("E54C5168-AA8C-405F-9C14-A4037302BD9D")]
+    public interface IRDOSession
+    {
+        /// <summary>
+        /// Omitted optional arguments are passed as missing values.
+        /// </summary>
+        [DispId(4)]
+        void Logon([In, MarshalAs(UnmanagedType.Struct), Optional] object ProfileName, [In, MarshalAs(UnmanagedType.Struct), Optional] object Password, [In, MarshalAs(UnmanagedType.Struct), Optional] object ShowDialog, [In, MarshalAs(UnmanagedType.Struct), Optional] object NewSession, [In, MarshalAs(UnmanagedType.Struct), Optional] object ParentWindowHandle, [In, MarshalAs(UnmanagedType.Struct), Optional] object NoMail);
+
+        [DispId(0x12)]
+        void Logoff();
+
+        [DispId(0x60020036)]
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        object GetRDOObjectFromOutlookObject([In, MarshalAs(UnmanagedType.IDispatch)] object OutlookObject, [In, MarshalAs(UnmanagedType.Struct), Optional] object Unwrap);
+    }
+}
