@@ -307,11 +307,11 @@ namespace PrepareFilesForProcessing
 
                 // The save names for the export extension and export option differ from the names
                 // the reader looks for.
-                XmlAttribute attrExportExtension = xd.CreateAttribute("ExportExtensionAlfresco");
+                XmlAttribute attrExportExtension = xd.CreateAttribute("ExportExtension");
                 attrExportExtension.Value = this.ExportExtension.ToString();
                 configSettings.Attributes.Append(attrExportExtension);
 
-                XmlAttribute attrExportOption = xd.CreateAttribute("ExportOptionAlfresco");
+                XmlAttribute attrExportOption = xd.CreateAttribute("ExportOption");
                 attrExportOption.Value = this.ExportOption.ToString();
                 configSettings.Attributes.Append(attrExportOption);
 
@@ -346,7 +346,7 @@ namespace PrepareFilesForProcessing
 
                 // The save names for the PDF and MSG templates differ from the names the reader
                 // looks for.
-                XmlAttribute attrTemplatePDF = xd.CreateAttribute("TemplateXMLForPDF");
+                XmlAttribute attrTemplatePDF = xd.CreateAttribute("TemplatePDF");
                 attrTemplatePDF.Value = this.TemplatePDF;
                 configSettings.Attributes.Append(attrTemplatePDF);
 
@@ -366,7 +366,7 @@ namespace PrepareFilesForProcessing
                 attrCounterMSG.Value = this.CounterMSG.ToString();
                 configSettings.Attributes.Append(attrCounterMSG);
 
-                XmlAttribute attrTemplateMSG = xd.CreateAttribute("TemplateXMLForMSG");
+                XmlAttribute attrTemplateMSG = xd.CreateAttribute("TemplateMSG");
                 attrTemplateMSG.Value = this.TemplateMSG;
                 configSettings.Attributes.Append(attrTemplateMSG);
 
@@ -383,10 +383,12 @@ namespace PrepareFilesForProcessing
                 configSettings.Attributes.Append(attrDestinationLogFilename);
 
                 XmlAttribute attrCurrentUser = xd.CreateAttribute("CurrentUser");
-                // CurrentFromAddress is not written here, so a saved element carries only
-                // CurrentUser of the two user fields.
                 attrCurrentUser.Value = currentUser.ToString();
                 configSettings.Attributes.Append(attrCurrentUser);
+
+                XmlAttribute attrCurrentFromAddress = xd.CreateAttribute("CurrentFromAddress");
+                attrCurrentFromAddress.Value = currentFromAddress;
+                configSettings.Attributes.Append(attrCurrentFromAddress);
             }
             catch 
             {

@@ -8,6 +8,7 @@ using System.Globalization;
 using ICSharpCode.SharpZipLib.Core;
 using Aspose.Email.Mail;
 using Microsoft.Win32;
+using PMSettings = PrepareFilesForProcessing;
 using System.Runtime.InteropServices;
 
 namespace PrepareFilesForProcessing

@@ -19,7 +19,7 @@ using System.Diagnostics.Eventing.Reader;
 using Aspose.Cells;
 using PrepareFilesForProcessing.Properties;
 
-namespace PrepareFilesForProcessing
+namespace PrepareFilesForProcessing.Batch
 {
     public class BatchJobsProcessing
     {
@@ -130,7 +130,7 @@ namespace PrepareFilesForProcessing
                                 folder.User = newFolder.User;
                                 folder.Password = newFolder.Password;
                                 folder.Timeout = newFolder.Timeout;                                
-                                connected = folder.ConnectToFCServer();
+                                folder.ConnectToFCServer();
                             }
 
                             if (folder.ProcessingFolder.ToLower() != newFolder.ProcessingFolder.ToLower())

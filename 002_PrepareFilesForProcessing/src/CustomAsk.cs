@@ -111,8 +111,9 @@ namespace PrepareFilesForProcessing
         private void CustomAsk_FormClosing(object sender, FormClosingEventArgs e)
         {
             // A close by the user, such as the title-bar button or Alt+F4, counts as Answer1 and
-            // still returns OK. Callers therefore get no Cancel from that path.
-            if (e.CloseReason == CloseReason.UserClosing)
+            // still returns OK. Callers therefore get no Cancel from that path. A close after a
+            // button click keeps that button's answer (Mono reports it as UserClosing too).
+            if (e.CloseReason == CloseReason.UserClosing && this.DialogResult != DialogResult.OK)
             {
                 Ans = Answer.Answer1;
                 this.DialogResult = DialogResult.OK;

@@ -1209,6 +1209,21 @@ namespace PrepareFilesForProcessing
             {
                 Jobs = jobs;
             }
+
+            /// <summary>
+            /// Job status codes that the conversion server's GetStatus returns.
+            /// </summary>
+            public enum JobStatuses
+            {
+                Pending = 0,
+                Loaded = 1,
+                Queued1 = 2,
+                Queued2 = 3,
+                Converted = 4,
+                Downloaded = 5,
+                Error = 6,
+                NotExitError = 7
+            }
            
 
             public static void ApplySettingsAfterArchive(ProcessingSettings settings, MailItem mailItem, MAPIFolder deletedFolder, Folder currentMailFolder, int transactionID)

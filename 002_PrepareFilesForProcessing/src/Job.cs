@@ -7,7 +7,7 @@ using PrepareFilesForProcessing;
 using Microsoft.Office.Interop.Outlook;
 using Exception = System.Exception;
 
-namespace PrepareFilesForProcessing
+namespace PrepareFilesForProcessing.Batch
 {
     /// <summary>
     /// One conversion job, built from its .CONFIG XML file, that downloads, archives, reports

@@ -1,6 +1,6 @@
 using System;
 
-namespace PrepareFilesForProcessing
+namespace PrepareFilesForProcessing.Batch
 {
     /// <summary>
     /// Data about a job passed with its events: names, error text, queue and error counts.

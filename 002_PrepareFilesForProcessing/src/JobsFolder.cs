@@ -6,7 +6,7 @@ using System.Xml;
 using Microsoft.Win32;
 using System.Timers;
 
-namespace PrepareFilesForProcessing
+namespace PrepareFilesForProcessing.Batch
 {
     /// <summary>
     /// Holds the settings of one processing folder, its service client and the jobs found there,
@@ -19,7 +19,7 @@ namespace PrepareFilesForProcessing
 
         /// <summary>
         /// Mark and sweep: every known job is marked removed, and each config file seen again
-        /// clears its mark. Only marked jobs still in the nonexistent state are then dropped.
+        /// clears its mark. Only marked jobs still in the loaded state are then dropped.
         /// </summary>
         public void AddNewJobs()
         {
@@ -68,7 +68,7 @@ namespace PrepareFilesForProcessing
                     foreach (string folderKey in Jobs.Keys)
                     {
                         var job = Jobs[folderKey];
-                        if (job.Status == Job.JobStatus.nonexistent && job.Removed == true)
+                        if (job.Status == Job.JobStatus.loaded && job.Removed == true)
                         {
                             folderKeys.Add(folderKey);
                         }

@@ -9,7 +9,7 @@ using System.Resources;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Outlook;
 using StreamWriter = System.IO.StreamWriter;
-using Metadata = PMSettings.Metadata;
+using Metadata = PrepareFilesForProcessing.Metadata;
 using System.Reflection;
 using System.Linq;
 using System.Windows.Forms;

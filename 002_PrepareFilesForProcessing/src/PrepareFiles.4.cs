@@ -4,8 +4,8 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using InteractiveJobsProcessing;
-using PMSettings;
+using static PrepareFilesForProcessing.InteractiveJobsProcessing;
+using PMSettings = PrepareFilesForProcessing;
 using PrepareFilesForProcessing.Properties;
 using System.Linq;
 

@@ -5,9 +5,7 @@ using System.Windows.Forms;
 
 using Microsoft.Office.Interop.Outlook;
 
-using SAPCaptureService;
-using InteractiveJobsProcessing;
-using InteractiveOfflineClient;
+using static PrepareFilesForProcessing.InteractiveJobsProcessing;
 using Aspose.Cells;
 
 using System.Runtime.InteropServices;

@@ -15,7 +15,7 @@ using System.Net.Security;
 using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using InteractiveJobsProcessing;
+using static PrepareFilesForProcessing.InteractiveJobsProcessing;
 using ICSharpCode.SharpZipLib;
 
 namespace PrepareFilesForProcessing

@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using PMSettings;
+using PMSettings = PrepareFilesForProcessing;
 using Redemption;
 using Microsoft.Office.Interop.Outlook;
-using InteractiveJobsProcessing;
-using GeneralFunctionalities;
-using WinUtils;
+using static PrepareFilesForProcessing.InteractiveJobsProcessing;
 
 
 namespace PrepareFilesForProcessing
@@ -43,11 +41,10 @@ namespace PrepareFilesForProcessing
             Job job = null;
 
             Redemption.RDOAttachment rdoAtt = null;
-            // The Redemption session is created by CLSID. If Logon or the lookup fails, rdoAtt
+            // If Logon or the lookup fails, rdoAtt
             // stays null and SaveAsFile below throws, which the outer catch logs as a save
             // failure.
-            Redemption.RDOSession objSession = (RDOSession)(Activator.CreateInstance(Type.GetTypeFromCLSID(
-                new Guid("29AB7A12-B531-450E-8F7A-EA94C2F3C05F"))));
+            Redemption.RDOSession objSession = new Redemption.RDOSession();
 
             try
             {
@@ -464,8 +461,7 @@ namespace PrepareFilesForProcessing
             }
 
             Redemption.RDOAttachment rdoAtt = null;
-            Redemption.RDOSession objSession = (RDOSession)(Activator.CreateInstance(Type.GetTypeFromCLSID(
-                new Guid("29AB7A12-B531-450E-8F7A-EA94C2F3C05F"))));
+            Redemption.RDOSession objSession = new Redemption.RDOSession();
 
             try
             {

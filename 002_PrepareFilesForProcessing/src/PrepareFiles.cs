@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Reflection;
 using Microsoft.Office.Interop.Outlook;
-using InteractiveJobsProcessing;
+using static PrepareFilesForProcessing.InteractiveJobsProcessing;
 using Microsoft.Win32;
 using Application = Microsoft.Office.Interop.Outlook.Application;
 using Exception = System.Exception;

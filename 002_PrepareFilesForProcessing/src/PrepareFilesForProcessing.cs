@@ -6,7 +6,7 @@ using Microsoft.Office;
 using System.Xml;
 using System.Windows.Forms;
 using System.IO.Compression;
-using PMSettings;
+using PMSettings = PrepareFilesForProcessing;
 
 namespace PrepareFilesForProcessing
 {
@@ -640,7 +640,7 @@ namespace PrepareFilesForProcessing
                     // Variables are substituted before any path is read, so component paths may
                     // themselves contain variables. The extension is passed without its dot, for
                     // example "msg".
-                    ReplaceVariablesWithinGFIProfile(xDoc.DocumentElement, null, email, currentFolder, settings, pdfFilePath, Path.GetExtension(FilePath).Trim('.'));
+                    ReplaceVariablesWithinLANDETROProfile(xDoc.DocumentElement, null, email, currentFolder, settings, pdfFilePath, Path.GetExtension(FilePath).Trim('.'));
                     string gfiComponents = "$gfi_components$";
                     try
                     {

@@ -1,4 +1,4 @@
-namespace PrepareFilesForProcessing
+namespace PrepareFilesForProcessing.Batch
 {
     /// <summary>
     /// Settings for sending one file; Priority defaults to 5, as for Job.

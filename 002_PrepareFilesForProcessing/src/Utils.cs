@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Collections.Generic;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -244,6 +245,11 @@ namespace PrepareFilesForProcessing
         public static void DisplayMessage(string message)
         {
             MessageBox.Show(message, AppTitle);
+        }
+
+        public static void DisplayError(string error)
+        {
+            DisplayError(error, null);
         }
 
         public static void DisplayError(string error, System.Exception ex)
@@ -546,7 +552,7 @@ namespace PrepareFilesForProcessing
         }
 
         /// <summary>
-        /// If the last line has the quoted connectFailed text as a field, that line is rewritten
+        /// If the last line has the connectFailed text as a field, quoted or not, that line is rewritten
         /// with the current time instead of adding a new one, so repeated connection failures leave
         /// a single line. Returns true only when it did so.
         /// </summary>
@@ -577,7 +583,7 @@ namespace PrepareFilesForProcessing
 							string[] fieldsLine8 = array[array.Length - 1].Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
 							foreach (string line8 in fieldsLine8)
 							{
-								if (line8 == "\"" + PrepareFilesForProcessing.Properties.Resources.connectFailed + "\"")
+								if (line8.Trim('"') == PrepareFilesForProcessing.Properties.Resources.connectFailed)
 								{
 									array[array.Length - 1] = "\"" + System.DateTime.Now + "\";\"" + PrepareFilesForProcessing.Properties.Resources.connectFailed + "\"";
 									res = true;
@@ -623,6 +629,39 @@ namespace PrepareFilesForProcessing
                 }
             }
             return originalPath;
+        }
+    }
+
+    /// <summary>
+    /// Transaction ids for log lines that belong to no job.
+    /// </summary>
+    public static class LoggingLevel
+    {
+        public const int None = 0;
+    }
+
+    public static class MailItemHeaders
+    {
+        const string PR_TRANSPORT_MESSAGE_HEADERS = "http://schemas.microsoft.com/mapi/proptag/0x007D001E";
+
+        /// <summary>
+        /// The values of one internet header of the mail, in their order; empty when the mail has
+        /// no transport headers or no such header. Folded lines are joined.
+        /// </summary>
+        public static string[] Headers(this MailItem mail, string name)
+        {
+            string headers = mail.PropertyAccessor.GetProperty(PR_TRANSPORT_MESSAGE_HEADERS) as string ?? "";
+            headers = System.Text.RegularExpressions.Regex.Replace(headers, @"\r?\n[ \t]+", " ");
+            List<string> values = new List<string>();
+            foreach (string line in headers.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
+            {
+                int colon = line.IndexOf(':');
+                if (colon > 0 && string.Equals(line.Substring(0, colon).Trim(), name, StringComparison.OrdinalIgnoreCase))
+                {
+                    values.Add(line.Substring(colon + 1).Trim());
+                }
+            }
+            return values.ToArray();
         }
     }
 }

@@ -1,13 +1,14 @@
+// Stand-in for Redemption's IRDOSession interface (COM library Interop.Redemption), moved here from
+// 002_PrepareFilesForProcessing/src/Redemption so that the stand-in RDOSession implements it.
 namespace Redemption
 {
     using System;
     using System.Runtime.InteropServices;
 
     /// <summary>
-    /// Only a COM type identifier: the interface GUID must stay as given and declared members bind
-    /// by dispatch ID, so only the members Redemption actually uses need to be declared.
+    /// The members the callers use, with Redemption's interface GUID and dispatch IDs. Not a COM
+    /// import here: RDOSession of this stand-in implements it.
     /// </summary>
-    [ComImport, TypeIdentifier]
     [Guid("E54C5168-AA8C-405F-9C14-A4037302BD9D")]
     public interface IRDOSession
     {
