@@ -3,6 +3,9 @@ using System.ComponentModel;
 
 namespace NETCommon
 {
+    public delegate void AsyncOpFunctionDelegate(object data);
+    public delegate void AsyncOpFinishedDelegate(object data, Exception error);
+
     /// <summary>
     /// A run-once background call that starts in the constructor and invokes the finished callback
     /// with the data and any error.

@@ -51,6 +51,7 @@ namespace NETCommon
                 throw new InvalidOperationException();
             }
 
+            endEvent.Reset();
             this.worker = new BackgroundWorker();
             this.worker.WorkerReportsProgress = true;
             this.worker.WorkerSupportsCancellation = true;
@@ -186,8 +187,7 @@ namespace NETCommon
 
                 if (h != null)
                 {
-                    // The Error from e is dropped here, so subscribers always see a null Error.
-                    h(this, new AsyncOperationFinishedEventArgs(e.Data));
+                    h(this, e);
                 }
             }
             catch

@@ -111,7 +111,7 @@ namespace NETCommon
                 foreach (String sa in lowerCheckList)
                 {
                     //paths on the local computer are not network paths
-                    if(path.StartsWith(@"\\" + sa))
+                    if(path == @"\\" + sa || path.StartsWith(@"\\" + sa + @"\"))
                     {
                         return false;
                     }

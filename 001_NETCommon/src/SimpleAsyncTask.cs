@@ -4,6 +4,8 @@ using System.Windows.Forms;
 
 namespace NETCommon
 {    
+    public delegate void SimpleAsyncTaskDelegate(object data);
+
     /// <summary>
     /// Wraps a delegate as an AsyncTask, with its own end event that is set only after the finished
     /// event has been raised.

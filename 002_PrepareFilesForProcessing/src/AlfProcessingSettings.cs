@@ -305,8 +305,6 @@ namespace PrepareFilesForProcessing
                 attrCreateAlfrescoBatch.Value = this.CreateAlfrescoBatch.ToString();
                 configSettings.Attributes.Append(attrCreateAlfrescoBatch);
 
-                // The save names for the export extension and export option differ from the names
-                // the reader looks for.
                 XmlAttribute attrExportExtension = xd.CreateAttribute("ExportExtension");
                 attrExportExtension.Value = this.ExportExtension.ToString();
                 configSettings.Attributes.Append(attrExportExtension);
@@ -344,8 +342,6 @@ namespace PrepareFilesForProcessing
                 attrCounterPDF.Value = this.CounterPDF.ToString();
                 configSettings.Attributes.Append(attrCounterPDF);
 
-                // The save names for the PDF and MSG templates differ from the names the reader
-                // looks for.
                 XmlAttribute attrTemplatePDF = xd.CreateAttribute("TemplatePDF");
                 attrTemplatePDF.Value = this.TemplatePDF;
                 configSettings.Attributes.Append(attrTemplatePDF);

@@ -644,7 +644,7 @@ namespace PrepareFilesForProcessing
 
                 string newPathMSG = Path.Combine(dest, PMSettings.Utils.ReplaceInvalidChars(replacedValueMSG, false) + ".MSG");
 
-                string[] files = Directory.GetFiles(dest, "*.MSG");
+                string[] files = Directory.GetFiles(dest, "*.*");
 
                 filePath = newPathMSG;
 
@@ -672,7 +672,7 @@ namespace PrepareFilesForProcessing
                 // If it still does not fit, the message is only logged as a failure and skipped.
                 if (filePath.Length >= MAX_PATH)
                 {
-                    string newFilePath = ReduceFilePath(FolderPathFromVariables(alfrescoSettings.RootArchiveFolderMSG), filePath);
+                    string newFilePath = ReduceFilePath(backgroundProcessingPath, filePath);
 
                     string bigName = "\"" + filePath + "\";" + Properties.Resources.pathTooLong;
 
@@ -784,7 +784,7 @@ namespace PrepareFilesForProcessing
                     #endregion
 
 
-                    string outputMessage = "\"" + filePath + "\";" + Properties.Resources.msgAlfSaved;
+                    string outputMessage = "\"" + pathElement.InnerText + "\";" + Properties.Resources.msgAlfSaved;
                     PMSettings.Utils.WriteLog(transactionID, true, outputMessage, FolderPathFromVariables(alfrescoSettings.DestinationLogFolder), alfrescoSettings.DestinationLogFilename, alfrescoSettings.CreateLog);
 
                     // Counts only messages whose file and sidecar were both written.

@@ -161,7 +161,8 @@ namespace PrepareFilesForProcessing.Batch
                             }
                         }
 
-                        folder.AddNewJobs();
+                        lock (folder.Jobs)
+                            folder.AddNewJobs();
                     }
                     else
                     {
@@ -505,7 +506,7 @@ namespace PrepareFilesForProcessing.Batch
                                         MaxPages = 0,
                                         Label = job.ResultPdfFilePath,
                                         FilePath = job.FilePath,
-                                        Priority = job.Priority,
+                                        Priority = job.ParentFolder.Priority,
                                         ProcessingSettings = job.ProcessingSettings
                                     };
 

@@ -139,11 +139,11 @@ namespace PrepareFilesForProcessing.Batch
 
         /// <summary>
         /// Embedded double quotes are removed rather than escaped, so the value cannot end the
-        /// quoted argument early; null becomes "".
+        /// quoted argument early; a KeyVal gives its Value; null becomes "".
         /// </summary>
         private static string QuoteCommandlineValue(object value)
         {
-            string text = value == null ? "" : value.ToString();
+            string text = (value is KeyVal<string, string> pair ? pair.Value : value?.ToString()) ?? "";
             return "\"" + text.Replace("\"", "") + "\"";
         }
 
@@ -167,9 +167,9 @@ namespace PrepareFilesForProcessing.Batch
                 result = result.Replace("%MESSAGE TIME%", QuoteCommandlineValue(this.CmdParams.MessageTime));
                 result = result.Replace("%DAY%", QuoteCommandlineValue(this.CmdParams.Day));
                 // Pads a single digit with a leading zero, e.g. "7" gives "07".
-                result = result.Replace("%DAY2%", QuoteCommandlineValue(this.CmdParams.Day.Value.Length == 2 ? this.CmdParams.Day.Value : "0" + this.CmdParams.Day));
+                result = result.Replace("%DAY2%", QuoteCommandlineValue(this.CmdParams.Day.Value.Length == 2 ? this.CmdParams.Day.Value : "0" + this.CmdParams.Day.Value));
                 result = result.Replace("%MONTH%", QuoteCommandlineValue(this.CmdParams.Month));
-                result = result.Replace("%MONTH2%", QuoteCommandlineValue(this.CmdParams.Month.Value.Length == 2 ? this.CmdParams.Month.Value : "0" + this.CmdParams.Month));
+                result = result.Replace("%MONTH2%", QuoteCommandlineValue(this.CmdParams.Month.Value.Length == 2 ? this.CmdParams.Month.Value : "0" + this.CmdParams.Month.Value));
                 result = result.Replace("%YEAR%", QuoteCommandlineValue(this.CmdParams.Year));
                 // Keeps the last two digits of a four-digit year, e.g. "2015" gives "15"; an empty
                 // year stays empty.
@@ -353,13 +353,14 @@ namespace PrepareFilesForProcessing.Batch
                             // source file name; index 0 is not accepted.
                             int index = Path.GetDirectoryName(attach).IndexOf(Path.GetFileNameWithoutExtension(this.FilePath));
                             if (index > 0 && index < attach.Length)
-                                subFolder = Path.GetDirectoryName(attach).Substring(index + Path.GetFileNameWithoutExtension(this.FilePath).Length + 1);
+                                subFolder = Path.GetDirectoryName(attach).Substring(index + Path.GetFileNameWithoutExtension(this.FilePath).Length).TrimStart(Path.DirectorySeparatorChar);
                             string errorAttachPath = Path.Combine(Path.Combine(this.ProcessingSettings.ErrorFolder, Path.GetFileNameWithoutExtension(this.FilePath)), subFolder);
                             if (File.Exists(attach))
                             {
                                 try
                                 {
-                                    File.Copy(attach, errorAttachPath);
+                                    Directory.CreateDirectory(errorAttachPath);
+                                    File.Copy(attach, Path.Combine(errorAttachPath, Path.GetFileName(attach)));
                                 }
                                 catch { }
                             }
@@ -387,7 +388,9 @@ namespace PrepareFilesForProcessing.Batch
 
         /// <summary>
         /// Downloads the first result of the job into the common download folder as JobId plus the
-        /// server's extension. Returns the file path and a message; an empty path means failure.
+        /// server's extension, written as the result path writes it when they name the same type
+        /// (ArchiveFileJob looks for that name). Returns the file path and a message; an empty path
+        /// means failure.
         /// </summary>
         public KeyValuePair<string, string> DownloadFileJob()
         {
@@ -412,7 +415,7 @@ namespace PrepareFilesForProcessing.Batch
                         return new KeyValuePair<string, string>(filePath, messageError);
                     }
                 }
-                filePath = Path.Combine(tempDownloadDestinationPath, this.JobId + "." + ext);
+                filePath = Path.Combine(tempDownloadDestinationPath, this.JobId + (string.Equals(Path.GetExtension(this.ResultPdfFilePath), "." + ext, StringComparison.OrdinalIgnoreCase) ? Path.GetExtension(this.ResultPdfFilePath) : "." + ext));
                 File.WriteAllBytes(filePath, sourceBytes);
                 messageError = PrepareFilesForProcessing.Properties.Resources.downloadedTo + " " + filePath;
             }
@@ -431,8 +434,8 @@ namespace PrepareFilesForProcessing.Batch
         /// </summary>
         public KeyValuePair<string, string> ArchiveFileJob()
         {
-            // The download is found by the extension of ResultPdfFilePath, so it must match the
-            // extension the server delivered.
+            // The download is found by the extension of ResultPdfFilePath, which DownloadFileJob
+            // gives it when the server delivered that type.
             string filePath = Path.Combine(tempDownloadDestinationPath, this.JobId + Path.GetExtension(this.ResultPdfFilePath));
             string messageError = "";
             string archivedFile = "";
@@ -575,8 +578,8 @@ namespace PrepareFilesForProcessing.Batch
                             {
                                 try
                                 {
-                                    // Outlook is used only when it is already running; without it
-                                    // the mail is left unchanged and its saved settings stay in
+                                    // Outlook is used only when the add-in was given it; without
+                                    // it the mail is left unchanged and its saved settings stay in
                                     // the folder.
                                     mail = outlookApp.Session.GetItemFromID(this.MailId, Type.Missing) as MailItem;
                                     InboxFolder = outlookApp.ActiveExplorer().CurrentFolder as Folder;
@@ -709,21 +712,12 @@ namespace PrepareFilesForProcessing.Batch
         }
 
         /// <summary>
-        /// Returns the running Outlook instance, or null when none runs or it cannot be reached;
-        /// never starts Outlook.
+        /// Returns the running Outlook that the add-in was given at its start, or null when there
+        /// is none; never starts Outlook.
         /// </summary>
         private Application GetOutlookApplication()
         {
-            Application outLookInstance = null;
-            try
-            {
-                if (System.Diagnostics.Process.GetProcessesByName("OUTLOOK").Count() > 0)
-                {
-                    outLookInstance = System.Runtime.InteropServices.Marshal.GetActiveObject("Outlook.Application") as Microsoft.Office.Interop.Outlook.Application;
-                }
-            }
-            catch { }
-            return outLookInstance;
+            return (InteractiveJobsProcessing.Processing.outlookApp ?? PrepareFiles.OutlookApp) as Application;
         }
 
         /// <summary>

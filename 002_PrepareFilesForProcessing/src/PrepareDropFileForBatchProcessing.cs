@@ -295,6 +295,7 @@ namespace PrepareFilesForProcessing
 
             try
             {
+                PrepareFiles.OutlookApp = OutlookApp;
                 attachments = GetSelectedAttachments(OutlookApp);
                 ConvertAttachmentsToPDF(attachments, currentMailFolder, processingSettings, xmlConfigFile);
             }
@@ -328,13 +329,13 @@ namespace PrepareFilesForProcessing
 
                 try
                 {
-                    // Looks up Deleted Items of the store behind the active explorer's current
+                    // Looks up Sent Items of the store behind the active explorer's current
                     // folder. If the lookup fails, the default template is used.
-                    deletedItemsFolder = PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderDeletedItems);
+                    deletedItemsFolder = PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
                 }
                 catch { }
 
-                // The alternate template applies only when the current folder is that Deleted
+                // The alternate template applies only when the current folder is that Sent
                 // Items folder and ConvertATTFilenameForSentItems is not empty.
                 string msgFilename = deletedItemsFolder != null && currentMailFolder.EntryID == deletedItemsFolder.EntryID && processingSettings.ConvertATTFilenameForSentItems.Length > 0 ? 
                                 processingSettings.ConvertATTFilenameForSentItems : processingSettings.AttachmentPDFConversionFilename;
@@ -411,7 +412,7 @@ namespace PrepareFilesForProcessing
                     PrepareFiles.AttCopiedLocal = 0;
 
                     //Saves the attachments locally
-                    PrepareFiles.SaveAttachmentsLocal(attachments, currentMailFolder, processingSettings, false, isLicense);
+                    ThisAddIn.Process(PrepareFiles.SaveAttachmentsLocal(attachments, currentMailFolder, processingSettings, false, isLicense));
 
                     int attCopied = PrepareFiles.AttCopiedLocal;
                     // The queue message appears only in background mode and only when at least one
@@ -508,7 +509,7 @@ namespace PrepareFilesForProcessing
                     Microsoft.Office.Interop.Outlook.MAPIFolder deletedItemFolder = null;
                     try
                     {
-                        deletedItemFolder = PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderDeletedItems);
+                        deletedItemFolder = PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
                     }
                     catch { }
 
@@ -596,7 +597,7 @@ namespace PrepareFilesForProcessing
                         }
 
                         //Saves the emails localy to a temp folder
-                        PrepareFiles.SaveEmailsLocal(emails, currentMailFolder, deletedItemsFolder, processingSettings, conversionType, isLicense, convertPDF, false);
+                        ThisAddIn.Process(PrepareFiles.SaveEmailsLocal(emails, currentMailFolder, deletedItemsFolder, processingSettings, conversionType, isLicense, convertPDF, false));
 
                         // notSaved is derived from the total. For example, 5 mails with 4 copied
                         // gives 1.
@@ -713,7 +714,7 @@ namespace PrepareFilesForProcessing
                     try
                     {
                         //Saves the attachments locally
-                        PrepareFiles.SaveAttachmentsLocal(attachments, currentMailFolder, deletedItemsFolder, processingSettings, isLicense, false);
+                        ThisAddIn.Process(PrepareFiles.SaveAttachmentsLocal(attachments, currentMailFolder, deletedItemsFolder, processingSettings, isLicense, false));
 
                         saved = PrepareFiles.AttCopiedLocal;
                         notSaved = attachments.Count - saved;

@@ -564,6 +564,8 @@ namespace PrepareFilesForProcessing
                                 catch { }
                             }
 
+                            // An attached mail exported as EML is recorded under the .EML name made below.
+                            var savedFilePath = att.FileName.ToLower().EndsWith(".msg") && settings.ExportExtension == "EML" ? Path.ChangeExtension(attFilePath, ".EML") : attFilePath;
                             if (settings.ExportMetadata == true)
                             {
                                 Metadata attMeta = null;
@@ -594,10 +596,10 @@ namespace PrepareFilesForProcessing
                                     {
                                         // The metadata path uses the given metadata folder plus
                                         // the name actually saved, including any "-n" suffix.
-                                        attMeta.Path.Value = System.IO.Path.Combine(attFolderForMetadata, Path.GetFileName(attFilePath));
+                                        attMeta.Path.Value = System.IO.Path.Combine(attFolderForMetadata, Path.GetFileName(savedFilePath));
                                     }
 
-                                    attMeta.FileType.Value = Path.GetExtension(att.FileName).Trim('.').ToUpper();
+                                    attMeta.FileType.Value = Path.GetExtension(savedFilePath).Trim('.').ToUpper();
                                     // The "ATT" extension marks the record as an attachment, and
                                     // FileType is the upper-case extension without the dot.
                                     attMeta.Extension.Value = "ATT";
@@ -628,6 +630,7 @@ namespace PrepareFilesForProcessing
                                     }
                                 }
                                 catch { }
+                                attFilePath = ftpFilePath;
                             }
 
                             // Log this

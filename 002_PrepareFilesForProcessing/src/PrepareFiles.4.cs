@@ -178,7 +178,7 @@ namespace PrepareFilesForProcessing
                             {
                                 if (newMetadataVariablesNotExisting.Count > 0)
                                 {
-                                    int xlsNewcol = xlsWorksheet.Cells.MaxDataColumn;
+                                    int xlsNewcol = xlsWorksheet.Cells.MaxDataColumn + 1;
                                     foreach (string newMetadataVariable in newMetadataVariablesNotExisting)
                                     {
                                         xlsWorksheet.Cells.InsertColumn(xlsNewcol);

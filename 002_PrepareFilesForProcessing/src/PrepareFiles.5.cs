@@ -189,7 +189,7 @@ namespace PrepareFilesForProcessing {
                     // The path is set only when the export is message-only; with a combined option
                     // the PDF step supplies its own output.
                     if (settings.ExportOption == "MSG" || settings.ExportOption == "EML")
-                        xmlMeta.Path.Value = pdfFile;
+                        xmlMeta.Path.Value = Path.ChangeExtension(pdfFile, "." + settings.ExportExtension);
                 }
 
                 string metadataFile = "";
@@ -208,7 +208,7 @@ namespace PrepareFilesForProcessing {
                             }
 
                             if (settings.ExportOption == "MSG" || settings.ExportOption == "EML")
-                                msgMeta.Path.Value = pdfFile;
+                                msgMeta.Path.Value = Path.ChangeExtension(pdfFile, "." + settings.ExportExtension);
                             msgMeta.Counter.Value = settings.Counter.ToString();
                             msgMeta.Username.Value = Utils.FolderPathFromVariables("%USERNAME%");
                             msgMeta.FileName.Value = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(filename, email, false, currentFolder, null, settings).Trim(), false, "_");
@@ -332,7 +332,7 @@ namespace PrepareFilesForProcessing {
                             // This relative folder under RootArchiveFolder is stripped from
                             // attachment paths so each attachment lands under a folder named after
                             // the final message.
-                            string path = Path.GetDirectoryName(pdfFile).Replace(settings.RootArchiveFolder, "").TrimStart('\\');
+                            string path = Path.GetDirectoryName(pdfFile).Replace(settings.RootArchiveFolder, "").TrimStart('\\', '/');
 
                             if (!Directory.Exists(dirPdfUploadedFile))
                                 Directory.CreateDirectory(dirPdfUploadedFile);
@@ -345,10 +345,10 @@ namespace PrepareFilesForProcessing {
                                         // temp base name leaves the attachment's path relative to
                                         // its own extraction folder. A failed move of one file is
                                         // skipped and the loop goes on.
-                                        string newFile = file.Replace(tempUploadsFolder, "").TrimStart('\\');
+                                        string newFile = Path.GetFullPath(file).Replace(Path.GetFullPath(tempUploadsFolder), "").TrimStart('\\', '/');
                                         if (path.Length > 0)
-                                            newFile = newFile.Replace(path, "").TrimStart('\\');
-                                        newFile = newFile.Replace(Path.GetFileNameWithoutExtension(filenameFullDest), "").TrimStart('\\');
+                                            newFile = newFile.Replace(path, "").TrimStart('\\', '/');
+                                        newFile = newFile.Replace(Path.GetFileNameWithoutExtension(filenameFullDest), "").TrimStart('\\', '/');
                                         //return relative filename
                                         string fileAttachUploadedFile = Path.Combine(Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath)), newFile);
                                         try {

@@ -375,7 +375,7 @@ namespace PrepareFilesForProcessing
                             // This is the archive subfolder relative to RootArchiveFolder. It is
                             // used to cut the temp prefix out of each attachment path so the path
                             // can be rebuilt under the final location.
-                            string pathName = Path.GetDirectoryName(pdffilename).Replace(settings.RootArchiveFolder, "").TrimStart(new char[] { '\\' });
+                            string pathName = Path.GetDirectoryName(pdffilename).Replace(settings.RootArchiveFolder, "").TrimStart(new char[] { '\\', '/' });
                             if (!Directory.Exists(pathPart))
                             {
                                 Directory.CreateDirectory(pathPart);
@@ -391,12 +391,12 @@ namespace PrepareFilesForProcessing
                                         // The temp root, the relative subfolder and the message
                                         // stem are each stripped in turn. What remains is the
                                         // attachment's path inside its own folder.
-                                        string destFilePath = fil.Replace(tempUploadsFolder, "").TrimStart(new char[] { '\\' });
+                                        string destFilePath = Path.GetFullPath(fil).Replace(Path.GetFullPath(tempUploadsFolder), "").TrimStart(new char[] { '\\', '/' });
                                         if (pathName.Length > 0)
                                         {
-                                            destFilePath = destFilePath.Replace(pathName, "").TrimStart(new char[] { '\\' });
+                                            destFilePath = destFilePath.Replace(pathName, "").TrimStart(new char[] { '\\', '/' });
                                         }
-                                        destFilePath = destFilePath.Replace(Path.GetFileNameWithoutExtension(localMSGEmail), "").TrimStart(new char[] { '\\' });
+                                        destFilePath = destFilePath.Replace(Path.GetFileNameWithoutExtension(localMSGEmail), "").TrimStart(new char[] { '\\', '/' });
                                         string destAttFile = Path.Combine(Path.Combine(Path.GetDirectoryName(msgfilename), Path.GetFileNameWithoutExtension(msgfilename)), destFilePath);
                                         try
                                         {

@@ -101,7 +101,7 @@ namespace PrepareFilesForProcessing
                 {
                     
 
-                    string fn = Utils.ReduceFilePath(destinationFolder, destinationPath);
+                    string fn = Utils.ReduceFilePath(settings.RootArchiveFolder, destinationPath);
                     if (fn.Length >= MAX_PATH)
                     {
                         mp = "\"" + att.FileName + "\";" + fn + ": " + PrepareFilesForProcessing.Properties.Resources.pathTooLong;
@@ -297,7 +297,7 @@ namespace PrepareFilesForProcessing
                         {
                             string destPath = Path.GetDirectoryName(strMes);
 
-                            string relativeFolderPath = Path.GetDirectoryName(strMes).Replace(settings.RootArchiveFolder, "").TrimStart('\\');
+                            string relativeFolderPath = Path.GetDirectoryName(strMes).Replace(settings.RootArchiveFolder, "").TrimStart('\\', '/');
 
                             if (!Directory.Exists(destPath))
                             {
@@ -511,7 +511,7 @@ namespace PrepareFilesForProcessing
                 {
                     
 
-                    string fn = Utils.ReduceFilePath(destinationFolder, destinationPath);
+                    string fn = Utils.ReduceFilePath(settings.RootArchiveFolder, destinationPath);
                     if (fn.Length >= MAX_PATH)
                     {
                         mp = "\"" + att.FileName + "\";" + fn + ": " + PrepareFilesForProcessing.Properties.Resources.pathTooLong;
@@ -704,7 +704,7 @@ namespace PrepareFilesForProcessing
                         {
                             string destPath = Path.GetDirectoryName(strMes);
 
-                            string relativeFolderPath = Path.GetDirectoryName(strMes).Replace(settings.RootArchiveFolder, "").TrimStart('\\');
+                            string relativeFolderPath = Path.GetDirectoryName(strMes).Replace(settings.RootArchiveFolder, "").TrimStart('\\', '/');
 
                             if (!Directory.Exists(destPath))
                             {

@@ -132,6 +132,7 @@ namespace PrepareFilesForProcessing
 				}
 
 				PDFMergeCli.PmtX pmtX = new PDFMergeCli.PmtX();
+				pmtX.Description = doc.DocumentElement.GetAttribute("description");
 				pmtX.SavePmtX(localPmtxFile, doc, false);
 
 				metaData = new List<Metadata>();
@@ -655,7 +656,7 @@ namespace PrepareFilesForProcessing
 
 
 
-		private static string GetRootSettingsFolder() {
+		internal static string GetRootSettingsFolder() {
 			string retVal = "";
 			// A settings XML in the common application data folder takes priority. The registry is
 			// consulted only when that file is absent, and a missing key leaves an empty result.

@@ -29,7 +29,7 @@ namespace PrepareFilesForProcessing
         /// <summary>
         /// This path is relative to a registry hive, which is chosen where the key is opened.
         /// </summary>
-        static string registryKey = @"Software\Example Vendor\EmailsArchiver";
+        static string registryKey = @"Software\GalviVel\EmailsArchiver";
         /// <summary>
         /// One bookmark tree is shared statically across the whole preparation step.
         /// </summary>
@@ -40,7 +40,7 @@ namespace PrepareFilesForProcessing
         /// This path is resolved once, when the type is first used, under the machine-wide
         /// application data folder rather than a per-user one.
         /// </summary>
-        static string tempUploadsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EmailArchiver\\Uploads");
+        static string tempUploadsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EmailArchiver", "Uploads");
         public static string TocTemplateFolder = "";
         #endregion
 

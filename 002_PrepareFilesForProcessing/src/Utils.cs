@@ -96,7 +96,8 @@ namespace PrepareFilesForProcessing
             if (systemFileName != "")
             {
                 systemFileName = systemFileName.Replace('/', '\\');
-                var regexSearch = Path.GetInvalidFileNameChars();
+                // Windows' invalid characters count on every system, so names come out as there.
+                var regexSearch = Path.GetInvalidFileNameChars().Union("\\:*?\"<>|");
                 foreach (char c in regexSearch)
                 {
                     // For folders the backslash is left alone because it separates the path

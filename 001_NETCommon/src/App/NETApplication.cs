@@ -15,8 +15,6 @@ using NETCommon.UI.Utils;
 using System.Runtime.ConstrainedExecution;
 using System.Security.Permissions;
 using System.Windows.Forms.VisualStyles;
-using NETCommon.UI.Controls.BDrawText;
-using NETCommon.UI.Controls;
 namespace NETCommon.App
 {
     public class NETApplication

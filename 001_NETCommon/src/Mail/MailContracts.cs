@@ -5,6 +5,17 @@ using System.Net.Mail;
 namespace NETCommon.Mail
 {
     /// <summary>
+    /// The Simple MAPI recipient classes (MAPI_ORIG, MAPI_TO, MAPI_CC, MAPI_BCC).
+    /// </summary>
+    public enum RecipientType
+    {
+        Orig = 0,
+        To = 1,
+        Cc = 2,
+        Bcc = 3
+    }
+
+    /// <summary>
     /// Describes one addressee; the type is cast to uint and passed to MAPI as the recipient class,
     /// and SMTP sending routes it to To, Cc, Bcc or From.
     /// </summary>
