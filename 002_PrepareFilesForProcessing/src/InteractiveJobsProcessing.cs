@@ -116,6 +116,10 @@ namespace PrepareFilesForProcessing
                         {
                             FilePath = xmlElement.GetElementsByTagName("FILE_PATH")[0].InnerText;
                         }
+                        if (xmlElement.GetElementsByTagName("FILE_EXTENSION") != null && xmlElement.GetElementsByTagName("FILE_EXTENSION").Count == 1)
+                            FileExtension = xmlElement.GetElementsByTagName("FILE_EXTENSION")[0].InnerText;
+                        if (xmlElement.GetElementsByTagName("OVERWRITE") != null && xmlElement.GetElementsByTagName("OVERWRITE").Count == 1)
+                            Override = bool.Parse(xmlElement.GetElementsByTagName("OVERWRITE")[0].InnerText);
                         if (xmlElement.GetElementsByTagName("PDF_PATH") != null && xmlElement.GetElementsByTagName("PDF_PATH").Count == 1)
                         {
                             ResultPdfFilePath = xmlElement.GetElementsByTagName("PDF_PATH")[0].InnerText;
@@ -169,9 +173,8 @@ namespace PrepareFilesForProcessing
                 var errorConfigPath = Path.Combine(ProcessingSettings.ErrorFolder, Path.GetFileName(configFilepath));
                 var errorPdfPath = Path.Combine(ProcessingSettings.ErrorFolder, Path.GetFileName(pdFresultFilepath));
 
-                // With an empty ErrorFolder no folder is created and the Combine calls above give
-                // bare file names. Each move below fails or succeeds on its own, and failures are
-                // ignored.
+                // With an empty ErrorFolder nothing is moved or copied: the files stay where they
+                // are. Each move below fails or succeeds on its own, and failures are ignored.
                 if (ProcessingSettings.ErrorFolder.Length > 0 && !Directory.Exists(ProcessingSettings.ErrorFolder))
                 {
                     try
@@ -187,7 +190,7 @@ namespace PrepareFilesForProcessing
                     try
                     {
                         // Moves the files to the error folder                
-                        if (File.Exists(filepath))
+                        if (ProcessingSettings.ErrorFolder.Length > 0 && File.Exists(filepath))
                         {
                             try
                             {
@@ -197,7 +200,7 @@ namespace PrepareFilesForProcessing
                             {
                             }
                         }
-                        if (File.Exists(configFilepath))
+                        if (ProcessingSettings.ErrorFolder.Length > 0 && File.Exists(configFilepath))
                         {
                             try
                             {
@@ -208,7 +211,7 @@ namespace PrepareFilesForProcessing
                             }
                                 
                         }
-                        if (File.Exists(pdFresultFilepath))
+                        if (ProcessingSettings.ErrorFolder.Length > 0 && File.Exists(pdFresultFilepath))
                         {
                             try
                             {
@@ -221,7 +224,7 @@ namespace PrepareFilesForProcessing
 
                         // Attachment paths
                         var attachmentpaths = AttachmentPaths.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (attachmentpaths != null && attachmentpaths.Length>0)
+                        if (ProcessingSettings.ErrorFolder.Length > 0 && attachmentpaths != null && attachmentpaths.Length>0)
                         {                            
                             // Moves the attachment subfolders to the error folder also
                             foreach(var attachmentpath in attachmentpaths)
@@ -235,14 +238,15 @@ namespace PrepareFilesForProcessing
                                 var idx = Path.GetDirectoryName(attachmentpath).IndexOf(Path.GetFileNameWithoutExtension(FilePath));
                                 if (idx>0 && idx<attachmentpath.Length)
                                 {
-                                   subfolder = Path.GetDirectoryName(attachmentpath).Substring(idx + Path.GetFileNameWithoutExtension(FilePath).Length + 1);
+                                   subfolder = Path.GetDirectoryName(attachmentpath).Substring(idx + Path.GetFileNameWithoutExtension(FilePath).Length).TrimStart(Path.DirectorySeparatorChar);
                                 }
                                 var errorAttPath = Path.Combine(Path.Combine(ProcessingSettings.ErrorFolder, Path.GetFileNameWithoutExtension(FilePath)), subfolder);
                                 if (File.Exists(attachmentpath))
                                 {
                                     try
                                     {
-                                        File.Copy(attachmentpath, errorAttPath);                                        
+                                        Directory.CreateDirectory(errorAttPath);
+                                        File.Copy(attachmentpath, Path.Combine(errorAttPath, Path.GetFileName(attachmentpath)));
                                     }
                                     catch
                                     {
@@ -306,9 +310,10 @@ namespace PrepareFilesForProcessing
                             return new KeyValuePair<string, string>(downloadPath, returnMessage);
                         }
                     }
-                    // The download name uses the extension reported by the service. Later steps
-                    // look for JobId plus the PDF's extension or ".PDF", so the names must agree.
-                    downloadPath = Path.Combine(tempDownloadDestinationPath, JobId + "." + ext);
+                    // The download name uses the extension reported by the service, written as the
+                    // result path writes it when they name the same type: later steps look for
+                    // JobId plus the PDF's extension.
+                    downloadPath = Path.Combine(tempDownloadDestinationPath, JobId + (string.Equals(Path.GetExtension(ResultPdfFilePath), "." + ext, StringComparison.OrdinalIgnoreCase) ? Path.GetExtension(ResultPdfFilePath) : "." + ext));
                     File.WriteAllBytes(downloadPath, buffer);                       
                     returnMessage = Resources.downloadedTo + " " + downloadPath;
                 }
@@ -1857,11 +1862,11 @@ namespace PrepareFilesForProcessing
                                                     // Deletes converted file
                                                     try
                                                     {
-                                                        // The file is looked up with a fixed ".PDF"
-                                                        // extension. With DoNotDeleteTemp it is recorded in
-                                                        // the separate list for later deletion instead of
-                                                        // being deleted now.
-                                                        var filePathInProgram = Path.Combine(Job.tempDownloadDestinationPath, job.JobId + ".PDF");
+                                                        // The file is looked up as DownloadFileJob named it.
+                                                        // With DoNotDeleteTemp it is recorded in the separate
+                                                        // list for later deletion instead of being deleted
+                                                        // now.
+                                                        var filePathInProgram = Path.Combine(Job.tempDownloadDestinationPath, job.JobId + Path.GetExtension(job.ResultPdfFilePath));
                                                         if (job.ProcessingSettings.DoNotDeleteTemp)
                                                         {
                                                             AddJobIDToList(JobIdsToDeleteAfterCommandline, JobsToDeleteFilePath, job.JobId, filePathInProgram);
@@ -1877,12 +1882,12 @@ namespace PrepareFilesForProcessing
 
                                                     }
                                                 }
-                                                // A negative exit code drops the job id from the ids
-                                                // file and reports a command line error. The job is
-                                                // still marked finished.
+                                                // A negative exit code reports a command line error.
+                                                // The job is still marked finished and its id leaves
+                                                // the ids file whatever the exit code.
+                                                DeleteJobIDFromList(JobIds, JobsFilePath, job.JobId);
                                                 if (exitCode < 0)
                                                 {
-                                                    DeleteJobIDFromList(JobIds, JobsFilePath, job.JobId);                                                    
                                                     if (!Silent)
                                                     {
                                                         OnUpdateStatusEvent(new JobEventArgs() { GuidJob = job.InternalGuid, Label = job.ResultPdfFilePath, Status = Resources.errorCommandline, MessageError = job.MessageError, ProcessFinished = false });

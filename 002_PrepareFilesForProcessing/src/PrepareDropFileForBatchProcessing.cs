@@ -454,17 +454,17 @@ namespace PrepareFilesForProcessing
 
         /// <summary>
         /// isLicense is read as an argument after GetSelectedEmails has refreshed it, so these two
-        /// calls must keep this order.
+        /// calls must keep this order. With emailResult the finished PDFs are attached to a new mail.
         /// </summary>
         public static void ArchiveEmailSelection(bool isFolder, Microsoft.Office.Interop.Outlook.Folder currentMailFolder, Microsoft.Office.Interop.Outlook.MAPIFolder deletedItemsFolder, Microsoft.Office.Interop.Outlook.Application OutlookApp, 
-                                                 ProcessingSettings processingSettings, bool convertPDF, string conversionType, string xmlConfigSettings)
+                                                 ProcessingSettings processingSettings, bool convertPDF, string conversionType, string xmlConfigSettings, bool emailResult = false)
         {
             List<MailItem> emails = new List<MailItem>();
 
             try
             {
                 emails = GetSelectedEmails(isFolder, currentMailFolder, OutlookApp);
-                ArchiveEmails(emails, currentMailFolder, deletedItemsFolder, OutlookApp, processingSettings, conversionType, convertPDF, xmlConfigSettings, isLicense);
+                ArchiveEmails(emails, currentMailFolder, deletedItemsFolder, OutlookApp, processingSettings, conversionType, convertPDF, xmlConfigSettings, isLicense, emailResult);
             }
             finally 
             {
@@ -486,7 +486,7 @@ namespace PrepareFilesForProcessing
         /// field of the same name.
         /// </summary>
         private static void ArchiveEmails(List<Microsoft.Office.Interop.Outlook.MailItem> emails, Microsoft.Office.Interop.Outlook.Folder currentMailFolder, Microsoft.Office.Interop.Outlook.MAPIFolder deletedItemsFolder, Microsoft.Office.Interop.Outlook.Application OutlookApp, 
-                                         ProcessingSettings processingSettings, string conversionType, bool convertPDF, string xmlConfigSettings, bool isLicense)
+                                         ProcessingSettings processingSettings, string conversionType, bool convertPDF, string xmlConfigSettings, bool isLicense, bool emailResult)
         {
             if (processingSettings != null)
             {
@@ -597,7 +597,7 @@ namespace PrepareFilesForProcessing
                         }
 
                         //Saves the emails localy to a temp folder
-                        ThisAddIn.Process(PrepareFiles.SaveEmailsLocal(emails, currentMailFolder, deletedItemsFolder, processingSettings, conversionType, isLicense, convertPDF, false));
+                        ThisAddIn.Process(PrepareFiles.SaveEmailsLocal(emails, currentMailFolder, deletedItemsFolder, processingSettings, conversionType, isLicense, convertPDF, emailResult), emailResult);
 
                         // notSaved is derived from the total. For example, 5 mails with 4 copied
                         // gives 1.
@@ -622,7 +622,7 @@ namespace PrepareFilesForProcessing
                                 Utils.DisplayMessage(PrepareFiles.MsgCopiedLocal.ToString() + "/" + emails.Count.ToString() + " " + Properties.Resources.msgCopied + " " + notSaved.ToString() + (processingSettings.ExtractAttachments ? attStatus : ""));
                             }
                         }
-                        else if (processingSettings.BackgroundProcessing)
+                        else if (processingSettings.BackgroundProcessing && !emailResult)
                         {
                             if (saved > 0)
                             {

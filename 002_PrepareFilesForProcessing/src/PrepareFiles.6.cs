@@ -530,7 +530,7 @@ namespace PrepareFilesForProcessing
             {
                 // The finally block deletes the temp file from GetTempFileName. For plain archive
                 // exports without a command line, it also deletes any MSG or EML left over when
-                // the move did not happen.
+                // the move did not happen; for a conversion the ZIP holds the mail, so the MSG goes.
                 if (File.Exists(localEmail))
                 {
                     try
@@ -540,9 +540,9 @@ namespace PrepareFilesForProcessing
                     catch { }
                 }
 
-                if (!settings.UseCommandline && conversionType == "ARCHIVE")
+                if (conversionType != "ARCHIVE" || !settings.UseCommandline)
                 {
-                    if (settings.ExportOption == "MSG" || settings.ExportOption == "EML")
+                    if (conversionType != "ARCHIVE" || settings.ExportOption == "MSG" || settings.ExportOption == "EML")
                     {
                         if (File.Exists(localMSGEmail))
                         {

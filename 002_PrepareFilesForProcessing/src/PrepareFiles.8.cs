@@ -263,8 +263,7 @@ namespace PrepareFilesForProcessing
                     if (!isLicense) break;
                 }
                 try {
-					// Background output is used only when the result is not emailed. The
-					// attachment path below ignores emailResult.
+					// Background output is used only when the result is not emailed.
 					if (settings.BackgroundProcessing && !emailResult) {
 						tempUploadFile = settings.BackgroundProcessingFolder;
 					}
@@ -377,7 +376,7 @@ namespace PrepareFilesForProcessing
 					if (!isLicense) break;
 				}
 				try {
-					if (settings.BackgroundProcessing) {
+					if (settings.BackgroundProcessing && !emailResult) {
 						tempUploadFile = settings.BackgroundProcessingFolder;
 					}
 					else {

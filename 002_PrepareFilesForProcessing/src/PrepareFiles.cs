@@ -416,8 +416,8 @@ namespace PrepareFilesForProcessing
                                     ret.Add(job);
                                 }
                             }
-                            //jobs no longer available are removed from the list together with their file and config
-                            if (statusCode == (int)Processing.JobStatuses.Pending ||
+                            //jobs no longer available, or whose config is gone, are removed from the list together with their file and config
+                            if (!job.IsValid || statusCode == (int)Processing.JobStatuses.Pending ||
                                 statusCode == (int)Processing.JobStatuses.NotExitError ||
                                       statusCode == (int)Processing.JobStatuses.Error)
                             {
@@ -465,8 +465,8 @@ namespace PrepareFilesForProcessing
                                 }
                                 // The output folder is named after the job file without its
                                 // extension, under the temp uploads folder, and it is removed
-                                // recursively.
-                                if (outputFolderPath.Length > 0
+                                // recursively; without a file path there is none.
+                                if (filePath.Length > 0
                                     && Directory.Exists(outputFolderPath))
                                 {
                                     Directory.Delete(outputFolderPath, true);

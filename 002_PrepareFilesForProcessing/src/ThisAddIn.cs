@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -112,7 +113,8 @@ namespace PrepareFilesForProcessing
 
         /// <summary>
         /// Hands jobs that came back for interactive processing to Processing on a background
-        /// thread; with emailResult the finished PDFs are attached to a new mail.
+        /// thread; its status events go to StatusChanged, the jobs' errors are shown once they are
+        /// done, and with emailResult the finished PDFs are attached to a new mail.
         /// </summary>
         public static Thread Process(List<Job> jobs, bool emailResult = false)
         {
@@ -121,6 +123,15 @@ namespace PrepareFilesForProcessing
                 return null;
             }
             Processing processing = new Processing(jobs);
+            List<string> errors = new List<string>();
+            processing.UpdateStatusEvent += (sender, e) =>
+            {
+                if (e.Status == "Error")
+                {
+                    errors.Add(e.Label + ": " + e.MessageError);
+                }
+                StatusChanged?.Invoke(sender, e);
+            };
             lock (running)
             {
                 running.Add(processing);
@@ -128,15 +139,19 @@ namespace PrepareFilesForProcessing
             Thread thread = new Thread(() =>
             {
                 processing.ProcessJobs();
-                lock (running)
-                {
-                    running.Remove(processing);
-                }
                 if (emailResult && processing.pdfResults.Count > 0)
                 {
                     MailItem mail = (MailItem)outlook.CreateItem(OlItemType.olMailItem);
                     processing.pdfResults.ForEach(pdf => mail.Attachments.Add(pdf));
                     mail.Display();
+                }
+                if (errors.Count > 0)
+                {
+                    Utils.DisplayError(string.Join("\r\n", errors));
+                }
+                lock (running)
+                {
+                    running.Remove(processing);
                 }
             }) { IsBackground = true };
             thread.Start();
@@ -217,6 +232,77 @@ namespace PrepareFilesForProcessing
                 }
             }
             new AlfrescoExport(alfSettings, mails, null, CurrentFolder, false, license);
+        }
+
+        /// <summary>
+        /// The status events of interactive processing (a status window's feed): loaded, uploaded,
+        /// converting, converted, downloaded, archived or processed, "Error", and the end.
+        /// </summary>
+        public static event EventHandler<JobEventArgs> StatusChanged;
+
+        public void ConvertSelectionToPDFAndEmail()
+        {
+            PrepareDropFileForBatchProcessing.ArchiveEmailSelection(false, CurrentFolder, Processing.outlookDeleteFolder, outlook, settings, true, "PDF", configFile, true);
+        }
+
+        public void MergeToPDF()
+        {
+            Merge(false, false);
+        }
+
+        public void MergeToPDFAndEmail()
+        {
+            Merge(false, true);
+        }
+
+        public void MergeAttachmentsToPDF()
+        {
+            Merge(true, false);
+        }
+
+        public void MergeAttachmentsToPDFAndEmail()
+        {
+            Merge(true, true);
+        }
+
+        /// <summary>
+        /// Merges the selected mails, or the selected attachments, into one PDF through a PMTX
+        /// package; the Save As dialog asks for its name as the other commands do.
+        /// </summary>
+        void Merge(bool attachments, bool emailResult)
+        {
+            Folder folder = CurrentFolder;
+            List<MailItem> mails = outlook.ActiveExplorer().Selection.OfType<MailItem>().ToList();
+            List<Attachment> selected = outlook.ActiveExplorer().AttachmentSelection.OfType<Attachment>().ToList();
+            if (attachments ? selected.Count == 0 : mails.Count == 0)
+            {
+                return;
+            }
+            bool license = IsLicense();
+            if (!license)
+            {
+                Utils.DisplayMessage(Properties.Resources.noLicense);
+            }
+            string pdf;
+            bool overwrite;
+            using (SaveFileDialog dialog = new SaveFileDialog())
+            {
+                dialog.FileName = Utils.ReplaceInvalidChars(attachments ? Path.GetFileNameWithoutExtension(selected[0].FileName) : mails[0].Subject, false, "_") + ".PDF";
+                if (Directory.Exists(settings.RootArchiveFolder))
+                {
+                    dialog.InitialDirectory = Utils.SelectInitialFolder(configFile);
+                }
+                if (dialog.ShowDialog() != DialogResult.OK)
+                {
+                    return;
+                }
+                pdf = dialog.FileName.ToLower().EndsWith(".pdf") ? dialog.FileName : dialog.FileName + ".PDF";
+                overwrite = dialog.OverwritePrompt;
+                Utils.SaveInitialFolder(Path.GetDirectoryName(pdf), configFile);
+            }
+            Job job = attachments ? PrepareFiles.SaveAttachmentsForMergePDF(pdf, overwrite, selected, folder, settings, emailResult, license)
+                : PrepareFiles.SaveEmailsForMergePDF(pdf, overwrite, mails, folder, settings, emailResult, license);
+            Process(job == null ? null : new List<Job> { job }, emailResult);
         }
     }
 }

@@ -3,7 +3,8 @@
 // Startup, invokes one command of the add-in, waits for the work to finish and calls Shutdown.
 //
 // OutlookHost <mailbox folder> <folder, e.g. Inbox or Inbox/Projects> <command> [mails: 1,3 or all] [attachments: 1,2 or all]
-// Commands: the public methods of ThisAddIn (ArchiveSelection, ArchiveFolder, ConvertSelectionToPDF, ...).
+// Commands: the public methods of ThisAddIn (ArchiveSelection, ArchiveFolder, ConvertSelectionToPDF, ...), or "-"
+// for none: Startup alone finishes the conversions an earlier run left.
 using System;
 using System.Linq;
 using System.Threading;
@@ -45,9 +46,14 @@ static class Program
             }
         }
 
+        ThisAddIn.StatusChanged += (sender, e) => Console.WriteLine(e.ProcessFinished ? "status: finished"
+            : "status: " + e.Label + ": " + e.Status + (string.IsNullOrEmpty(e.MessageError) ? "" : " - " + e.MessageError));
         ThisAddIn addIn = new ThisAddIn();
         addIn.Startup(outlook);
-        typeof(ThisAddIn).GetMethod(args[2]).Invoke(addIn, null);
+        if (args[2] != "-")
+        {
+            typeof(ThisAddIn).GetMethod(args[2]).Invoke(addIn, null);
+        }
         do
         {
             Thread.Sleep(500);
@@ -56,6 +62,10 @@ static class Program
         while (addIn.Busy);
         addIn.Shutdown();
         Console.WriteLine("done: " + args[2]);
+        foreach (MailItem mail in outlook.DisplayedItems)
+        {
+            Console.WriteLine("new mail with: " + string.Join(", ", mail.Attachments.Cast<Attachment>().Select(a => a.FileName)));
+        }
         PrintFolder(folder.Store.GetRootFolder(), "");
         return 0;
     }

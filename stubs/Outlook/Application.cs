@@ -40,6 +40,14 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         /// <summary>
+        /// Not part of Outlook: the mails shown with Display (their windows), oldest first.
+        /// </summary>
+        public MailItem[] DisplayedItems
+        {
+            get { lock (session.Displayed) return session.Displayed.ToArray(); }
+        }
+
+        /// <summary>
         /// Not part of Outlook: builds the mailbox from a folder of .eml files and its subfolders
         /// (one Outlook folder each). Inbox, Sent Items and Deleted Items are the subfolders of
         /// those names, made empty when absent. The explorer shows the Inbox with nothing selected.
@@ -131,6 +139,7 @@ namespace Microsoft.Office.Interop.Outlook
     {
         private Store store;
         private Recipient currentUser;
+        internal readonly List<MailItem> Displayed = new List<MailItem>();
 
         internal Store Store
         {

@@ -144,6 +144,10 @@ namespace Microsoft.Office.Interop.Outlook
         public void Display(object Modal = null)
         {
             Displayed = true;
+            lock (session.Displayed)
+            {
+                session.Displayed.Add(this);
+            }
         }
 
         /// <summary>
