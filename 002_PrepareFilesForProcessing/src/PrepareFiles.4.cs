@@ -54,12 +54,16 @@ namespace PrepareFilesForProcessing
 
                     try
                     {
-                        // Folder creation errors are ignored here; a missing folder then fails at
-                        // Save and is swallowed by the outer catch.
+                        // Each folder is made in its own try, so an empty shared metadata folder does not
+                        // keep the per-mail file's folder from being made.
                         if (!Directory.Exists(Path.GetDirectoryName(xlsFilePath)))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(xlsFilePath));
                         }
+                    }
+                    catch { }
+                    try
+                    {
                         if (!Directory.Exists(Path.GetDirectoryName(singleMetadataFilePath)))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(singleMetadataFilePath));
@@ -431,6 +435,10 @@ namespace PrepareFilesForProcessing
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(xlsFilePath));
                         }
+                    }
+                    catch { }
+                    try
+                    {
                         if (!Directory.Exists(Path.GetDirectoryName(singleMetadataFilePath)))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(singleMetadataFilePath));

@@ -53,6 +53,20 @@ namespace AddIn.Tests
             }
         }
 
+        [Theory]
+        [InlineData("CSV")]
+        [InlineData("XML")]
+        public void P1_PerMailMetadataIsWrittenIntoANewFolderWithNoSharedMetadataFolder(string type)
+        {
+            using (AddInRun run = WithReport())
+            {
+                run.Settings("MetadataType=" + type, "DestinationMetadataFolder=");
+                run.Run("Inbox", "ArchiveSelection", new[] { 1 });
+
+                Assert.Contains("Quarterly report.MSG", File.ReadAllText(run["archive/2026/Inbox/Quarterly report." + type]));
+            }
+        }
+
         [Fact]
         public void P1_EmlExportWritesEmlFilesAndRecordsThemNotTheMsg()
         {
