@@ -6,10 +6,12 @@ namespace Redemption
     using System.Runtime.InteropServices;
 
     /// <summary>
-    /// The members the callers use, with Redemption's interface GUID and dispatch IDs. Not a COM
-    /// import here: RDOSession of this stand-in implements it.
+    /// The members the callers use, with Redemption's interface GUID and dispatch IDs; bound through
+    /// IDispatch by those IDs, since the vtable slots of the members left out are not declared. Not a
+    /// COM import here: RDOSession of this stand-in implements it.
     /// </summary>
     [Guid("E54C5168-AA8C-405F-9C14-A4037302BD9D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IRDOSession
     {
         /// <summary>
