@@ -127,7 +127,7 @@ namespace NETCommon
             if (!LookupAccountName(null, accountName, (IntPtr)psid, ref psid_length, domainName, ref cbdomain, ref err))
             {
                 // This code is returned to the caller and also embedded in errorMessage.
-                error = GetLastError();
+                error = Marshal.GetLastWin32Error();
                 errorMessage = "An error occurred while Looking up the Account Name, Error Code: " + error;
                 return error;
             }
@@ -149,7 +149,7 @@ namespace NETCommon
             if ((error = LsaNtStatusToWinError(resultPolicy)) != 0)
             {
                 errorMessage = "An error occurred while opening the policy, Error Code: " + error;
-                FreeSid((IntPtr)psid);
+                Marshal.FreeHGlobal(psid);
                 return error;
             }
 
@@ -176,7 +176,7 @@ namespace NETCommon
             // Release order: the string buffer first, then the policy handle, then the SID buffer.
             Marshal.FreeHGlobal(userRights[0].Buffer);
             LsaClose(PolicyHandle);
-            FreeSid((IntPtr)psid);
+            Marshal.FreeHGlobal(psid);
 
             return error;
         }
