@@ -11,7 +11,7 @@ namespace NETCommon
     /// </summary>
     public abstract class AsyncTask
     {
-        AutoResetEvent endEvent = new AutoResetEvent(false);
+        ManualResetEvent endEvent = new ManualResetEvent(false);
         BackgroundWorker worker;
 
         protected AsyncTask()
@@ -83,15 +83,18 @@ namespace NETCommon
                 OnAsyncOperationFinished(new AsyncOperationFinishedEventArgs(data, e.Error));
                 try
                 {
-                    worker.Dispose();
+                    ((BackgroundWorker)sender).Dispose();
                 }
                 catch
                 {
                 }
 
                 // Clearing the reference makes IsBusy false and turns later ReportProgress calls
-                // into no-ops.
-                worker = null;
+                // into no-ops; a worker that a finished handler started again is kept.
+                if (worker == sender)
+                {
+                    worker = null;
+                }
             };
 
             worker.RunWorkerAsync(data);

@@ -16,7 +16,7 @@ namespace NETCommon
         /// This field hides the base endEvent, so WaitForEnd here waits for completion handling and
         /// not merely for the work to return.
         /// </summary>
-        AutoResetEvent endEvent = new AutoResetEvent(false);
+        ManualResetEvent endEvent = new ManualResetEvent(false);
         SimpleAsyncTaskDelegate asyncFunction;
 
         /// <summary>
@@ -37,10 +37,20 @@ namespace NETCommon
             asyncFunction(data);           
         }
 
+        public override void Start(object data)
+        {
+            endEvent.Reset();
+            base.Start(data);
+        }
+
         protected override void OnAsyncOperationFinished(AsyncOperationFinishedEventArgs e)
         {
             base.OnAsyncOperationFinished(e);
-            endEvent.Set();
+            // A finished handler may have started the task again; its end is still to come.
+            if (!IsBusy)
+            {
+                endEvent.Set();
+            }
         }
 
         public bool WaitForEnd(int timeOut)

@@ -21,6 +21,7 @@ namespace NETCommon.Tests
             protected override void AsyncOperation(object data)
             {
                 Gate.WaitOne();
+                ReportProgress(100, data);
                 if (Failure != null) throw Failure;
             }
         }
@@ -32,6 +33,10 @@ namespace NETCommon.Tests
             SimpleAsyncTask task = SimpleAsyncTask.Start(data => results.Add((int)data * 2), 21);
             Assert.True(task.WaitForEnd(5000));
             Assert.Equal(new[] { 42 }, results);
+            // The end stays signalled for every later wait, by the same caller or another.
+            Assert.True(task.WaitForEnd(1000));
+            Assert.True(task.WaitForEnd(0, false));
+            Assert.True(task.WaitForEnd(1, false));
 
             ManualResetEvent done = new ManualResetEvent(false);
             object doneData = null;
@@ -80,6 +85,54 @@ namespace NETCommon.Tests
             Assert.True(finished.TryTake(out AsyncOperationFinishedEventArgs second, 5000));
             Assert.Equal("second", second.Data);
             Assert.Null(second.Error);
+        }
+
+        [Fact]
+        public void ATaskStartedAgainFromItsFinishedEventRunsAsANewRun()
+        {
+            ImportJob job = new ImportJob();
+            BlockingCollection<object> progress = new BlockingCollection<object>();
+            BlockingCollection<object> finished = new BlockingCollection<object>();
+            job.AsyncProgressChanged += (s, e) => progress.Add(e.Data);
+            job.AsyncOperationFinished += (s, e) =>
+            {
+                if ("first".Equals(e.Data))
+                {
+                    job.Gate.Reset();
+                    job.Start("again");
+                }
+                finished.Add(e.Data);
+            };
+
+            job.Start("first");
+            Assert.True(finished.TryTake(out object first, 5000));
+            Assert.Equal("first", first);
+            Thread.Sleep(200);
+            Assert.True(job.IsBusy);
+            job.Gate.Set();
+            Assert.True(finished.TryTake(out object again, 5000));
+            Assert.Equal("again", again);
+            foreach (string run in new[] { "first", "again" })
+            {
+                Assert.True(progress.TryTake(out object reported, 5000));
+                Assert.Equal(run, reported);
+            }
+
+            // The same with SimpleAsyncTask: its end is the end of the run started again.
+            ManualResetEvent gate = new ManualResetEvent(true);
+            SimpleAsyncTask task = new SimpleAsyncTask(data => gate.WaitOne());
+            task.AsyncOperationFinished += (s, e) =>
+            {
+                if ("first".Equals(e.Data))
+                {
+                    gate.Reset();
+                    task.Start("again");
+                }
+            };
+            task.Start("first");
+            Assert.False(task.WaitForEnd(1000));
+            gate.Set();
+            Assert.True(task.WaitForEnd(5000));
         }
     }
 }
