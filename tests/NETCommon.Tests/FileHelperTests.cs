@@ -31,6 +31,8 @@ namespace NETCommon.Tests
             Assert.Empty(Directory.GetFiles(FileName.TmpFolderPath));
 
             Assert.Equal(Path.GetTempPath() + "app.log", Folders.ReplaceFolderVars("%TEMP_FOLDER%app.log"));
+            // A drive root has no folder above it.
+            Assert.Equal("", FileName.GetFolderName(Path.GetPathRoot(report)));
         }
 
         [Fact]

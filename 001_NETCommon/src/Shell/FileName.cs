@@ -708,7 +708,7 @@ namespace NETCommon.Shell
 		public static string GetFolderName(string folderPath)
 		{
 			if (String.IsNullOrEmpty(folderPath)) return "";
-			String folder = Path.GetDirectoryName(folderPath);
+			String folder = Path.GetDirectoryName(folderPath) ?? "";
 			int i = folder.LastIndexOf('\\');
 			if (i < 0)
 				return folder;
