@@ -86,9 +86,12 @@ namespace NETCommon.Mail
                 }
 
                 // Flag 8 asks the client to show its compose dialog; with 0 it sends without
-                // showing it. The result code is not checked, so failures are not reported to the
-                // caller.
+                // showing it. Any result other than 0 (success) is thrown to the caller.
                 int response = MAPI.MAPISendMail(IntPtr.Zero, (uint)(int)parentWindow, ref mapimessage, (uint)((withDialog) ? 8 : 0), 0);
+                if (response != 0)
+                {
+                    throw new InvalidOperationException("MAPISendMail failed, error code: " + response);
+                }
             }
             finally
             {
@@ -182,48 +185,50 @@ namespace NETCommon.Mail
         /// </summary>
         public static void SendSMTP(MailMessage message, string server, NetworkCredential credential)
         {
-            SmtpClient client = new SmtpClient(server);
-            client.Credentials = credential;
-            
-            System.Net.Mail.MailMessage sendMessage = new System.Net.Mail.MailMessage();
-
-            sendMessage.Subject = message.Subject;
-            sendMessage.Body = message.Body;
-            MailAddress address;
-            foreach (MailRecipient recipient in message.Recipients)
+            // Disposing the message also closes its attachment files.
+            using (SmtpClient client = new SmtpClient(server))
+            using (System.Net.Mail.MailMessage sendMessage = new System.Net.Mail.MailMessage())
             {
-                // MailAddress throws on a malformed address, so a bad recipient stops the send
-                // before anything goes out.
-                address = new MailAddress(recipient.EmailAddress, recipient.DisplayName);
-                switch (recipient.Type)
+                client.Credentials = credential;
+            
+                sendMessage.Subject = message.Subject;
+                sendMessage.Body = message.Body;
+                MailAddress address;
+                foreach (MailRecipient recipient in message.Recipients)
                 {
-                    case RecipientType.To:
-                        sendMessage.To.Add(address);
-                        break;
-                    case RecipientType.Cc:
-                        sendMessage.CC.Add(address);
-                        break;
-                    case RecipientType.Bcc:
-                        sendMessage.Bcc.Add(address);
-                        break;
-                    // Orig is the sender, not an addressee; without one, From is left unset.
-                    case RecipientType.Orig:
-                        sendMessage.From = address;
-                        break;
+                    // MailAddress throws on a malformed address, so a bad recipient stops the send
+                    // before anything goes out.
+                    address = new MailAddress(recipient.EmailAddress, recipient.DisplayName);
+                    switch (recipient.Type)
+                    {
+                        case RecipientType.To:
+                            sendMessage.To.Add(address);
+                            break;
+                        case RecipientType.Cc:
+                            sendMessage.CC.Add(address);
+                            break;
+                        case RecipientType.Bcc:
+                            sendMessage.Bcc.Add(address);
+                            break;
+                        // Orig is the sender, not an addressee; without one, From is left unset.
+                        case RecipientType.Orig:
+                            sendMessage.From = address;
+                            break;
+                    }
                 }
-            }
            
-            System.Net.Mail.Attachment attachment;
+                System.Net.Mail.Attachment attachment;
 
-            foreach (MailAttachment item in message.Attachments)
-            {
-                // Attachments are added by path only, so the attachment's DisplayName is not used
-                // over SMTP.
-                attachment = new System.Net.Mail.Attachment(item.FilePath);
-                sendMessage.Attachments.Add(attachment);
-            }
+                foreach (MailAttachment item in message.Attachments)
+                {
+                    // Attachments are added by path only, so the attachment's DisplayName is not used
+                    // over SMTP.
+                    attachment = new System.Net.Mail.Attachment(item.FilePath);
+                    sendMessage.Attachments.Add(attachment);
+                }
             
-            client.Send(sendMessage);
+                client.Send(sendMessage);
+            }
         }
         
         public static void SendSMTP(MailMessage message, string server)
