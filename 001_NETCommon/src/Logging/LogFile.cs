@@ -32,6 +32,7 @@ namespace NETCommon.Logging
         static string secondarySeparator;
 
         static bool writeTimeStamp;
+        static readonly object timeStampLock = new object();
 
         /// <summary>
         /// Counts writes so the size check in TruncateRename runs only on every eleventh call.
@@ -267,6 +268,9 @@ namespace NETCommon.Logging
 
         public void WriteLine()
         {
+            if (!Enabled)
+            { return; }
+
             if (Multithread)
             {
                 LogRecord lr = new LogRecord { WriteTimeStamp = false, Format = "", Args = null, TimestampStr = "" };
@@ -275,11 +279,15 @@ namespace NETCommon.Logging
             else
             {
                 // Timestamps are turned off for a moment through the shared static flag, which
-                // also affects other instances while this runs.
-                bool oldSetting = LogFile.writeTimeStamp;
-                LogFile.writeTimeStamp = false;
-                WriteLine("");
-                LogFile.writeTimeStamp = oldSetting;
+                // also affects other instances while this runs. The lock keeps two blank lines
+                // from saving each other's setting.
+                lock (timeStampLock)
+                {
+                    bool oldSetting = LogFile.writeTimeStamp;
+                    LogFile.writeTimeStamp = false;
+                    WriteLine("");
+                    LogFile.writeTimeStamp = oldSetting;
+                }
             }
         }
         
@@ -485,8 +493,9 @@ namespace NETCommon.Logging
                 NETCommon.Shell.FileName.SafeRenameFile(logFilePath, strNewName);
                 
                 // Writes the first line of the new file, so the new log points back to the renamed
-                // one.
-                WriteLine("Log file was truncated. Previous log file: {0}", strNewName);
+                // one; straight to the file, also in Multithread mode.
+                WriteThreadLogRecords(new List<LogRecord> { new LogRecord { WriteTimeStamp = LogFile.writeTimeStamp,
+                    Format = "Log file was truncated. Previous log file: {0}", Args = new object[] { strNewName }, TimestampStr = LogTimeStamp() } });
 
             }
             catch {}
