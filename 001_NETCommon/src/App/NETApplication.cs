@@ -66,12 +66,14 @@ namespace NETCommon.App
                 // dialog does not appear again.
                 if (appConfigSection.ConfigFolder == "")
                 {
-                    ConfigFolderForm form = new ConfigFolderForm("");
-                    if (form.ShowDialog() != DialogResult.OK)
+                    using (ConfigFolderForm form = new ConfigFolderForm(""))
                     {
-                        return false;
+                        if (form.ShowDialog() != DialogResult.OK)
+                        {
+                            return false;
+                        }
+                        appConfigSection.ConfigFolder = form.Folder;
                     }
-                    appConfigSection.ConfigFolder = form.Folder;
                     // This assumes config is non-null, which holds whenever appConfigSection was
                     // read from it.
                     NETApplication.Configuration.Save();
@@ -511,6 +513,7 @@ namespace NETCommon.App
         
         EventWaitHandle waitHandle;
         Thread waitThread;
+        volatile bool disposed;
         
         public OneInstance2(string eventName)
 	    {
@@ -524,8 +527,10 @@ namespace NETCommon.App
             {
                 if (waitHandle != null)
                 {
-                    // Setting the event wakes the wait thread once more; the Close that follows
-                    // makes its next wait throw ObjectDisposedException, which ends the loop.
+                    // Setting the event wakes the wait thread once more, which raises no Notified
+                    // once disposed is set; the Close that follows makes its next wait throw
+                    // ObjectDisposedException, which ends the loop.
+                    disposed = true;
                     waitHandle.Set();
                     try
                     {
@@ -555,8 +560,10 @@ namespace NETCommon.App
                 // Throws if there is no other instance; the empty catch ignores that, and also the
                 // case where the other instance has not called Setup yet.
                 string eventName = FormatRunningEvent(AnotherProcess.Id, AnotherProcess.SessionId);
-                EventWaitHandle evt = EventWaitHandle.OpenExisting(eventName);
-                evt.Set();
+                using (EventWaitHandle evt = EventWaitHandle.OpenExisting(eventName))
+                {
+                    evt.Set();
+                }
             }
             catch
             {                
@@ -603,7 +610,7 @@ namespace NETCommon.App
             {
                 try
                 {
-                    if (waitHandle.WaitOne(10))
+                    if (waitHandle.WaitOne(10) && !disposed)
                     {
                         EventHandler h = Notified;
                         if (h!= null)
