@@ -59,7 +59,7 @@ namespace NETCommon.Services
         private static extern IntPtr OpenService(
             IntPtr scmHandle, string serviceName, UInt32 desiredAccess);
 
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         private static extern int 
             QueryServiceConfig(IntPtr serviceHandle, IntPtr qsc, UInt32 buffSize, out UInt32 bytesNeeded);
 
@@ -226,7 +226,7 @@ namespace NETCommon.Services
                     if (ret == 0)
                     {
                         // Check for GetLastError to be ERROR_INSUFFICIENT_BUFFER, otherwise the function has really failed
-                        if (GetLastError() != ERROR_INSUFFICIENT_BUFFER)
+                        if (Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
                         { return null; }
 
                         queryServiceConfig = Marshal.AllocHGlobal((int)needed);

@@ -107,11 +107,13 @@ namespace NETCommon.Shell
 			{
 				DestroyIcon(largeIcon.Handle);
 				largeIcon.Dispose();
+				largeIcon = null;
 			}
 			if (smallIcon != null)
 			{
 				DestroyIcon(smallIcon.Handle);
 				smallIcon.Dispose();
+				smallIcon = null;
 			}
 		}
 
