@@ -185,50 +185,49 @@ namespace NETCommon.Mail
         /// </summary>
         public static void SendSMTP(MailMessage message, string server, NetworkCredential credential)
         {
+            using SmtpClient client = new SmtpClient(server);
+            client.Credentials = credential;
+            
             // Disposing the message also closes its attachment files.
-            using (SmtpClient client = new SmtpClient(server))
-            using (System.Net.Mail.MailMessage sendMessage = new System.Net.Mail.MailMessage())
-            {
-                client.Credentials = credential;
-            
-                sendMessage.Subject = message.Subject;
-                sendMessage.Body = message.Body;
-                MailAddress address;
-                foreach (MailRecipient recipient in message.Recipients)
-                {
-                    // MailAddress throws on a malformed address, so a bad recipient stops the send
-                    // before anything goes out.
-                    address = new MailAddress(recipient.EmailAddress, recipient.DisplayName);
-                    switch (recipient.Type)
-                    {
-                        case RecipientType.To:
-                            sendMessage.To.Add(address);
-                            break;
-                        case RecipientType.Cc:
-                            sendMessage.CC.Add(address);
-                            break;
-                        case RecipientType.Bcc:
-                            sendMessage.Bcc.Add(address);
-                            break;
-                        // Orig is the sender, not an addressee; without one, From is left unset.
-                        case RecipientType.Orig:
-                            sendMessage.From = address;
-                            break;
-                    }
-                }
-           
-                System.Net.Mail.Attachment attachment;
+            using System.Net.Mail.MailMessage sendMessage = new System.Net.Mail.MailMessage();
 
-                foreach (MailAttachment item in message.Attachments)
+            sendMessage.Subject = message.Subject;
+            sendMessage.Body = message.Body;
+            MailAddress address;
+            foreach (MailRecipient recipient in message.Recipients)
+            {
+                // MailAddress throws on a malformed address, so a bad recipient stops the send
+                // before anything goes out.
+                address = new MailAddress(recipient.EmailAddress, recipient.DisplayName);
+                switch (recipient.Type)
                 {
-                    // Attachments are added by path only, so the attachment's DisplayName is not used
-                    // over SMTP.
-                    attachment = new System.Net.Mail.Attachment(item.FilePath);
-                    sendMessage.Attachments.Add(attachment);
+                    case RecipientType.To:
+                        sendMessage.To.Add(address);
+                        break;
+                    case RecipientType.Cc:
+                        sendMessage.CC.Add(address);
+                        break;
+                    case RecipientType.Bcc:
+                        sendMessage.Bcc.Add(address);
+                        break;
+                    // Orig is the sender, not an addressee; without one, From is left unset.
+                    case RecipientType.Orig:
+                        sendMessage.From = address;
+                        break;
                 }
-            
-                client.Send(sendMessage);
             }
+           
+            System.Net.Mail.Attachment attachment;
+
+            foreach (MailAttachment item in message.Attachments)
+            {
+                // Attachments are added by path only, so the attachment's DisplayName is not used
+                // over SMTP.
+                attachment = new System.Net.Mail.Attachment(item.FilePath);
+                sendMessage.Attachments.Add(attachment);
+            }
+            
+            client.Send(sendMessage);
         }
         
         public static void SendSMTP(MailMessage message, string server)
