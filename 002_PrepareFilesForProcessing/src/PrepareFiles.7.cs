@@ -209,14 +209,15 @@ namespace PrepareFilesForProcessing
                     {
                         // This is an exact match, unlike the Contains check above. Only a plain
                         // MSG or EML setting writes a metadata file here, and a combined option
-                        // skips it. If a file with that name already exists, the full file name
-                        // plus the type is used instead, for example "A.PDF.XML".
+                        // skips it. If a file with that name already exists, or the attachment
+                        // itself goes there (an .xml attachment with XML metadata), the full file
+                        // name plus the type is used instead, for example "A.PDF.XML".
                         if (settings.ExportOption == "MSG" || settings.ExportOption == "EML")
                         {
                             metadataPath = Path.Combine(Path.GetDirectoryName(destinationPath),
                                                         Path.GetFileNameWithoutExtension(destinationPath) +
                                                          "." + settings.MetadataType.ToUpper());
-                            if (File.Exists(metadataPath))
+                            if (File.Exists(metadataPath) || string.Equals(Path.GetExtension(strMes), "." + settings.MetadataType, StringComparison.OrdinalIgnoreCase))
                             {
                                 metadataPath = destinationPath + "." + settings.MetadataType.ToUpper();
                             }
@@ -618,7 +619,7 @@ namespace PrepareFilesForProcessing
                             metadataPath = Path.Combine(Path.GetDirectoryName(destinationPath),
                                                         Path.GetFileNameWithoutExtension(destinationPath) +
                                                          "." + settings.MetadataType.ToUpper());
-                            if (File.Exists(metadataPath))
+                            if (File.Exists(metadataPath) || string.Equals(Path.GetExtension(strMes), "." + settings.MetadataType, StringComparison.OrdinalIgnoreCase))
                             {
                                 metadataPath = destinationPath + "." + settings.MetadataType.ToUpper();
                             }
