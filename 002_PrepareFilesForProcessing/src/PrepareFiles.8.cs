@@ -551,8 +551,8 @@ namespace PrepareFilesForProcessing
 			// without the null check used for %OL USER%, so a null settings throws here.
 			retVal = retVal.Replace("%CONVERSION PROFILE%", QuoteArgument(settings.ConversionProfile));
 
-			// %USERNAME% is replaced after %PATH% and %FILENAME% only comes later, so placeholder
-			// text arriving inside an inserted value can itself be replaced by a later step.
+			// %USERNAME% is replaced after %PATH% and %FILENAME% only comes later. Placeholder text
+			// inside an inserted value stays as it is: QuoteArgument holds its '%' back till the end.
 			retVal = retVal.Replace("%COUNTER%", "\"" + counter.ToString() + "\"");
 			retVal = retVal.Replace("%PATH%", QuoteArgument(filePath));
 			retVal = retVal.Replace("%USERNAME%", QuoteArgument(username));
@@ -596,16 +596,20 @@ namespace PrepareFilesForProcessing
 				if (sentItems != null) Marshal.ReleaseComObject(sentItems);
 			} catch {
 			}
-			return retVal;
+			return retVal.Replace(PercentInValue, '%');
 		}
+
+		// Stands for a '%' of an inserted value until all placeholders are replaced.
+		private const char PercentInValue = '\u0001';
 
 		/// <summary>
 		/// Strips every double quote rather than escaping it, then doubles any trailing backslashes
 		/// so the closing quote is not read as escaped. Example: C:\out\ becomes "C:\out\\", and
-		/// null becomes "".
+		/// null becomes "". A '%' becomes PercentInValue, so that no later placeholder is found in
+		/// the value.
 		/// </summary>
 		private static string QuoteArgument(string value) {
-			string arg = (value == null) ? "" : value.Replace("\"", "");
+			string arg = (value == null) ? "" : value.Replace("\"", "").Replace('%', PercentInValue);
 			// Counts only the backslashes at the very end. For a\b\\ the trimmed form is a\b and
 			// the count is 2.
 			int trailingBackslashes = arg.Length - arg.TrimEnd(new char[] { '\\' }).Length;

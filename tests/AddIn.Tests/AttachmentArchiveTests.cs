@@ -28,5 +28,21 @@ namespace AddIn.Tests
                 Assert.Contains("prices.CSV\",\"Prices\"", File.ReadAllText(run["archive/2026/Inbox/prices.PDF.CSV"]));
             }
         }
+
+        [Fact]
+        public void P5_ExternalCommandGetsTheSubjectAsOneArgumentEvenWithPlaceholdersInIt()
+        {
+            using (AddInRun run = new AddInRun())
+            {
+                run.AddMail("Inbox", "a.eml", Mail("Sign %ATTACHMENT NAMES% by %DAY%", "Alice <alice@example.com>", TextFile("price list.txt", "Prices.")));
+                string command = run.Write("bin/handover.exe", "#!/bin/sh\nprintf '%s\\n' \"$@\" > " + run["out/args.txt"] + "\n");
+                Directory.CreateDirectory(run["out"]);
+                Process.Start("chmod", "+x \"" + command + "\"").WaitForExit();
+                run.Settings("UseCommandline=True", "ProcessExe=" + command, "CommandlineVariables=%SUBJECT% %FILETYPE%");
+                run.Run("Inbox", "ArchiveAttachments", new[] { 1 }, true);
+
+                Assert.Equal(new[] { "Sign %ATTACHMENT NAMES% by %DAY%", "TXT" }, File.ReadAllLines(run["out/args.txt"]));
+            }
+        }
     }
 }
