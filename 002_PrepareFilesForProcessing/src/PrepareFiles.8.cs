@@ -641,9 +641,9 @@ namespace PrepareFilesForProcessing
 					}
 				} catch (System.Exception ex) {
 					Utils.WriteLog(transactionID, false, "\"" + OriginalFilename + "\";" + PrepareFilesForProcessing.Properties.Resources.errorOSExecuting + ";" + Format(filename, arguments, proc) + ": " + ex.Message, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+					// The program did not start or could not be waited for: there is no exit code.
+					return -1;
 				}
-				// This reads ExitCode even when Start threw. In that case ExitCode itself throws
-				// InvalidOperationException, which escapes this method.
 				if (proc.ExitCode != 0) {
 					Utils.WriteLog(transactionID, true, String.Concat("\"", OriginalFilename, "\";", Format(filename, arguments, proc), ";", PrepareFilesForProcessing.Properties.Resources.finishExitCode, " = ", proc.ExitCode), settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
 				}

@@ -44,5 +44,22 @@ namespace AddIn.Tests
                 Assert.Equal(new[] { "Sign %ATTACHMENT NAMES% by %DAY%", "TXT" }, File.ReadAllLines(run["out/args.txt"]));
             }
         }
+
+        [Fact]
+        public void P5_ExternalCommandThatCannotStartIsLoggedAndTheRunCarriesOn()
+        {
+            using (AddInRun run = new AddInRun())
+            {
+                run.AddMail("Inbox", "a.eml", Mail("Prices", "Alice <alice@example.com>", TextFile("notes.txt", "Notes.")));
+                // Not made executable: the program cannot be started.
+                string command = run.Write("bin/handover.exe", "#!/bin/sh\n");
+                run.Settings("UseCommandline=True", "ProcessExe=" + command, "CommandlineVariables=%PATH%");
+                run.Run("Inbox", "ArchiveAttachments", new[] { 1 }, true);
+
+                Assert.Contains("\"notes.txt\";Error running the command;", run.Log);
+                // The saved copy and its metadata file are cleared up as after any command.
+                Assert.Empty(run.Files("archive"));
+            }
+        }
     }
 }
