@@ -402,7 +402,10 @@ namespace PrepareFilesForProcessing
                 {
                     // If Logoff throws, the COM objects after it in this block are not released.
                     objSession.Logoff();
-                    Marshal.ReleaseComObject(rdoAtt);
+                    if (rdoAtt is not null)
+                    {
+                        Marshal.ReleaseComObject(rdoAtt);
+                    }
                     Marshal.ReleaseComObject(objSession);
 
                     if (sentFolder is not null)
@@ -812,7 +815,10 @@ namespace PrepareFilesForProcessing
                 try
                 {
                     objSession.Logoff();
-                    Marshal.ReleaseComObject(rdoAtt);
+                    if (rdoAtt is not null)
+                    {
+                        Marshal.ReleaseComObject(rdoAtt);
+                    }
                     Marshal.ReleaseComObject(objSession);
 
                     if (sentFolder is not null)

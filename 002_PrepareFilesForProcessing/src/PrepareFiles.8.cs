@@ -221,8 +221,7 @@ namespace PrepareFilesForProcessing
                 }
                 try {
                     session.Logoff();
-                    // ReleaseComObject on a null msg throws, which skips releasing the session.
-                    Marshal.ReleaseComObject(msg);
+                    if (msg != null) Marshal.ReleaseComObject(msg);
                     Marshal.ReleaseComObject(session);
                 } catch {
                 }
@@ -337,7 +336,7 @@ namespace PrepareFilesForProcessing
 				}
 				try {
 					session.Logoff();
-					Marshal.ReleaseComObject(rdoAtt);
+					if (rdoAtt != null) Marshal.ReleaseComObject(rdoAtt);
 					Marshal.ReleaseComObject(session);
 				} catch {
 				}
