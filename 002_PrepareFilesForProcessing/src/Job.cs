@@ -505,7 +505,7 @@ namespace PrepareFilesForProcessing.Batch
                             {
                                 if (File.Exists(this.FilePath))
                                 {                                    
-                                    File.Copy(this.FilePath, originalFileCopy);
+                                    File.Copy(this.FilePath, originalFileCopy, Overwrite);
                                 }
                             }
                             catch (Exception ex)
@@ -536,6 +536,7 @@ namespace PrepareFilesForProcessing.Batch
                                         {
                                             messageError = PrepareFilesForProcessing.Properties.Resources.pathTooLong;
                                             Utils.WriteLog(this.TransactionId, false, this.OriginalFilename + ";" + sameAttach + ": " + messageError, this.ProcessingSettings.DestinationLogFolder, this.ProcessingSettings.DestinationLogFilename, this.ProcessingSettings.CreateLog);
+                                            archivedFile = "";
                                             return new KeyValuePair<string, string>(archivedFile, messageError);
                                         }
                                         else
@@ -558,9 +559,9 @@ namespace PrepareFilesForProcessing.Batch
                                             archivedFile = "";
                                         }
                                     }
-                                    // Copying without overwrite throws if the attachment already
+                                    // Without Overwrite, copying throws if the attachment already
                                     // exists, which fails the whole archive step.
-                                    File.Copy(attach, sameAttach);
+                                    File.Copy(attach, sameAttach, Overwrite);
                                 }
                             }
                         }
@@ -700,9 +701,10 @@ namespace PrepareFilesForProcessing.Batch
                     {
                         try
                         {
-                            // Attachment folders are removed on success and failure alike, once
-                            // copying was tried.
-                            DeleteAttachmentsJob();
+                            // Attachment folders are removed once archived; on failure
+                            // ProcessJobError copies them to the error folder first.
+                            if (archivedFile.Length > 0)
+                                DeleteAttachmentsJob();
                         }
                         catch { }
                     }

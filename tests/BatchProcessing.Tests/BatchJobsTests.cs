@@ -28,6 +28,7 @@ namespace BatchProcessing.Tests
         private readonly List<JobEventArgs> events = new List<JobEventArgs>();
         private BatchJobsProcessing batch;
         private Thread[] threads = new Thread[0];
+        private bool overwrite;
 
         public BatchJobsTests(ServerFixture server)
         {
@@ -172,6 +173,42 @@ namespace BatchProcessing.Tests
             Assert.False(Directory.Exists(archive), "a command line job is not archived");
         }
 
+        [Fact]
+        public void ReArchivingWithOverwriteReplacesTheEarlierCopies()
+        {
+            string mailId = LoadMail("Mail again");
+            ProcessingSettings settings = Settings();
+            settings.ExportOption = "PDF+EML";
+            string pdf = Path.Combine(archive, "Mail again.PDF");
+            string attachment = Path.Combine(archive, "Mail again", "notes.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(attachment));
+            foreach (string earlier in new[] { pdf, Path.ChangeExtension(pdf, ".EML"), attachment })
+                File.WriteAllText(earlier, "earlier copy");
+            overwrite = true;
+            AddJob("job8.eml", string.Format(Mail, "Mail again"), "Mail again", "ARCHIVE", pdf, settings, mailId, null, "notes.txt");
+            Start();
+
+            WaitFor(() => Directory.GetFileSystemEntries(processing).Length == 0, "the job done");
+            Assert.False(Directory.Exists(errors), Log());
+            Assert.Contains("Subject: Mail again", File.ReadAllText(pdf));
+            Assert.Contains("Subject: Mail again", File.ReadAllText(Path.ChangeExtension(pdf, ".EML")));
+            Assert.Equal("Attachment notes.txt", File.ReadAllText(attachment));
+        }
+
+        [Fact]
+        public void AttachmentPathTooLongSendsTheJobWithItsAttachmentToTheErrorFolder()
+        {
+            ProcessingSettings settings = Settings();
+            settings.RootArchiveFolder = Path.Combine(root, new string('a', 150), new string('b', 110));
+            AddJob("job9.eml", string.Format(Mail, "Long"), "Long", "ARCHIVE", Path.Combine(settings.RootArchiveFolder, "Long.PDF"), settings, "", null, "part.txt");
+            Start();
+
+            WaitFor(() => Directory.GetFileSystemEntries(processing).Length == 0, "the job done");
+            Assert.Equal("The path is too long.", XElement.Load(Path.Combine(errors, "job9.CONFIG")).Element("ERROR_MESSAGE").Value);
+            Assert.True(File.Exists(Path.Combine(errors, "job9.eml")));
+            Assert.True(File.Exists(Path.Combine(errors, "job9", "part.txt")), "the attachment in the error folder");
+        }
+
         private ProcessingSettings Settings(string profile = "default")
         {
             return new ProcessingSettings
@@ -186,6 +223,17 @@ namespace BatchProcessing.Tests
                 DestinationLogFolder = Path.GetDirectoryName(logFile),
                 DestinationLogFilename = Path.GetFileName(logFile)
             };
+        }
+
+        private string LoadMail(string subject)
+        {
+            string inbox = Path.Combine(root, "Mailbox", "Inbox");
+            Directory.CreateDirectory(inbox);
+            File.WriteAllText(Path.Combine(inbox, "one.eml"), string.Format(Mail, subject));
+            var outlook = new Application();
+            outlook.LoadMailbox(Path.GetDirectoryName(inbox), "bob@example.com");
+            InteractiveJobsProcessing.Processing.outlookApp = outlook;
+            return ((MailItem)outlook.ActiveExplorer().CurrentFolder.Items[1]).EntryID;
         }
 
         private void WriteProfile(string password)
@@ -212,7 +260,7 @@ namespace BatchProcessing.Tests
                 File.WriteAllText(paths.Last(), "Attachment " + attachment);
             }
             string extension = conversionType == "ARCHIVE" ? settings.ExportExtension : Path.GetExtension(name).TrimStart('.');
-            PrepareDropFileForBatchProcessing.WriteConfigFileForBachProcessing(7, Path.ChangeExtension(file, ".CONFIG"), mailId, file, extension, pdfPath, false,
+            PrepareDropFileForBatchProcessing.WriteConfigFileForBachProcessing(7, Path.ChangeExtension(file, ".CONFIG"), mailId, file, extension, pdfPath, overwrite,
                 string.Join(";", paths), original, false, conversionType, settings, new List<Metadata>(), cmdParams ?? new Metadata());
             return file;
         }
