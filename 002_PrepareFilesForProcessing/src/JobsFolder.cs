@@ -136,7 +136,7 @@ namespace PrepareFilesForProcessing.Batch
                     bool useAuthentication = true;
                     Client = new ServiceReference1.FileConverterProService2Client(endpointName);
                     Client.Endpoint.Address = new System.ServiceModel.EndpointAddress(url);
-                    TimeSpan timeoutTimeSpan = new TimeSpan((int)(timeout / 60), (int)timeout % 60, (int)(timeout / 60) % 60);
+                    TimeSpan timeoutTimeSpan = new TimeSpan(0, 0, timeout);
                     Client.Endpoint.Binding.SendTimeout = timeoutTimeSpan;
                     Client.Endpoint.Binding.ReceiveTimeout = timeoutTimeSpan;
                     if (useAuthentication)

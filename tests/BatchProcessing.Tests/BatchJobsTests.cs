@@ -209,6 +209,19 @@ namespace BatchProcessing.Tests
             Assert.True(File.Exists(Path.Combine(errors, "job9", "part.txt")), "the attachment in the error folder");
         }
 
+        [Fact]
+        public void ServerTimeoutIsTheConfiguredSeconds()
+        {
+            XElement config = XElement.Load(configFile);
+            config.SetAttributeValue("FCProTimeout", "90");
+            config.Save(configFile);
+            Start();
+
+            var binding = batch.userFolders[configFile].Client.Endpoint.Binding;
+            Assert.Equal(TimeSpan.FromSeconds(90), binding.SendTimeout);
+            Assert.Equal(TimeSpan.FromSeconds(90), binding.ReceiveTimeout);
+        }
+
         private ProcessingSettings Settings(string profile = "default")
         {
             return new ProcessingSettings
