@@ -379,12 +379,13 @@ namespace PrepareFilesForProcessing.Batch
                     // This waits with no timeout, so a program that hangs also stops this job
                     // loop.
                     proc.WaitForExit();
-                    // If Start or WaitForExit throws, the error is logged and 0 is returned, which
-                    // callers treat as success.
+                    // If Start or WaitForExit throws, the error is logged and -1 is returned, which
+                    // callers treat as failure.
                     ExitCode = proc.ExitCode;
                 }
                 catch (Exception ex)
                 {
+                    ExitCode = -1;
                     Utils.WriteLog(transactionID,
                             false,
                             "\"" + OriginalFilename + "\";" + Resources.errorOSExecuting + ";" + Format(filename, arguments) + ": " + ex.Message,
@@ -413,10 +414,11 @@ namespace PrepareFilesForProcessing.Batch
         {
             processingCount++;
             SetLanguageThread();
-            try
+            // The catch is inside the loop, so an error in one pass does not end the job loop.
+            int cnt = 0;
+            while (true)
             {
-                int cnt = 0;
-                while (true)
+                try
                 {
                     if (stopping)
                         break;
@@ -994,9 +996,9 @@ namespace PrepareFilesForProcessing.Batch
 
                     cnt++;
                 }
+                catch
+                {} //eat the exception
             }
-            catch
-            {} //eat the exception
 
             processingCount--;
         }
@@ -1006,9 +1008,9 @@ namespace PrepareFilesForProcessing.Batch
             int code = 0;
             
             //the file exists and it must be an executable
-            if (File.Exists(job.ProcessingSettings.ProcessExe) && Path.GetExtension(job.ProcessingSettings.ProcessExe).ToLower() == ".exe")
+            if (File.Exists(Environment.ExpandEnvironmentVariables(job.ProcessingSettings.ProcessExe)) && Path.GetExtension(job.ProcessingSettings.ProcessExe).ToLower() == ".exe")
             {
-                String fullPath = Utils.FolderPathFromVariables(job.ProcessingSettings.ProcessExe);
+                String fullPath = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(job.ProcessingSettings.ProcessExe));
 
                 if (fullPath.Length > 0 && File.Exists(fullPath))
                 {

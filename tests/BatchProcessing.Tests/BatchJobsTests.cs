@@ -209,6 +209,46 @@ namespace BatchProcessing.Tests
             Assert.True(File.Exists(Path.Combine(errors, "job9", "part.txt")), "the attachment in the error folder");
         }
 
+        [Theory]
+        [InlineData(true, "0")]
+        [InlineData(false, "-1")]
+        public void ExternalCommandNamedWithAVariableRunsOrFails(bool runnable, string exitCode)
+        {
+            string arguments = Path.Combine(root, "arguments.txt");
+            File.WriteAllText(Path.Combine(root, "tool.exe"), "#!/bin/sh\nprintf '%s\\n' \"$@\" > '" + arguments + "'\n");
+            if (runnable)
+                Process.Start("chmod", "+x \"" + Path.Combine(root, "tool.exe") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("BATCH_TESTS_TOOLS", root);
+            ProcessingSettings settings = Settings();
+            settings.UseCommandline = true;
+            settings.ProcessFilesImmediately = true;
+            settings.ProcessExe = Path.Combine("%BATCH_TESTS_TOOLS%", "tool.exe");
+            settings.Commandline = "%PATH%";
+            // A program that cannot start takes the job off the job ID list, which is written back.
+            string jobIds = InteractiveJobsProcessing.Processing.JobsFilePath;
+            byte[] previous = File.Exists(jobIds) ? File.ReadAllBytes(jobIds) : null;
+            try
+            {
+                AddJob("job10.eml", string.Format(Mail, "Mail tool"), "Mail tool", "ARCHIVE", Path.Combine(archive, "Mail tool.PDF"), settings);
+                Start();
+
+                WaitFor(() => Log().Contains("Finished with exit code = ") && Directory.GetFileSystemEntries(processing).Length == 0, "the command's exit code in the log");
+                Assert.Contains("Finished with exit code = " + exitCode + "\r", Log());
+                Assert.Equal(runnable, File.Exists(arguments));
+                // The downloaded PDF is the command's input: deleted once the command ran, kept when it did not.
+                string download = Log().Split('\n').Single(line => line.Contains(": Downloaded to ")).Split(new[] { ": Downloaded to " }, StringSplitOptions.None)[1].TrimEnd('\r');
+                Assert.Equal(!runnable, File.Exists(download));
+                File.Delete(download);
+            }
+            finally
+            {
+                if (previous == null)
+                    File.Delete(jobIds);
+                else
+                    File.WriteAllBytes(jobIds, previous);
+            }
+        }
+
         [Fact]
         public void ServerTimeoutIsTheConfiguredSeconds()
         {
