@@ -28,6 +28,7 @@ namespace BatchProcessing.Tests
         private readonly List<JobEventArgs> events = new List<JobEventArgs>();
         private BatchJobsProcessing batch;
         private Thread[] threads = new Thread[0];
+        private bool overwrite;
 
         public BatchJobsTests(ServerFixture server)
         {
@@ -172,6 +173,95 @@ namespace BatchProcessing.Tests
             Assert.False(Directory.Exists(archive), "a command line job is not archived");
         }
 
+        [Fact]
+        public void ReArchivingWithOverwriteReplacesTheEarlierCopies()
+        {
+            string mailId = LoadMail("Mail again");
+            ProcessingSettings settings = Settings();
+            settings.ExportOption = "PDF+EML";
+            string pdf = Path.Combine(archive, "Mail again.PDF");
+            string attachment = Path.Combine(archive, "Mail again", "notes.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(attachment));
+            foreach (string earlier in new[] { pdf, Path.ChangeExtension(pdf, ".EML"), attachment })
+                File.WriteAllText(earlier, "earlier copy");
+            overwrite = true;
+            AddJob("job8.eml", string.Format(Mail, "Mail again"), "Mail again", "ARCHIVE", pdf, settings, mailId, null, "notes.txt");
+            Start();
+
+            WaitFor(() => Directory.GetFileSystemEntries(processing).Length == 0, "the job done");
+            Assert.False(Directory.Exists(errors), Log());
+            Assert.Contains("Subject: Mail again", File.ReadAllText(pdf));
+            Assert.Contains("Subject: Mail again", File.ReadAllText(Path.ChangeExtension(pdf, ".EML")));
+            Assert.Equal("Attachment notes.txt", File.ReadAllText(attachment));
+        }
+
+        [Fact]
+        public void AttachmentPathTooLongSendsTheJobWithItsAttachmentToTheErrorFolder()
+        {
+            ProcessingSettings settings = Settings();
+            settings.RootArchiveFolder = Path.Combine(root, new string('a', 150), new string('b', 110));
+            AddJob("job9.eml", string.Format(Mail, "Long"), "Long", "ARCHIVE", Path.Combine(settings.RootArchiveFolder, "Long.PDF"), settings, "", null, "part.txt");
+            Start();
+
+            WaitFor(() => Directory.GetFileSystemEntries(processing).Length == 0, "the job done");
+            Assert.Equal("The path is too long.", XElement.Load(Path.Combine(errors, "job9.CONFIG")).Element("ERROR_MESSAGE").Value);
+            Assert.True(File.Exists(Path.Combine(errors, "job9.eml")));
+            Assert.True(File.Exists(Path.Combine(errors, "job9", "part.txt")), "the attachment in the error folder");
+        }
+
+        [Theory]
+        [InlineData(true, "0")]
+        [InlineData(false, "-1")]
+        public void ExternalCommandNamedWithAVariableRunsOrFails(bool runnable, string exitCode)
+        {
+            string arguments = Path.Combine(root, "arguments.txt");
+            File.WriteAllText(Path.Combine(root, "tool.exe"), "#!/bin/sh\nprintf '%s\\n' \"$@\" > '" + arguments + "'\n");
+            if (runnable)
+                Process.Start("chmod", "+x \"" + Path.Combine(root, "tool.exe") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("BATCH_TESTS_TOOLS", root);
+            ProcessingSettings settings = Settings();
+            settings.UseCommandline = true;
+            settings.ProcessFilesImmediately = true;
+            settings.ProcessExe = Path.Combine("%BATCH_TESTS_TOOLS%", "tool.exe");
+            settings.Commandline = "%PATH%";
+            // A program that cannot start takes the job off the job ID list, which is written back.
+            string jobIds = InteractiveJobsProcessing.Processing.JobsFilePath;
+            byte[] previous = File.Exists(jobIds) ? File.ReadAllBytes(jobIds) : null;
+            try
+            {
+                AddJob("job10.eml", string.Format(Mail, "Mail tool"), "Mail tool", "ARCHIVE", Path.Combine(archive, "Mail tool.PDF"), settings);
+                Start();
+
+                WaitFor(() => Log().Contains("Finished with exit code = ") && Directory.GetFileSystemEntries(processing).Length == 0, "the command's exit code in the log");
+                Assert.Contains("Finished with exit code = " + exitCode + "\r", Log());
+                Assert.Equal(runnable, File.Exists(arguments));
+                // The downloaded PDF is the command's input: deleted once the command ran, kept when it did not.
+                string download = Log().Split('\n').Single(line => line.Contains(": Downloaded to ")).Split(new[] { ": Downloaded to " }, StringSplitOptions.None)[1].TrimEnd('\r');
+                Assert.Equal(!runnable, File.Exists(download));
+                File.Delete(download);
+            }
+            finally
+            {
+                if (previous == null)
+                    File.Delete(jobIds);
+                else
+                    File.WriteAllBytes(jobIds, previous);
+            }
+        }
+
+        [Fact]
+        public void ServerTimeoutIsTheConfiguredSeconds()
+        {
+            XElement config = XElement.Load(configFile);
+            config.SetAttributeValue("FCProTimeout", "90");
+            config.Save(configFile);
+            Start();
+
+            var binding = batch.userFolders[configFile].Client.Endpoint.Binding;
+            Assert.Equal(TimeSpan.FromSeconds(90), binding.SendTimeout);
+            Assert.Equal(TimeSpan.FromSeconds(90), binding.ReceiveTimeout);
+        }
+
         private ProcessingSettings Settings(string profile = "default")
         {
             return new ProcessingSettings
@@ -186,6 +276,17 @@ namespace BatchProcessing.Tests
                 DestinationLogFolder = Path.GetDirectoryName(logFile),
                 DestinationLogFilename = Path.GetFileName(logFile)
             };
+        }
+
+        private string LoadMail(string subject)
+        {
+            string inbox = Path.Combine(root, "Mailbox", "Inbox");
+            Directory.CreateDirectory(inbox);
+            File.WriteAllText(Path.Combine(inbox, "one.eml"), string.Format(Mail, subject));
+            var outlook = new Application();
+            outlook.LoadMailbox(Path.GetDirectoryName(inbox), "bob@example.com");
+            InteractiveJobsProcessing.Processing.outlookApp = outlook;
+            return ((MailItem)outlook.ActiveExplorer().CurrentFolder.Items[1]).EntryID;
         }
 
         private void WriteProfile(string password)
@@ -212,7 +313,7 @@ namespace BatchProcessing.Tests
                 File.WriteAllText(paths.Last(), "Attachment " + attachment);
             }
             string extension = conversionType == "ARCHIVE" ? settings.ExportExtension : Path.GetExtension(name).TrimStart('.');
-            PrepareDropFileForBatchProcessing.WriteConfigFileForBachProcessing(7, Path.ChangeExtension(file, ".CONFIG"), mailId, file, extension, pdfPath, false,
+            PrepareDropFileForBatchProcessing.WriteConfigFileForBachProcessing(7, Path.ChangeExtension(file, ".CONFIG"), mailId, file, extension, pdfPath, overwrite,
                 string.Join(";", paths), original, false, conversionType, settings, new List<Metadata>(), cmdParams ?? new Metadata());
             return file;
         }
