@@ -970,8 +970,9 @@ namespace PrepareFilesForProcessing
                     }
                     catch( Exception e)
                     {
-                        // If the program cannot be started the error is logged and the method
-                        // still returns 0.
+                        // If the program cannot be started or waited for, the error is logged
+                        // and -1 is returned, so the caller does not count it as success.
+                        exitCode = -1;
                         Utils.WriteLog(TransactionId, false, "\"" + OriginalFilename + "\";" + Resources.errorOSExecuting + ";" + Format(filename, arguments) + ": " + e.Message, ProcessingSettings.DestinationLogFolder, ProcessingSettings.DestinationLogFilename, ProcessingSettings.CreateLog);    
                     }
                 }
