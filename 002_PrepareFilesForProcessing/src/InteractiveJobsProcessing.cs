@@ -1836,12 +1836,12 @@ namespace PrepareFilesForProcessing
                                     // Commandline only apply to "ARCHIVE", or "MERGED_PDF" if don't send the file by mail
                                     if (job.ConversionType == "ARCHIVE" || job.ConversionType == "MERGED_PDF" && !job.SendByEmail)
                                     {
-                                        // The program must exist and end in .exe before and after
-                                        // variable expansion. If not, no status change happens
-                                        // here, and the archive step below decides.
-                                        if (job.ProcessingSettings.UseCommandline && File.Exists(job.ProcessingSettings.ProcessExe) && Path.GetExtension(job.ProcessingSettings.ProcessExe).ToLower() == ".exe")
+                                        // With the command line in use, the program must exist and
+                                        // end in .exe after variable expansion. If not, the job fails
+                                        // here: the archive step below does not take these jobs.
+                                        var path = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(job.ProcessingSettings.ProcessExe));
+                                        if (job.ProcessingSettings.UseCommandline && File.Exists(path) && Path.GetExtension(path).ToLower() == ".exe")
                                         {
-                                            var path = Utils.FolderPathFromVariables(job.ProcessingSettings.ProcessExe);
                                             var commandlineAndArgs = job.ReplaceCommandlineParams(job.IsAttachment, job.att, job.ProcessingSettings);
                                             if (path.Length > 0 && File.Exists(path))
                                             {
@@ -1899,6 +1899,10 @@ namespace PrepareFilesForProcessing
                                                 job.Status = Job.JobStatus.finished;
                                                 Utils.WriteLog(job.TransactionId, true, "\"" + job.OriginalFilename + "\";" + job.Format(path, commandlineAndArgs) + ";" + Resources.finishExitCode + " = " + exitCode, job.ProcessingSettings.DestinationLogFolder, job.ProcessingSettings.DestinationLogFilename, job.ProcessingSettings.CreateLog);
                                             }
+                                        }
+                                        else if (job.ProcessingSettings.UseCommandline)
+                                        {
+                                            throw new FileNotFoundException(Resources.errorOSExecuting + ";" + job.Format(path, null), path);
                                         }
                                     }
 

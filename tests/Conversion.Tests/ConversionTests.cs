@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BatchProcessing.Tests;
 using Microsoft.Office.Interop.Outlook;
 using Xunit;
@@ -141,6 +142,32 @@ namespace Conversion.Tests
                 s.AddIn.Shutdown();
                 Assert.False(File.Exists(download), "DeleteTemporaryFiles at Shutdown");
                 Assert.Empty(Processing.GetJobIDSFromFile(Processing.JobsToDeleteFilePath));
+            }
+        }
+
+        [Theory]
+        [InlineData("%CONVERSION_TESTS_ROOT%/tool.exe", "Processed")]
+        [InlineData("{root}/missing.exe", "Error")]
+        [InlineData("{root}/blocked.exe", "Command line error")]
+        public void ArchiveCommandLineRunsTheProgramItNamesAndOneThatCannotRunIsNoSuccess(string program, string status)
+        {
+            using (Session s = User(false, "ExportOption=PDF", "UseCommandline=True", "ProcessExe=" + program, "CommandlineVariables=%PATH%"))
+            {
+                System.Environment.SetEnvironmentVariable("CONVERSION_TESTS_ROOT", s.Root);
+                System.Diagnostics.Process.Start("chmod", "+x " + s.Write("tool.exe", "#!/bin/sh\ncp \"$(printf '%s' \"$1\" | tr '\\\\' /)\" '" + s["out/handed.pdf"] + "'\n")).WaitForExit();
+                s.Write("blocked.exe", File.ReadAllText(s["tool.exe"]));
+                s.Run("ArchiveSelection", false, 1);
+                Assert.Contains(status, s.Events.Select(e => e.Status));
+                Assert.Equal(status == "Processed", File.Exists(s["out/handed.pdf"]));
+                if (status != "Processed")
+                {
+                    // Nothing counts as done: the saved mail is kept, in the uploads or the error folder.
+                    Assert.DoesNotContain("Processed", s.Events.Select(e => e.Status));
+                    string saved = Regex.Match(s.Log, @"([^;""]+\.MSG): E-mail saved locally").Groups[1].Value;
+                    Assert.True(File.Exists(status == "Error" ? Path.Combine(s["errors"], Path.GetFileName(saved)) : saved), saved);
+                }
+                if (status == "Error")
+                    Assert.Contains(s.Messages, m => m.Contains("Error running the command") && m.Contains("missing.exe"));
             }
         }
 
