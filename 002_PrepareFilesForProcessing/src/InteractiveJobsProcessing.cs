@@ -1477,8 +1477,9 @@ namespace PrepareFilesForProcessing
             }
             /// <summary>
             /// Drops finished and failed jobs, then returns the first job not already being
-            /// processed. The caller sets IsProcessing after this returns. processingFinished is
-            /// set only when the list is already empty on entry.
+            /// processed, marked as being processed before the lock is released, so no other
+            /// thread takes it too. processingFinished is set only when the list is already empty
+            /// on entry.
             /// </summary>
             public Job GetNextJob()
             {
@@ -1509,6 +1510,7 @@ namespace PrepareFilesForProcessing
                     {
                         if (!jb.IsProcessing && jb.Status != Job.JobStatus.finished)
                         {
+                            jb.IsProcessing = true;
                             return jb;
                         }
                     }
