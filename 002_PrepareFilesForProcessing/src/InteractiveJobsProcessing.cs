@@ -1701,9 +1701,12 @@ namespace PrepareFilesForProcessing
                                             job.MessageError = returnMessage;
                                             job.Status = Job.JobStatus.error;
                                             job.ProcessJobError(returnMessage);
-                                            if (!errorResults.ContainsKey(job.FilePath))
+                                            lock (errorResults)
                                             {
-                                                errorResults.Add(job.FilePath, returnMessage);
+                                                if (!errorResults.ContainsKey(job.FilePath))
+                                                {
+                                                    errorResults.Add(job.FilePath, returnMessage);
+                                                }
                                             }
                                             if (!Silent)
                                             { 
@@ -1755,9 +1758,12 @@ namespace PrepareFilesForProcessing
                                                 job.MessageError = returnMessage;
                                                 job.Status = Job.JobStatus.error;
                                                 job.ProcessJobError(returnMessage);
-                                                if (!errorResults.ContainsKey(job.FilePath))
+                                                lock (errorResults)
                                                 {
-                                                    errorResults.Add(job.FilePath, returnMessage);
+                                                    if (!errorResults.ContainsKey(job.FilePath))
+                                                    {
+                                                        errorResults.Add(job.FilePath, returnMessage);
+                                                    }
                                                 }
                                                 if (!Silent)
                                                 {
@@ -1810,9 +1816,12 @@ namespace PrepareFilesForProcessing
                                         job.MessageError = returnMessage;
                                         job.Status = Job.JobStatus.error;
                                         job.ProcessJobError(returnMessage);
-                                        if (!errorResults.ContainsKey(job.FilePath))
+                                        lock (errorResults)
                                         {
-                                            errorResults.Add(job.FilePath, returnMessage);
+                                            if (!errorResults.ContainsKey(job.FilePath))
+                                            {
+                                                errorResults.Add(job.FilePath, returnMessage);
+                                            }
                                         }
                                         if (!Silent)
                                         {
@@ -1919,7 +1928,10 @@ namespace PrepareFilesForProcessing
                                             job.Status = Job.JobStatus.archived;
                                             // The recorded name is the one ArchiveFileJob chose,
                                             // possibly numbered.
-                                            pdfResults.Add(job.ResultPdfFilePath);
+                                            lock (pdfResults)
+                                            {
+                                                pdfResults.Add(job.ResultPdfFilePath);
+                                            }
                                             if (!Silent)
                                             {
                                                 OnUpdateStatusEvent(new JobEventArgs() { GuidJob = job.InternalGuid, Label = job.ResultPdfFilePath, Status = Resources.archived, MessageError = job.MessageError, ProcessFinished = false });
@@ -1933,9 +1945,12 @@ namespace PrepareFilesForProcessing
                                                 job.MessageError = returnMessage;
                                                 job.Status = Job.JobStatus.error;
                                                 job.ProcessJobError(returnMessage);
-                                                if (!errorResults.ContainsKey(job.FilePath))
+                                                lock (errorResults)
                                                 {
-                                                    errorResults.Add(job.FilePath, returnMessage);
+                                                    if (!errorResults.ContainsKey(job.FilePath))
+                                                    {
+                                                        errorResults.Add(job.FilePath, returnMessage);
+                                                    }
                                                 }
                                                 if (!Silent)
                                                 {
@@ -1958,9 +1973,12 @@ namespace PrepareFilesForProcessing
                                         job.MessageError = returnMessage;
                                         job.Status = Job.JobStatus.error;
                                         job.ProcessJobError(returnMessage);
-                                        if (!errorResults.ContainsKey(job.FilePath))
+                                        lock (errorResults)
                                         {
-                                            errorResults.Add(job.FilePath, returnMessage);
+                                            if (!errorResults.ContainsKey(job.FilePath))
+                                            {
+                                                errorResults.Add(job.FilePath, returnMessage);
+                                            }
                                         }
                                         if (!Silent)
                                         {
@@ -1994,9 +2012,12 @@ namespace PrepareFilesForProcessing
                                         job.MessageError = returnMessage;
                                         job.Status = Job.JobStatus.error;
                                         job.ProcessJobError(returnMessage);
-                                        if (!errorResults.ContainsKey(job.FilePath))
+                                        lock (errorResults)
                                         {
-                                            errorResults.Add(job.FilePath, returnMessage);
+                                            if (!errorResults.ContainsKey(job.FilePath))
+                                            {
+                                                errorResults.Add(job.FilePath, returnMessage);
+                                            }
                                         }
                                         if (!Silent)
                                         {
