@@ -33,7 +33,7 @@ namespace PrepareFilesForProcessing
         /// </summary>
         public class Job
         {
-            private static string tempUploadsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"EmailArchiver\Uploads");
+            private static string tempUploadsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EmailArchiver", "Uploads");
             public static string tempDownloadDestinationPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"EmailArchiver\Downloads");
             private static object lockObject = new object();
 
