@@ -1092,14 +1092,16 @@ namespace PrepareFilesForProcessing
                 IsBusy = true;                                                
                 if (AttachmentPaths != null && AttachmentPaths.Length > 0)
                 {
-                    // The temporary folder mirrors the PDF's folder relative to the archive root.
-                    // When the PDF sits directly in the root, the message base name is used
-                    // instead. The whole folder is deleted recursively.
-                    var relativePath = Path.GetDirectoryName(ResultPdfFilePath).Replace(ProcessingSettings.RootArchiveFolder, "").TrimStart('\\');
+                    // The job's temporary folder is named after the message base name, inside a
+                    // folder that mirrors the PDF's folder relative to the archive root and that
+                    // other jobs for the same folder share. When the PDF sits directly in the
+                    // root, it is directly in the uploads folder. Only the job's own folder is
+                    // deleted recursively.
+                    var relativePath = Path.GetDirectoryName(ResultPdfFilePath).Replace(ProcessingSettings.RootArchiveFolder, "").TrimStart('\\', '/');
                     var tempFolderPath = "";
                     if (relativePath.Length > 0)
                     {
-                        tempFolderPath = Path.Combine(tempUploadsPath, relativePath);
+                        tempFolderPath = Path.Combine(Path.Combine(tempUploadsPath, relativePath), Path.GetFileNameWithoutExtension(FilePath));
                     }
                     else
                     {

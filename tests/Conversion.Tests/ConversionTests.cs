@@ -171,6 +171,25 @@ namespace Conversion.Tests
             }
         }
 
+        [Fact]
+        public void JobResumedAtStartupLeavesTheTemporaryAttachmentsOfAJobForTheSameFolder()
+        {
+            using (Session s = User(false, "ExportOption=PDF", "ExtractAttachments=True", "DestinationPathFolder=sub", "MessageArchiveFilename=%SUBJECT%"))
+            {
+                s.Start("ArchiveSelection", false, 2);
+                s.WaitFor(() => Processing.GetJobIDSFromFile(Processing.JobsFilePath).Count == 1, "the upload");
+                s.AddIn.Shutdown();
+                s.WaitFor(() => !s.AddIn.Busy, "the stop");
+
+                // The next start resumes that job while the same mail is archived again into the same folder.
+                s.Run("ArchiveSelection", false, 2);
+                AssertPdf(s["out/sub/Second mail.PDF"], "Type: msg");
+                AssertPdf(s["out/sub/Second mail-1.PDF"], "Type: msg");
+                Assert.True(File.Exists(s["out/sub/Second mail/a.txt"]), "the resumed job's attachment; log:\n" + s.Log);
+                Assert.True(File.Exists(s["out/sub/Second mail-1/a.txt"]), "the new job's attachment; log:\n" + s.Log);
+            }
+        }
+
         [Theory, InlineData(true), InlineData(false)]
         public void UploadTheServerRefusesIsShownForTheJob(bool errorFolder)
         {
