@@ -355,11 +355,13 @@ namespace PrepareFilesForProcessing
 
                         pdfFilename = ResultPdfFilePath;
                         // With Override set, an existing file at ResultPdfFilePath is replaced by
-                        // the copy below, which passes overwrite = true.
+                        // the copy below, which overwrites only then.
                         if (!Override)
                         {
                             // The file list is read once, before the loop, so files created by
-                            // other threads while the loop runs are not seen.
+                            // other threads while the loop runs are not seen: if one of them takes
+                            // the chosen name first, the copy below fails instead of replacing
+                            // that file.
                             var fss = Directory.GetFiles(folderpath, "*" + ext);
                             if (fss.Length > 0 && !Utils.CheckName(pdfFilename, fss))
                             {
@@ -396,7 +398,7 @@ namespace PrepareFilesForProcessing
                         {
                             if (File.Exists(downloadPath))
                             {
-                                File.Copy(downloadPath, pdfFilename, true);                                                                 
+                                File.Copy(downloadPath, pdfFilename, Override);                                                                 
                                 try
                                 {
                                     File.Delete(downloadPath);
