@@ -33,7 +33,7 @@ namespace PrepareFilesForProcessing
         /// </summary>
         public class Job
         {
-            private static string tempUploadsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"EmailArchiver\Uploads");
+            private static string tempUploadsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EmailArchiver", "Uploads");
             public static string tempDownloadDestinationPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"EmailArchiver\Downloads");
             private static object lockObject = new object();
 
@@ -355,11 +355,13 @@ namespace PrepareFilesForProcessing
 
                         pdfFilename = ResultPdfFilePath;
                         // With Override set, an existing file at ResultPdfFilePath is replaced by
-                        // the copy below, which passes overwrite = true.
+                        // the copy below, which overwrites only then.
                         if (!Override)
                         {
                             // The file list is read once, before the loop, so files created by
-                            // other threads while the loop runs are not seen.
+                            // other threads while the loop runs are not seen: if one of them takes
+                            // the chosen name first, the copy below fails instead of replacing
+                            // that file.
                             var fss = Directory.GetFiles(folderpath, "*" + ext);
                             if (fss.Length > 0 && !Utils.CheckName(pdfFilename, fss))
                             {
@@ -396,7 +398,7 @@ namespace PrepareFilesForProcessing
                         {
                             if (File.Exists(downloadPath))
                             {
-                                File.Copy(downloadPath, pdfFilename, true);                                                                 
+                                File.Copy(downloadPath, pdfFilename, Override);                                                                 
                                 try
                                 {
                                     File.Delete(downloadPath);
@@ -970,8 +972,9 @@ namespace PrepareFilesForProcessing
                     }
                     catch( Exception e)
                     {
-                        // If the program cannot be started the error is logged and the method
-                        // still returns 0.
+                        // If the program cannot be started or waited for, the error is logged
+                        // and -1 is returned, so the caller does not count it as success.
+                        exitCode = -1;
                         Utils.WriteLog(TransactionId, false, "\"" + OriginalFilename + "\";" + Resources.errorOSExecuting + ";" + Format(filename, arguments) + ": " + e.Message, ProcessingSettings.DestinationLogFolder, ProcessingSettings.DestinationLogFilename, ProcessingSettings.CreateLog);    
                     }
                 }
@@ -1091,14 +1094,16 @@ namespace PrepareFilesForProcessing
                 IsBusy = true;                                                
                 if (AttachmentPaths != null && AttachmentPaths.Length > 0)
                 {
-                    // The temporary folder mirrors the PDF's folder relative to the archive root.
-                    // When the PDF sits directly in the root, the message base name is used
-                    // instead. The whole folder is deleted recursively.
-                    var relativePath = Path.GetDirectoryName(ResultPdfFilePath).Replace(ProcessingSettings.RootArchiveFolder, "").TrimStart('\\');
+                    // The job's temporary folder is named after the message base name, inside a
+                    // folder that mirrors the PDF's folder relative to the archive root and that
+                    // other jobs for the same folder share. When the PDF sits directly in the
+                    // root, it is directly in the uploads folder. Only the job's own folder is
+                    // deleted recursively.
+                    var relativePath = Path.GetDirectoryName(ResultPdfFilePath).Replace(ProcessingSettings.RootArchiveFolder, "").TrimStart('\\', '/');
                     var tempFolderPath = "";
                     if (relativePath.Length > 0)
                     {
-                        tempFolderPath = Path.Combine(tempUploadsPath, relativePath);
+                        tempFolderPath = Path.Combine(Path.Combine(tempUploadsPath, relativePath), Path.GetFileNameWithoutExtension(FilePath));
                     }
                     else
                     {
@@ -1476,8 +1481,9 @@ namespace PrepareFilesForProcessing
             }
             /// <summary>
             /// Drops finished and failed jobs, then returns the first job not already being
-            /// processed. The caller sets IsProcessing after this returns. processingFinished is
-            /// set only when the list is already empty on entry.
+            /// processed, marked as being processed before the lock is released, so no other
+            /// thread takes it too. processingFinished is set only when the list is already empty
+            /// on entry.
             /// </summary>
             public Job GetNextJob()
             {
@@ -1508,6 +1514,7 @@ namespace PrepareFilesForProcessing
                     {
                         if (!jb.IsProcessing && jb.Status != Job.JobStatus.finished)
                         {
+                            jb.IsProcessing = true;
                             return jb;
                         }
                     }
@@ -1698,9 +1705,12 @@ namespace PrepareFilesForProcessing
                                             job.MessageError = returnMessage;
                                             job.Status = Job.JobStatus.error;
                                             job.ProcessJobError(returnMessage);
-                                            if (!errorResults.ContainsKey(job.FilePath))
+                                            lock (errorResults)
                                             {
-                                                errorResults.Add(job.FilePath, returnMessage);
+                                                if (!errorResults.ContainsKey(job.FilePath))
+                                                {
+                                                    errorResults.Add(job.FilePath, returnMessage);
+                                                }
                                             }
                                             if (!Silent)
                                             { 
@@ -1752,9 +1762,12 @@ namespace PrepareFilesForProcessing
                                                 job.MessageError = returnMessage;
                                                 job.Status = Job.JobStatus.error;
                                                 job.ProcessJobError(returnMessage);
-                                                if (!errorResults.ContainsKey(job.FilePath))
+                                                lock (errorResults)
                                                 {
-                                                    errorResults.Add(job.FilePath, returnMessage);
+                                                    if (!errorResults.ContainsKey(job.FilePath))
+                                                    {
+                                                        errorResults.Add(job.FilePath, returnMessage);
+                                                    }
                                                 }
                                                 if (!Silent)
                                                 {
@@ -1807,9 +1820,12 @@ namespace PrepareFilesForProcessing
                                         job.MessageError = returnMessage;
                                         job.Status = Job.JobStatus.error;
                                         job.ProcessJobError(returnMessage);
-                                        if (!errorResults.ContainsKey(job.FilePath))
+                                        lock (errorResults)
                                         {
-                                            errorResults.Add(job.FilePath, returnMessage);
+                                            if (!errorResults.ContainsKey(job.FilePath))
+                                            {
+                                                errorResults.Add(job.FilePath, returnMessage);
+                                            }
                                         }
                                         if (!Silent)
                                         {
@@ -1835,12 +1851,12 @@ namespace PrepareFilesForProcessing
                                     // Commandline only apply to "ARCHIVE", or "MERGED_PDF" if don't send the file by mail
                                     if (job.ConversionType == "ARCHIVE" || job.ConversionType == "MERGED_PDF" && !job.SendByEmail)
                                     {
-                                        // The program must exist and end in .exe before and after
-                                        // variable expansion. If not, no status change happens
-                                        // here, and the archive step below decides.
-                                        if (job.ProcessingSettings.UseCommandline && File.Exists(job.ProcessingSettings.ProcessExe) && Path.GetExtension(job.ProcessingSettings.ProcessExe).ToLower() == ".exe")
+                                        // With the command line in use, the program must exist and
+                                        // end in .exe after variable expansion. If not, the job fails
+                                        // here: the archive step below does not take these jobs.
+                                        var path = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(job.ProcessingSettings.ProcessExe));
+                                        if (job.ProcessingSettings.UseCommandline && File.Exists(path) && Path.GetExtension(path).ToLower() == ".exe")
                                         {
-                                            var path = Utils.FolderPathFromVariables(job.ProcessingSettings.ProcessExe);
                                             var commandlineAndArgs = job.ReplaceCommandlineParams(job.IsAttachment, job.att, job.ProcessingSettings);
                                             if (path.Length > 0 && File.Exists(path))
                                             {
@@ -1899,6 +1915,10 @@ namespace PrepareFilesForProcessing
                                                 Utils.WriteLog(job.TransactionId, true, "\"" + job.OriginalFilename + "\";" + job.Format(path, commandlineAndArgs) + ";" + Resources.finishExitCode + " = " + exitCode, job.ProcessingSettings.DestinationLogFolder, job.ProcessingSettings.DestinationLogFilename, job.ProcessingSettings.CreateLog);
                                             }
                                         }
+                                        else if (job.ProcessingSettings.UseCommandline)
+                                        {
+                                            throw new FileNotFoundException(Resources.errorOSExecuting + ";" + job.Format(path, null), path);
+                                        }
                                     }
 
                                     // The file doesn't have to be archived if it must be sent by email or if it must be processed by commandline
@@ -1912,7 +1932,10 @@ namespace PrepareFilesForProcessing
                                             job.Status = Job.JobStatus.archived;
                                             // The recorded name is the one ArchiveFileJob chose,
                                             // possibly numbered.
-                                            pdfResults.Add(job.ResultPdfFilePath);
+                                            lock (pdfResults)
+                                            {
+                                                pdfResults.Add(job.ResultPdfFilePath);
+                                            }
                                             if (!Silent)
                                             {
                                                 OnUpdateStatusEvent(new JobEventArgs() { GuidJob = job.InternalGuid, Label = job.ResultPdfFilePath, Status = Resources.archived, MessageError = job.MessageError, ProcessFinished = false });
@@ -1926,9 +1949,12 @@ namespace PrepareFilesForProcessing
                                                 job.MessageError = returnMessage;
                                                 job.Status = Job.JobStatus.error;
                                                 job.ProcessJobError(returnMessage);
-                                                if (!errorResults.ContainsKey(job.FilePath))
+                                                lock (errorResults)
                                                 {
-                                                    errorResults.Add(job.FilePath, returnMessage);
+                                                    if (!errorResults.ContainsKey(job.FilePath))
+                                                    {
+                                                        errorResults.Add(job.FilePath, returnMessage);
+                                                    }
                                                 }
                                                 if (!Silent)
                                                 {
@@ -1951,9 +1977,12 @@ namespace PrepareFilesForProcessing
                                         job.MessageError = returnMessage;
                                         job.Status = Job.JobStatus.error;
                                         job.ProcessJobError(returnMessage);
-                                        if (!errorResults.ContainsKey(job.FilePath))
+                                        lock (errorResults)
                                         {
-                                            errorResults.Add(job.FilePath, returnMessage);
+                                            if (!errorResults.ContainsKey(job.FilePath))
+                                            {
+                                                errorResults.Add(job.FilePath, returnMessage);
+                                            }
                                         }
                                         if (!Silent)
                                         {
@@ -1987,9 +2016,12 @@ namespace PrepareFilesForProcessing
                                         job.MessageError = returnMessage;
                                         job.Status = Job.JobStatus.error;
                                         job.ProcessJobError(returnMessage);
-                                        if (!errorResults.ContainsKey(job.FilePath))
+                                        lock (errorResults)
                                         {
-                                            errorResults.Add(job.FilePath, returnMessage);
+                                            if (!errorResults.ContainsKey(job.FilePath))
+                                            {
+                                                errorResults.Add(job.FilePath, returnMessage);
+                                            }
                                         }
                                         if (!Silent)
                                         {
