@@ -424,6 +424,9 @@ namespace PrepareFilesForProcessing
                         catch { }
                     }
 
+                    // The shortened segment stays shortened while earlier segments are cut.
+                    folders[i] = foldername;
+
                     // Stops at the first segment whose shortening brings the path under MAX_PATH.
                     // Otherwise the loop moves on to the next segment up.
                     if (newPath.Length < MAX_PATH)

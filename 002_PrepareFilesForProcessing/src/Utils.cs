@@ -509,6 +509,8 @@ namespace PrepareFilesForProcessing
                         {
                         }
                     }
+                    // The shortened level stays shortened while earlier levels are cut.
+                    vars[i] = var;
                     // Stops as soon as the length fits; earlier levels are left untouched.
                     if (res.Length < MAX_PATH)
                     {
