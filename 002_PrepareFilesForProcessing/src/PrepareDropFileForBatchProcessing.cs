@@ -381,6 +381,8 @@ namespace PrepareFilesForProcessing
                             }
                         }
 
+                        processingSettings.Counter -= 1;
+
                         // An empty path means the dialog was cancelled.
                         if (finalPath.Length== 0) return;
                         
@@ -389,7 +391,6 @@ namespace PrepareFilesForProcessing
                         if (!finalPath.ToLower().EndsWith(".pdf")) finalPath += ".PDF";
 
                         PrepareFiles.OverrideFilename = overwrite;
-                        processingSettings.Counter -= 1;
                         PrepareFiles.DestinationFilename = finalPath;
                         PrepareFiles.DestinationFolder = System.IO.Path.GetDirectoryName(finalPath);
                     }
@@ -572,11 +573,11 @@ namespace PrepareFilesForProcessing
                                     }
                                 }
 
+                                processingSettings.Counter -= 1;
+
                                 // A cancelled dialog ends the call with nothing saved.
                                 if (finalPath.Length == 0) return;
                                 if (!finalPath.ToLower().EndsWith(".pdf")) finalPath += ".PDF";
-
-                                processingSettings.Counter -= 1;
 
                                 PrepareFiles.OverrideFilename = overwrite;
                                 PrepareFiles.DestinationFilename = finalPath;
