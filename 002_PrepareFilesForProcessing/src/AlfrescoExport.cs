@@ -344,6 +344,12 @@ namespace PrepareFilesForProcessing
 
                     doc.Save(fileName);
                 }
+                else if (changeCounter)
+                {
+                    // Without the settings file the counters still number the names; they are
+                    // only not saved.
+                    path = path.Replace("%COUNTER%", (isPdf ? counterPDF++ : counterMSG++).ToString());
+                }
             }
             catch { }
 
@@ -671,7 +677,7 @@ namespace PrepareFilesForProcessing
                     }
                 }
 
-                // A path that is too long is shortened below the configured root archive folder.
+                // A path that is too long is shortened below the batch processing folder.
                 // If it still does not fit, the message is only logged as a failure and skipped.
                 if (filePath.Length >= MAX_PATH)
                 {
