@@ -51,7 +51,7 @@ namespace PrepareFilesForProcessing
 
                 if (Directory.Exists(tempValdevanGfixProfilePath))
                 {
-                    zip = ZipStorer.Open(GfixProfilePath, FileAccess.ReadWrite);
+                    zip = ZipStorer.Open(GfixProfilePath, FileAccess.Read);
                     List<ZipStorer.ZipFileEntry> Dir = zip.ReadCentralDir();
                     string currentPart;
                     foreach (ZipStorer.ZipFileEntry entry in Dir)
@@ -80,17 +80,18 @@ namespace PrepareFilesForProcessing
                     if (File.Exists(gfiFile))
                     {
                         // The extracted .gfi is renamed to newName and moved beside the extraction
-                        // folder, not inside it. If the move fails, for instance because the
-                        // target already exists, the Exists check below skips all rewriting.
+                        // folder, not inside it, replacing a profile of that name. If the move
+                        // fails, nothing is rewritten and the empty path is returned.
                         tempGfiFileName = Path.Combine(profilesFolder, newName + ".gfi");
 
                         try
                         {
-                            File.Move(gfiFile, tempGfiFileName);
+                            File.Copy(gfiFile, tempGfiFileName, true);
+                            File.Delete(gfiFile);
                         }
                         catch
                         {
-
+                            tempGfiFileName = "";
                         }
 
                         if (File.Exists(tempGfiFileName))

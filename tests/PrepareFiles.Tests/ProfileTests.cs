@@ -115,6 +115,36 @@ namespace PrepareFilesForProcessing.Tests
         }
 
         [Fact]
+        public void ImportUnderTheNameOfAnOlderProfileReplacesIt()
+        {
+            using (TempFolder t = new TempFolder())
+            {
+                t.Write("Imported.gfi", "<profile description='Older'><files/></profile>");
+                PrepareFiles.CreateGfixProfile(t["Legal.gfix"], WriteProfile(t, "<underlay file='u1'/>", ("u1", t.Write("parts/letterhead.pdf", "underlay"))));
+
+                var (p, _) = Import(t.Root, t["Legal.gfix"], "Imported", "btnAnswer1");
+
+                Assert.Equal("Legal archive", p.GetAttribute("description"));
+                Assert.Equal(Path.Combine(t.Root, "Imported", Components, "letterhead.pdf"), p["underlay"].GetAttribute("file"));
+            }
+        }
+
+        [Fact]
+        public void ArchiveOpenForReadingElsewhereImportsAndIsLeftAsItWas()
+        {
+            using (TempFolder t = new TempFolder())
+            {
+                PrepareFiles.CreateGfixProfile(t["Legal.gfix"], WriteProfile(t, "<underlay file='u1'/>", ("u1", t.Write("parts/letterhead.pdf", "underlay"))));
+                byte[] archive = File.ReadAllBytes(t["Legal.gfix"]);
+
+                using (File.Open(t["Legal.gfix"], FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Assert.Equal("Legal archive", Import(t.Root, t["Legal.gfix"], "Imported", "btnAnswer1").profile.GetAttribute("description"));
+
+                Assert.Equal(archive, File.ReadAllBytes(t["Legal.gfix"]));
+            }
+        }
+
+        [Fact]
         public void EntriesPointingOutsideTheProfileFolderAreNotWritten()
         {
             using (TempFolder t = new TempFolder())
