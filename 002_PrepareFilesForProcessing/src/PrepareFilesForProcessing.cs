@@ -776,9 +776,10 @@ namespace PrepareFilesForProcessing
                                 template.Range.Replace(keyValue.Key, value, false, false);
                             }
                             // The extension is changed to the cover page's own so that Save picks
-                            // the matching format. The original file from GetTempFileName and this
-                            // temporary copy are not deleted here.
-                            string tmpPath = Path.ChangeExtension(Path.GetTempFileName(), Path.GetExtension(coverPageFile));
+                            // the matching format. The file from GetTempFileName and this temporary
+                            // copy are deleted once the copy is archived.
+                            string tmpFile = Path.GetTempFileName();
+                            string tmpPath = Path.ChangeExtension(tmpFile, Path.GetExtension(coverPageFile));
                             try
                             {
                                 template.Save(tmpPath);
@@ -789,6 +790,8 @@ namespace PrepareFilesForProcessing
                             // If Save failed, AddFile throws here. The catch then also skips the
                             // attribute update below.
                             zip.AddFile(ZipStorer.Compression.Store, tmpPath, gfiComponents + "/" + Path.GetFileName(coverPageFile), "");
+                            File.Delete(tmpPath);
+                            File.Delete(tmpFile);
                         }
                         SetValueToAttribute(xDoc.DocumentElement["CoverPage"], "CoverPageFile", Path.GetFileName(coverPageFile));
                     }
@@ -800,7 +803,8 @@ namespace PrepareFilesForProcessing
                     {
                         // The edited profile is archived from a temporary copy under the original
                         // .gfi file name. This keeps the caller's file unchanged.
-                        string tmpPath = Path.ChangeExtension(Path.GetTempFileName(), ".gfi");
+                        string tmpFile = Path.GetTempFileName();
+                        string tmpPath = Path.ChangeExtension(tmpFile, ".gfi");
                         xDoc.Save(tmpPath);
                         if (File.Exists(tmpPath))
                         {
@@ -808,6 +812,7 @@ namespace PrepareFilesForProcessing
                             try
                             {
                                 File.Delete(tmpPath);
+                                File.Delete(tmpFile);
                             }
                             catch
                             { }

@@ -145,6 +145,22 @@ namespace PrepareFilesForProcessing.Tests
         }
 
         [Fact]
+        public void PackingAFileWithItsProfileLeavesNoTemporaryFiles()
+        {
+            using (TempFolder t = new TempFolder())
+            {
+                string gfi = WriteProfile(t, "<underlay file='u1'/>", ("u1", t.Write("parts/letterhead.pdf", "underlay")));
+                string[] before = Directory.GetFiles(Path.GetTempPath());
+
+                PrepareFiles.CreateZip(t["Offer.zip"], gfi, t.Write("Offer.msg", "mail"), "Offer.msg", null, null, new ProcessingSettings(), t["Offer.pdf"]);
+
+                using (ZipArchive zip = ZipFile.OpenRead(t["Offer.zip"]))
+                    Assert.Contains("Legal.gfi", zip.Entries.Select(e => e.FullName));
+                Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(before));
+            }
+        }
+
+        [Fact]
         public void EntriesPointingOutsideTheProfileFolderAreNotWritten()
         {
             using (TempFolder t = new TempFolder())
