@@ -45,16 +45,16 @@ namespace PrepareFilesForProcessing
         {
             // Stays false unless both tags of one string variant are non-empty.
             Boolean flag = false;
-            // GetProperty throws when a property is absent. All four reads sit in this try, so a
-            // missing tag in either variant ends in the catch and the attachment counts as a real
-            // file.
+            // GetProperty throws when a property is absent. Each read has its own try, so a tag
+            // missing in one variant reads as empty and the other variant still counts.
             try
             {                
-            string pidContentId = att.PropertyAccessor.GetProperty(PR_ATTACH_CONTENT_ID_str).ToString();
-            string pidContentIdw = att.PropertyAccessor.GetProperty(PR_ATTACH_CONTENT_ID_W_str).ToString();
+            string pidContentId = "", pidContentIdw = "", pidContentLoc = "", pidContentLocw = "";
+            try { pidContentId = att.PropertyAccessor.GetProperty(PR_ATTACH_CONTENT_ID_str).ToString(); } catch { }
+            try { pidContentIdw = att.PropertyAccessor.GetProperty(PR_ATTACH_CONTENT_ID_W_str).ToString(); } catch { }
 
-            string pidContentLoc = att.PropertyAccessor.GetProperty(PR_ATTACH_CONTENT_LOCATION_str).ToString();
-            string pidContentLocw =  att.PropertyAccessor.GetProperty(PR_ATTACH_CONTENT_LOCATION_W_str).ToString();
+            try { pidContentLoc = att.PropertyAccessor.GetProperty(PR_ATTACH_CONTENT_LOCATION_str).ToString(); } catch { }
+            try { pidContentLocw = att.PropertyAccessor.GetProperty(PR_ATTACH_CONTENT_LOCATION_W_str).ToString(); } catch { }
 
             // ограничение на значения обоих тегов нужно, чтобы исключить
             // метод-ссылку, который устанавливает второй тег (см. выше)
