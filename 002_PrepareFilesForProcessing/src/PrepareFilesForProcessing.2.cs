@@ -309,11 +309,11 @@ namespace PrepareFilesForProcessing
                         if (meta.HasAttribute("MessageTime")) { met.MessageTime.Value = meta.Attributes["MessageTime"].Value; if (met.MessageTime.Value == null) { met.MessageTime.Value = ""; } }
                         // Day2 is derived here rather than stored in the XML. A one-character day
                         // is left-padded, so "7" becomes "07" and "12" stays "12". An empty day
-                        // becomes "0", and anything longer than two characters also gets a leading
+                        // stays empty, and anything longer than two characters also gets a leading
                         // zero, so "123" becomes "0123".
-                        if (meta.HasAttribute("Day")) { met.Day.Value = meta.Attributes["Day"].Value; if (met.Day.Value == null) { met.Day.Value = ""; met.Day2.Value = ""; } else { met.Day2.Value = met.Day.Value.Length == 2 ? met.Day.Value : "0" + met.Day.Value; } }
+                        if (meta.HasAttribute("Day")) { met.Day.Value = meta.Attributes["Day"].Value; if (met.Day.Value == null) { met.Day.Value = ""; met.Day2.Value = ""; } else { met.Day2.Value = met.Day.Value.Length == 2 || met.Day.Value.Length == 0 ? met.Day.Value : "0" + met.Day.Value; } }
                         // Month2 follows the same padding rule as Day2, so "3" becomes "03".
-                        if (meta.HasAttribute("Month")) { met.Month.Value = meta.Attributes["Month"].Value; if (met.Month.Value == null) { met.Month.Value = ""; met.Month2.Value = ""; } else { met.Month2.Value = met.Month.Value.Length == 2 ? met.Month.Value : "0" + met.Month.Value; } }
+                        if (meta.HasAttribute("Month")) { met.Month.Value = meta.Attributes["Month"].Value; if (met.Month.Value == null) { met.Month.Value = ""; met.Month2.Value = ""; } else { met.Month2.Value = met.Month.Value.Length == 2 || met.Month.Value.Length == 0 ? met.Month.Value : "0" + met.Month.Value; } }
                         // Year2 keeps a two-character year as given and otherwise drops the first
                         // two characters, so "2023" becomes "23" and "" stays "". A one-character
                         // year makes Substring(2) throw, and the catch below then drops the whole
