@@ -171,9 +171,8 @@ namespace PrepareFilesForProcessing
 
         /// <summary>
         /// Reads each setting only when its attribute is present, so missing attributes keep their
-        /// current value. An exception ends reading at that point: attributes already read stay
-        /// set, later ones keep their old values, and the caller gets no error. Returns this so the
-        /// call can be chained onto the constructor.
+        /// current value. A value that does not parse ends reading with its exception. Returns this
+        /// so the call can be chained onto the constructor.
         /// </summary>
         public AlfProcessingSettings GetSettingsFromXml(XmlElement configSettings)
         {
@@ -285,6 +284,8 @@ namespace PrepareFilesForProcessing
             }
             catch
             {
+                // A value that does not parse is the caller's to handle, not a partly read load.
+                throw;
             }
             return this;
         }

@@ -315,9 +315,8 @@ namespace PrepareFilesForProcessing {
       string value = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\EmailArchiver";
       string folderInfoFilename = "SettingsFolderInfo.xml";
       string folderInfoPath = Path.Combine(value, folderInfoFilename);
-      // Both branches swallow every exception. A broken info file, a missing registry key or
-      // denied access therefore leaves settingsFolderPath at its initial value instead of stopping
-      // construction.
+      // Both branches swallow every exception. A broken info file or denied access therefore
+      // leaves settingsFolderPath at its initial value instead of stopping construction.
       if (File.Exists(folderInfoPath)) {
         try {
           XmlDocument xd = new XmlDocument();
@@ -332,15 +331,13 @@ namespace PrepareFilesForProcessing {
         } catch {}
       } else {
         try {
-          // OpenSubKey returns null when the key is absent. The following GetValue then throws,
-          // the empty catch absorbs it, and settingsFolderPath stays empty rather than taking the
-          // default folder.
+          // OpenSubKey returns null when the key is absent; the default folder is then taken.
           using (RegistryKey key = Registry.LocalMachine.OpenSubKey(registryKey)) 
           {
-            // The default passed to GetValue is used only when the key exists but has no
+            // The default passed to GetValue is used when the key exists but has no
             // SettingsFolderPath value.
-            settingsFolderPath = key.GetValue("SettingsFolderPath", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\EmailArchiver").ToString();
-            key.Close();
+            settingsFolderPath = key == null ? value : key.GetValue("SettingsFolderPath", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\EmailArchiver").ToString();
+            key?.Close();
           } 
         } catch { }
       }
@@ -391,9 +388,8 @@ namespace PrepareFilesForProcessing {
     /// <summary>
     /// Reads the options from the given element and returns this same instance for chaining. Only
     /// attributes that are present overwrite the current values; absent ones keep field defaults or
-    /// earlier values. Everything runs in one try block. The first attribute that fails to parse,
-    /// for example "yes" for a bool or "abc" for an int, ends the method. Every attribute after it
-    /// in this order is then ignored silently.
+    /// earlier values. The first attribute that fails to parse, for example "yes" for a bool or
+    /// "abc" for an int, ends the method with its exception.
     /// </summary>
     public ProcessingSettings GetSettingsFromXml(XmlElement configSettings) {
       try {
@@ -616,9 +612,10 @@ namespace PrepareFilesForProcessing {
         if (configSettings.HasAttribute("ShowMergePDFAndEmail")) {
           showMergePDFAndEmail = bool.Parse(configSettings.Attributes["ShowMergePDFAndEmail"].Value.ToString());
         }
-      } catch {}
-      // Returned even when an exception cut the load short. The caller gets a partly updated
-      // object with no signal of failure.
+      } catch {
+        // A value that does not parse is the caller's to handle, not a partly read load.
+        throw;
+      }
       return this;
     }
     /// <summary>
