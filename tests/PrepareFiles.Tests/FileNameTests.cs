@@ -8,7 +8,11 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace PrepareFilesForProcessing.Tests
 {
-    /// <summary>P3/P4: the PDF name offered for one mail or attachment; names shortened to fit MAX_PATH.</summary>
+    /// <summary>
+    /// P3/P4: the PDF name offered for one mail or attachment; names shortened to fit MAX_PATH. In
+    /// the collection of the other tests with dialogs, since a timer looks through all open forms.
+    /// </summary>
+    [Collection("Dialogs")]
     public class FileNameTests
     {
         [Theory]

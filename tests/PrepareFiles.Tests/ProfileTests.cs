@@ -10,6 +10,7 @@ using Timer = System.Windows.Forms.Timer;
 namespace PrepareFilesForProcessing.Tests
 {
     /// <summary>P10: a conversion profile exported with its components as a .gfix and imported under a new name.</summary>
+    [Collection("Dialogs")]
     public class ProfileTests
     {
         const string Components = "$gfi_components$";
