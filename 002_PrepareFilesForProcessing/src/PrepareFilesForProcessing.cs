@@ -51,7 +51,7 @@ namespace PrepareFilesForProcessing
 
                 if (Directory.Exists(tempValdevanGfixProfilePath))
                 {
-                    zip = ZipStorer.Open(GfixProfilePath, FileAccess.ReadWrite);
+                    zip = ZipStorer.Open(GfixProfilePath, FileAccess.Read);
                     List<ZipStorer.ZipFileEntry> Dir = zip.ReadCentralDir();
                     string currentPart;
                     foreach (ZipStorer.ZipFileEntry entry in Dir)
@@ -80,17 +80,18 @@ namespace PrepareFilesForProcessing
                     if (File.Exists(gfiFile))
                     {
                         // The extracted .gfi is renamed to newName and moved beside the extraction
-                        // folder, not inside it. If the move fails, for instance because the
-                        // target already exists, the Exists check below skips all rewriting.
+                        // folder, not inside it, replacing a profile of that name. If the move
+                        // fails, nothing is rewritten and the empty path is returned.
                         tempGfiFileName = Path.Combine(profilesFolder, newName + ".gfi");
 
                         try
                         {
-                            File.Move(gfiFile, tempGfiFileName);
+                            File.Copy(gfiFile, tempGfiFileName, true);
+                            File.Delete(gfiFile);
                         }
                         catch
                         {
-
+                            tempGfiFileName = "";
                         }
 
                         if (File.Exists(tempGfiFileName))
@@ -775,9 +776,10 @@ namespace PrepareFilesForProcessing
                                 template.Range.Replace(keyValue.Key, value, false, false);
                             }
                             // The extension is changed to the cover page's own so that Save picks
-                            // the matching format. The original file from GetTempFileName and this
-                            // temporary copy are not deleted here.
-                            string tmpPath = Path.ChangeExtension(Path.GetTempFileName(), Path.GetExtension(coverPageFile));
+                            // the matching format. The file from GetTempFileName and this temporary
+                            // copy are deleted once the copy is archived.
+                            string tmpFile = Path.GetTempFileName();
+                            string tmpPath = Path.ChangeExtension(tmpFile, Path.GetExtension(coverPageFile));
                             try
                             {
                                 template.Save(tmpPath);
@@ -788,6 +790,8 @@ namespace PrepareFilesForProcessing
                             // If Save failed, AddFile throws here. The catch then also skips the
                             // attribute update below.
                             zip.AddFile(ZipStorer.Compression.Store, tmpPath, gfiComponents + "/" + Path.GetFileName(coverPageFile), "");
+                            File.Delete(tmpPath);
+                            File.Delete(tmpFile);
                         }
                         SetValueToAttribute(xDoc.DocumentElement["CoverPage"], "CoverPageFile", Path.GetFileName(coverPageFile));
                     }
@@ -799,7 +803,8 @@ namespace PrepareFilesForProcessing
                     {
                         // The edited profile is archived from a temporary copy under the original
                         // .gfi file name. This keeps the caller's file unchanged.
-                        string tmpPath = Path.ChangeExtension(Path.GetTempFileName(), ".gfi");
+                        string tmpFile = Path.GetTempFileName();
+                        string tmpPath = Path.ChangeExtension(tmpFile, ".gfi");
                         xDoc.Save(tmpPath);
                         if (File.Exists(tmpPath))
                         {
@@ -807,6 +812,7 @@ namespace PrepareFilesForProcessing
                             try
                             {
                                 File.Delete(tmpPath);
+                                File.Delete(tmpFile);
                             }
                             catch
                             { }

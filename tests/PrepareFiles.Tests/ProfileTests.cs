@@ -10,6 +10,7 @@ using Timer = System.Windows.Forms.Timer;
 namespace PrepareFilesForProcessing.Tests
 {
     /// <summary>P10: a conversion profile exported with its components as a .gfix and imported under a new name.</summary>
+    [Collection("Dialogs")]
     public class ProfileTests
     {
         const string Components = "$gfi_components$";
@@ -111,6 +112,52 @@ namespace PrepareFilesForProcessing.Tests
                     Assert.Equal(logo, p["overlay"].GetAttribute("file"));
                     Assert.Equal(("second", false), (File.ReadAllText(logo), File.Exists(logo1)));
                 }
+            }
+        }
+
+        [Fact]
+        public void ImportUnderTheNameOfAnOlderProfileReplacesIt()
+        {
+            using (TempFolder t = new TempFolder())
+            {
+                t.Write("Imported.gfi", "<profile description='Older'><files/></profile>");
+                PrepareFiles.CreateGfixProfile(t["Legal.gfix"], WriteProfile(t, "<underlay file='u1'/>", ("u1", t.Write("parts/letterhead.pdf", "underlay"))));
+
+                var (p, _) = Import(t.Root, t["Legal.gfix"], "Imported", "btnAnswer1");
+
+                Assert.Equal("Legal archive", p.GetAttribute("description"));
+                Assert.Equal(Path.Combine(t.Root, "Imported", Components, "letterhead.pdf"), p["underlay"].GetAttribute("file"));
+            }
+        }
+
+        [Fact]
+        public void ArchiveOpenForReadingElsewhereImportsAndIsLeftAsItWas()
+        {
+            using (TempFolder t = new TempFolder())
+            {
+                PrepareFiles.CreateGfixProfile(t["Legal.gfix"], WriteProfile(t, "<underlay file='u1'/>", ("u1", t.Write("parts/letterhead.pdf", "underlay"))));
+                byte[] archive = File.ReadAllBytes(t["Legal.gfix"]);
+
+                using (File.Open(t["Legal.gfix"], FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Assert.Equal("Legal archive", Import(t.Root, t["Legal.gfix"], "Imported", "btnAnswer1").profile.GetAttribute("description"));
+
+                Assert.Equal(archive, File.ReadAllBytes(t["Legal.gfix"]));
+            }
+        }
+
+        [Fact]
+        public void PackingAFileWithItsProfileLeavesNoTemporaryFiles()
+        {
+            using (TempFolder t = new TempFolder())
+            {
+                string gfi = WriteProfile(t, "<underlay file='u1'/>", ("u1", t.Write("parts/letterhead.pdf", "underlay")));
+                string[] before = Directory.GetFiles(Path.GetTempPath());
+
+                PrepareFiles.CreateZip(t["Offer.zip"], gfi, t.Write("Offer.msg", "mail"), "Offer.msg", null, null, new ProcessingSettings(), t["Offer.pdf"]);
+
+                using (ZipArchive zip = ZipFile.OpenRead(t["Offer.zip"]))
+                    Assert.Contains("Legal.gfi", zip.Entries.Select(e => e.FullName));
+                Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(before));
             }
         }
 
