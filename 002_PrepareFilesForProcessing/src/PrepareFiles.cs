@@ -181,22 +181,24 @@ namespace PrepareFilesForProcessing
                         if (destinationFolder != null)
                         {
                             string folderName = destinationFolder.Name;
+                            // The move is logged only when it happened; a failed move is logged
+                            // as an error.
                             try
                             {
                                 mailItem.Move(destinationFolder);
+                                Utils.WriteLog(transactionID, true,
+                                              "\"" + mailItem.Subject + "\";" +
+                                              PrepareFilesForProcessing.Properties.Resources.msgMoved + " " +
+                                              destinationFolder.FolderPath,
+                                              settings.DestinationLogFolder, settings.DestinationLogFilename,
+                                              settings.CreateLog);
                             }
-                            catch
+                            catch (Exception ex)
                             {
+                                Utils.WriteLog(transactionID, false, "\"" + mailItem.Subject + "\";" + ex.Message,
+                                              settings.DestinationLogFolder, settings.DestinationLogFilename,
+                                              settings.CreateLog);
                             }
-
-                            // The log line is written even if the Move call failed, because that
-                            // failure is swallowed just above.
-                            Utils.WriteLog(transactionID, true,
-                                          "\"" + mailItem.Subject + "\";" +
-                                          PrepareFilesForProcessing.Properties.Resources.msgMoved + " " +
-                                          destinationFolder.FolderPath,
-                                          settings.DestinationLogFolder, settings.DestinationLogFilename,
-                                          settings.CreateLog);
                         }
 
                     }
@@ -225,26 +227,28 @@ namespace PrepareFilesForProcessing
                             try
                             {
                                 // The item is saved before Move so that category changes and other
-                                // edits are not lost.
+                                // edits are not lost. The deletion is logged only when it happened.
                                 mailItem.Save();
                                 mailItem.Move(deletedFolder);
+                                Utils.WriteLog(transactionID, true,
+                                                  "\"" + mailItem.Subject + "\";" +
+                                                  PrepareFilesForProcessing.Properties.Resources.msgDeleted,
+                                                  settings.DestinationLogFolder, settings.DestinationLogFilename,
+                                                  settings.CreateLog);
                             }
-                            catch
+                            catch (Exception ex)
                             {
+                                Utils.WriteLog(transactionID, false, "\"" + mailItem.Subject + "\";" + ex.Message,
+                                                  settings.DestinationLogFolder, settings.DestinationLogFilename,
+                                                  settings.CreateLog);
                             }
-
-                            Utils.WriteLog(transactionID, true,
-                                              "\"" + mailItem.Subject + "\";" +
-                                              PrepareFilesForProcessing.Properties.Resources.msgDeleted,
-                                              settings.DestinationLogFolder, settings.DestinationLogFilename,
-                                              settings.CreateLog);
                         }
                         
                     }
                     else
                     {
                         // Unconfirmed deletion shows errors to the user, while the confirmed path
-                        // stays silent.
+                        // logs them.
                         try
                         {
                             mailItem.Save();
