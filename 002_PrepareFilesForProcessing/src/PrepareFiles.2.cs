@@ -86,10 +86,9 @@ namespace PrepareFilesForProcessing
                                 firstToAddress = to.Substring(to.IndexOf('<') + 1, to.IndexOf('>') - to.IndexOf('<') - 1);
                                 // Each pass takes the next <...> address and drops everything up
                                 // to its '>'. "A <a@x>, B <b@y>" gives "a@x;b@y". The loop ends
-                                // when nothing follows the last '>'. Trailing text with no
-                                // brackets throws, and the catch keeps the addresses collected so
-                                // far.
-                                while (to.Length > 0)
+                                // when no '<' follows the last '>', so trailing text such as a
+                                // group's ';' is dropped.
+                                while (to.IndexOf('<') >= 0)
                                 {
                                     string toSingle = to.Substring(to.IndexOf('<') + 1, to.IndexOf('>') - to.IndexOf('<') - 1);
                                     login += toSingle + ";";
@@ -363,7 +362,7 @@ namespace PrepareFilesForProcessing
                                     firstToAddress = to.Substring(to.IndexOf('<') + 1, to.IndexOf('>') - to.IndexOf('<') - 1);
                                     // Same bracket walk as in MetadataForMessage. A partial list
                                     // survives an exception.
-                                    while (to.Length > 0)
+                                    while (to.IndexOf('<') >= 0)
                                     {
                                         string toSingle = to.Substring(to.IndexOf('<') + 1, to.IndexOf('>') - to.IndexOf('<') - 1);
                                         login += toSingle + ";";

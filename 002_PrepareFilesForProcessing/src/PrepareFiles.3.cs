@@ -82,7 +82,7 @@ namespace PrepareFilesForProcessing
                                 emailTo = emailToHeader.Substring(emailToHeader.IndexOf('<') + 1, emailToHeader.IndexOf('>') - emailToHeader.IndexOf('<') - 1);
                                 // Takes one "<...>" address per pass and cuts the header after its
                                 // '>'. For example, "A <a@x>, B <b@y>" gives "a@x;b@y".
-                                while (emailToHeader.Length > 0)
+                                while (emailToHeader.IndexOf('<') >= 0)
                                 {
                                     var emailToAppend = emailToHeader.Substring(emailToHeader.IndexOf('<') + 1, emailToHeader.IndexOf('>') - emailToHeader.IndexOf('<') - 1);
                                     emailToHeader = emailToHeader.Substring(emailToHeader.IndexOf('>') + 1);

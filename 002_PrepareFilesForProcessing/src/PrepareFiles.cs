@@ -699,9 +699,9 @@ namespace PrepareFilesForProcessing
                             msgToFirst = msgToAll.Substring(msgToAll.IndexOf('<') + 1,
                                                         (msgToAll.IndexOf('>') - msgToAll.IndexOf('<')) - 1);
                             // Each pass takes the next "<...>" address and then drops everything
-                            // up to and including its '>'. Trailing text with no brackets gives a
-                            // negative length and throws, which the catch swallows.
-                            while (msgToAll.Length > 0)
+                            // up to and including its '>', until no '<' is left; trailing text
+                            // with no brackets is dropped.
+                            while (msgToAll.IndexOf('<') >= 0)
                             {
                                 string tmpTo = msgToAll.Substring(msgToAll.IndexOf('<') + 1,
                                                           (msgToAll.IndexOf('>') - msgToAll.IndexOf('<')) - 1);
