@@ -545,7 +545,8 @@ namespace PrepareFilesForProcessing
                             try
                             {
                                 rdoSes.Logoff();
-                                Marshal.ReleaseComObject(rdoAtt);
+                                if (rdoAtt != null)
+                                    Marshal.ReleaseComObject(rdoAtt);
                                 Marshal.ReleaseComObject(rdoSes);
                             }
                             catch

@@ -650,7 +650,8 @@ namespace PrepareFilesForProcessing
                     // Logoff and both releases share one try block, so a failed Logoff also skips
                     // the releases.
                     session.Logoff();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
+                    if (item != null)
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
                 }
                 catch { }
@@ -816,7 +817,8 @@ namespace PrepareFilesForProcessing
                 try
                 {
                     session.Logoff();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
+                    if (item != null)
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
                 }
                 catch { }

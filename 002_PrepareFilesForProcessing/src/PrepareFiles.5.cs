@@ -443,9 +443,10 @@ namespace PrepareFilesForProcessing {
                 //Disconnect from Outlook
                 try {
                     rdoSession.Logoff();
-                    // If rdoMail is null, this release throws, and the release of rdoSession and
-                    // sentItemsFolder is then skipped because the catch swallows the error.
-                    Marshal.ReleaseComObject(rdoMail);
+                    // rdoMail stays null when logon or the lookup failed; the session and
+                    // sentItemsFolder are released all the same.
+                    if (rdoMail != null)
+                        Marshal.ReleaseComObject(rdoMail);
                     Marshal.ReleaseComObject(rdoSession);
                     if (sentItemsFolder != null)
                         Marshal.ReleaseComObject(sentItemsFolder);

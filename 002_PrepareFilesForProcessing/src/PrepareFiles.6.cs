@@ -555,12 +555,15 @@ namespace PrepareFilesForProcessing
                     }
                 }
 
-                // COM objects are released even when saving failed. Release errors are ignored
-                // because rdoMail may be null.
+                // COM objects are released even when saving failed. rdoMail stays null when
+                // logon or the lookup failed, and the others are released all the same.
                 try
                 {
                     rdoSession.Logoff();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(rdoMail);
+                    if (rdoMail != null)
+                    {
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(rdoMail);
+                    }
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(rdoSession);
                     if (sentItemsFolder != null)
                     {
