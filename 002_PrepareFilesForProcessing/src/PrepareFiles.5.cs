@@ -61,7 +61,7 @@ namespace PrepareFilesForProcessing {
                 rdoMail.SaveAs(filenameFullDest, Type: OlSaveAsType.olMSG);
 
                 // EML is produced by saving as MSG first and converting with Aspose.Email. If
-                // conversion fails, the MSG stays and filenameFullDest keeps pointing to it.
+                // conversion fails, the outer catch logs the mail as not saved.
                 if (conversionType == "ARCHIVE" && settings.ExportExtension == "EML") {
                     try {
                         //load msg file
@@ -85,6 +85,7 @@ namespace PrepareFilesForProcessing {
                         filenameFullDest = emlFilename;
                     }
                     catch {
+                        throw;
                     }
                 }
 
@@ -171,9 +172,8 @@ namespace PrepareFilesForProcessing {
 
                 Metadata xmlMeta = new Metadata();
 
-                // The Metadata created above is replaced here and may come back null; later code
-                // dereferences xmlMeta in the command-line step, where a null would throw into the
-                // outer catch.
+                // The Metadata created above is replaced here and may come back null; the
+                // command-line step then takes the file type from the export extension.
                 xmlMeta = MetadataForMessage(null, email, currentFolder, settings);
                 if (xmlMeta != null) {
                     if (settings.ExportExtension == "MSG") {
@@ -374,17 +374,18 @@ namespace PrepareFilesForProcessing {
                            
                             try {
                                 if (settings.UseCommandline) {
-                                    // The external command runs only when ProcessExe exists and
-                                    // ends in .exe, and again only when the variable-expanded path
-                                    // exists.
-                                    if (File.Exists(settings.ProcessExe) && Path.GetExtension(settings.ProcessExe).ToLower() == ".exe") {
+                                    // The external command runs only when the variable-expanded
+                                    // ProcessExe exists and ends in .exe. A command that does not
+                                    // end with code 0 leaves the mail not archived.
+                                    string exepath = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(settings.ProcessExe));
+                                    if (File.Exists(exepath) && Path.GetExtension(exepath).ToLower() == ".exe") {
                                         //run commandline prior process
-                                        string exepath = Utils.FolderPathFromVariables(settings.ProcessExe);
-                                        string commandline = ReplaceCommandlineParams(settings.Commandline, filenameFullDest, xmlMeta.FileType.Value, false, email, currentFolder, settings);
+                                        string commandline = ReplaceCommandlineParams(settings.Commandline, filenameFullDest, xmlMeta != null ? xmlMeta.FileType.Value : settings.ExportExtension, false, email, currentFolder, settings);
 
                                         if (exepath.Length > 0 && File.Exists(exepath))
                                         {
-                                            RunExternalExe(transactionId, exepath, ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject, settings, commandline);                                        
+                                            if (RunExternalExe(transactionId, exepath, ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject, settings, commandline) != 0)
+                                                throw new Exception(Properties.Resources.errorCommandline);
                                         }
                                     }
 
@@ -407,7 +408,12 @@ namespace PrepareFilesForProcessing {
                                     File.Move(filenameFullDest, filePath);
 
                             }
-                            catch { }
+                            catch {
+                                // Nothing was archived: the mail is not counted, and the outer
+                                // catch logs it and skips the post-archive settings.
+                                msgCopiedLocal--;
+                                throw;
+                            }
                         }
 
                         // In command-line mode this line is built but not written to the log.

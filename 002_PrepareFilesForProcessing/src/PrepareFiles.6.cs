@@ -74,8 +74,7 @@ namespace PrepareFilesForProcessing
                 rdoMail.SaveAs(localMSGEmail, OlSaveAsType.olMSG);
 
                 // The message is always saved as MSG first and then converted. If the EML
-                // conversion throws, localMSGEmail still points at the MSG file, so the MSG is
-                // archived instead.
+                // conversion throws, the outer catch logs the mail as not saved.
                 if (conversionType == "ARCHIVE" && settings.ExportExtension == "EML")
                 {
                     try
@@ -96,7 +95,10 @@ namespace PrepareFilesForProcessing
                         // (zip, config, move, delete) follows that path.
                         localMSGEmail = newEmlPath;
                     }
-                    catch { }
+                    catch
+                    {
+                        throw;
+                    }
                 }
 
                 msgfilename = localMSGEmail;
@@ -461,16 +463,20 @@ namespace PrepareFilesForProcessing
 
                                 if (settings.UseCommandline)
                                 {
-                                    // Both the configured path and the resolved path must exist.
-                                    // The resolved path is the one that runs.
-                                    if (File.Exists(settings.ProcessExe) && Path.GetExtension(settings.ProcessExe).ToLower() == ".exe")
+                                    // The path runs once its variables are expanded and it exists.
+                                    // A command that does not end with code 0 leaves the mail not
+                                    // archived.
+                                    string exe = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(settings.ProcessExe));
+                                    if (File.Exists(exe) && Path.GetExtension(exe).ToLower() == ".exe")
                                     {
-                                        string exe = Utils.FolderPathFromVariables(settings.ProcessExe);
-                                        string args = ReplaceCommandlineParams(settings.Commandline, localMSGEmail, singleMeta.FileType.Value, false, email, currentFolder, settings);
+                                        string args = ReplaceCommandlineParams(settings.Commandline, localMSGEmail, singleMeta != null ? singleMeta.FileType.Value : settings.ExportExtension, false, email, currentFolder, settings);
 
                                         if (exe.Length > 0 && File.Exists(exe))
                                         {
-                                            RunExternalExe(transactionId, exe, email.Subject, settings, args);
+                                            if (RunExternalExe(transactionId, exe, email.Subject, settings, args) != 0)
+                                            {
+                                                throw new System.Exception(Properties.Resources.errorCommandline);
+                                            }
                                         }
                                     }
 
@@ -502,7 +508,13 @@ namespace PrepareFilesForProcessing
                                     File.Move(localMSGEmail, msgfilename);
                                 }
                             }
-                            catch { }
+                            catch
+                            {
+                                // Nothing was archived: the mail is not counted, and the outer
+                                // catch logs it and skips the post-archive settings.
+                                msgCopiedLocal--;
+                                throw;
+                            }
                         }
 
                         logMessage = "\"" + email.Subject + "\";" + msgfilename + ": " + Properties.Resources.msgSavedLocal;

@@ -174,6 +174,49 @@ namespace AddIn.Tests
             }
         }
 
+        [Theory]
+        [InlineData("none")]
+        [InlineData("Legal")]
+        public void P1_ExternalCommandIsFoundThroughAnEnvironmentVariableInItsPath(string profile)
+        {
+            using (AddInRun run = WithReport())
+            {
+                run.Write("settings/Profiles/Legal.gfi", "<profile description='Legal archive'><files/></profile>");
+                string command = run.Write("bin/handover.exe", "#!/bin/sh\nprintf '%s\\n' \"$@\" > " + run["out/args.txt"] + "\n");
+                Directory.CreateDirectory(run["out"]);
+                Process.Start("chmod", "+x \"" + command + "\"").WaitForExit();
+                System.Environment.SetEnvironmentVariable("ADDIN_TEST_TOOLS", run["bin"]);
+                run.Settings("SelectedGfiProfile=" + profile, "UseCommandline=True", "ProcessExe=%ADDIN_TEST_TOOLS%/handover.exe", "CommandlineVariables=%SUBJECT% %FILETYPE%");
+                run.Run("Inbox", "ArchiveSelection", new[] { 1 });
+
+                Assert.Equal(new[] { "Quarterly report", "MSG" }, File.ReadAllLines(run["out/args.txt"]));
+                Assert.Equal("Archived", ((MailItem)run.Folder("Inbox").Items[1]).Categories);
+            }
+        }
+
+        [Theory]
+        [InlineData("none", "#!/bin/sh\nexit 3\n", true)]
+        [InlineData("Legal", "#!/bin/sh\nexit 3\n", true)]
+        [InlineData("none", "not a program", false)]
+        [InlineData("Legal", "not a program", false)]
+        public void P1_MailIsNotDeletedWhenTheExternalCommandFails(string profile, string program, bool executable)
+        {
+            using (AddInRun run = WithReport())
+            {
+                run.Write("settings/Profiles/Legal.gfi", "<profile description='Legal archive'><files/></profile>");
+                string command = run.Write("bin/handover.exe", program);
+                if (executable)
+                    Process.Start("chmod", "+x \"" + command + "\"").WaitForExit();
+                run.Settings("SelectedGfiProfile=" + profile, "UseCommandline=True", "ProcessExe=" + command, "CommandlineVariables=%PATH%", "DeleteArchivedEmails=True");
+                run.Run("Inbox", "ArchiveSelection", new[] { 1 });
+
+                Assert.Equal(new[] { "Quarterly report", "Lunch" }, Subjects(run.Folder("Inbox")));
+                Assert.Empty(Subjects(run.Folder("Deleted Items")));
+                Assert.Equal(new[] { Licence }, run.Messages);
+                Assert.Contains("\"Error\";\"Quarterly report\";", run.Log);
+            }
+        }
+
         [Fact]
         public void P1_NameClashGetsANumberForTheMailItsAttachmentsAndMetadata()
         {
