@@ -208,7 +208,12 @@ namespace AddIn.Tests
                 if (executable)
                     Process.Start("chmod", "+x \"" + command + "\"").WaitForExit();
                 run.Settings("SelectedGfiProfile=" + profile, "UseCommandline=True", "ProcessExe=" + command, "CommandlineVariables=%PATH%", "DeleteArchivedEmails=True");
+                string uploads = Path.Combine(SharedFolder, "Uploads");
+                string[] before = Directory.Exists(uploads) ? Directory.GetFiles(uploads) : new string[0];
                 run.Run("Inbox", "ArchiveSelection", new[] { 1 });
+                // The saved mail that was not handed over stays in the shared uploads folder.
+                foreach (string left in Directory.GetFiles(uploads).Except(before))
+                    File.Delete(left);
 
                 Assert.Equal(new[] { "Quarterly report", "Lunch" }, Subjects(run.Folder("Inbox")));
                 Assert.Empty(Subjects(run.Folder("Deleted Items")));
