@@ -143,7 +143,7 @@ namespace PrepareFilesForProcessing
                         // Each pass cuts out the next "<address>" and drops everything up to that
                         // '>', so "A <a@x>, B <b@y>" gives "a@x;b@y". The trailing ';' is trimmed
                         // after the loop.
-                        while (strTo.Length > 0)
+                        while (strTo.IndexOf('<') >= 0)
                         {
                             string strAddress = strTo.Substring(strTo.IndexOf('<') + 1, strTo.IndexOf('>') - strTo.IndexOf('<') - 1);
                             strToAll = strToAll + strAddress + ";";
@@ -202,7 +202,7 @@ namespace PrepareFilesForProcessing
                     strBCC = headers[0];
                     if (strBCC.Length > 0)
                     {
-                        while (strBCC.Length > 0)
+                        while (strBCC.IndexOf('<') >= 0)
                         {
                             string strminiBCC = strBCC.Substring(strBCC.IndexOf('<') + 1, strBCC.IndexOf('>') - strBCC.IndexOf('<') - 1);
                             strBCC = strBCC.Substring(strBCC.IndexOf('>') + 1);
@@ -223,7 +223,7 @@ namespace PrepareFilesForProcessing
                     strCC = headers[0];
                     if (strCC.Length > 0)
                     {
-                        while (strCC.Length > 0)
+                        while (strCC.IndexOf('<') >= 0)
                         {
                             string strminiCC = strCC.Substring(strCC.IndexOf('<') + 1, strCC.IndexOf('>') - strCC.IndexOf('<') - 1);
                             strCC = strCC.Substring(strCC.IndexOf('>') + 1);

@@ -748,10 +748,9 @@ namespace PrepareFilesForProcessing
                                         messageRecipientFirstTo = strTo.Substring(strTo.IndexOf('<') + 1, strTo.IndexOf('>') - strTo.IndexOf('<') - 1);
                                             
                                         // Each pass takes the next <address> and cuts the text
-                                        // after its '>'. Any exception, including one from text
-                                        // without brackets, is caught and keeps what was collected
-                                        // so far.
-                                        while (strTo.Length>0)
+                                        // after its '>', until no '<' is left; trailing text
+                                        // without brackets is dropped.
+                                        while (strTo.IndexOf('<') >= 0)
                                         {
                                             var email = strTo.Substring(strTo.IndexOf('<') + 1, strTo.IndexOf('>') - strTo.IndexOf('<') - 1);
                                             messageRecipientsTo = messageRecipientsTo + email + ";";

@@ -457,9 +457,8 @@ namespace PrepareFilesForProcessing
 						if (to.Length > 0) {
 							toFirst = to.Substring(to.IndexOf('<') + 1, to.IndexOf('>') - to.IndexOf('<') - 1);
 							// Each pass cuts one <address> off the front and drops everything up
-							// to its '>'. Text left over with no '<' makes Substring throw, which
-							// leaves toAll holding the addresses gathered so far.
-							while (to.Length > 0) {
+							// to its '>', until no '<' is left; trailing text is dropped.
+							while (to.IndexOf('<') >= 0) {
 								string one = to.Substring(to.IndexOf('<') + 1, to.IndexOf('>') - to.IndexOf('<') - 1);
 								toAll += one + ";";
 								to = to.Substring(to.IndexOf('>') + 1);

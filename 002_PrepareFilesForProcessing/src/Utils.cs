@@ -345,7 +345,7 @@ namespace PrepareFilesForProcessing
                         firstTo = firstFromName.Substring(firstFromName.IndexOf('<') + 1, firstFromName.IndexOf('>') - firstFromName.IndexOf('<') - 1);
                         // Walks the To header one "<...>" pair at a time, collecting every address
                         // separated by ';' and cutting each pair off after its '>'.
-                        while (firstFromName.Length > 0)
+                        while (firstFromName.IndexOf('<') >= 0)
                         {
                             string address = firstFromName.Substring(firstFromName.IndexOf('<') + 1, firstFromName.IndexOf('>') - firstFromName.IndexOf('<') - 1);
                             allTo += address + ";";
