@@ -309,13 +309,11 @@ namespace PrepareFilesForProcessing
                             {
                                 if (settings.UseCommandline)
                                 {
-                                    // The external program runs only if the configured path exists
-                                    // as a file with an .exe extension, and again only after
-                                    // variable expansion gives a path that exists.
-                                    if (File.Exists(settings.ProcessExe) && Path.GetExtension(settings.ProcessExe).ToLower() == ".exe")
+                                    // The external program runs only if the configured path, its
+                                    // variables expanded, exists as a file with an .exe extension.
+                                    string exe = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(settings.ProcessExe));
+                                    if (File.Exists(exe) && Path.GetExtension(exe).ToLower() == ".exe")
                                     {
-                                        string exe = Utils.FolderPathFromVariables(settings.ProcessExe);
-
                                         string parameters = ReplaceCommandlineParams(settings.Commandline, newPath, pdfData.FileType.Value, true, parentAtt, currentFolder, settings);
 
                                         if (exe.Length > 0 && File.Exists(exe))
@@ -719,10 +717,9 @@ namespace PrepareFilesForProcessing
                             {
                                 if (settings.UseCommandline)
                                 {
-                                    if (File.Exists(settings.ProcessExe) && Path.GetExtension(settings.ProcessExe).ToLower() == ".exe")
+                                    string exe = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(settings.ProcessExe));
+                                    if (File.Exists(exe) && Path.GetExtension(exe).ToLower() == ".exe")
                                     {
-                                        string exe = Utils.FolderPathFromVariables(settings.ProcessExe);
-
                                         string parameters = ReplaceCommandlineParams(settings.Commandline, newPath, pdfData.FileType.Value, true, parentAtt, currentFolder, settings);
 
                                         if (exe.Length > 0 && File.Exists(exe))
