@@ -358,8 +358,9 @@ namespace PrepareFilesForProcessing.Batch
                 {
                     using (RegistryKey key = Registry.LocalMachine.OpenSubKey(registryKey))
                     {
-                        settingsFolderPath = key.GetValue("SettingsFolderPath", System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver").ToString();
-                        key.Close();
+                        // OpenSubKey returns null when the key is absent; the default folder is then taken.
+                        settingsFolderPath = key == null ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver" : key.GetValue("SettingsFolderPath", System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver").ToString();
+                        key?.Close();
                     }
                 }
                 catch { }

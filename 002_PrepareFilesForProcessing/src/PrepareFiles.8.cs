@@ -678,8 +678,9 @@ namespace PrepareFilesForProcessing
 				try {
 					// first get the settings file and reroute to the correct place
 					using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryKey)) {
-						retVal = key.GetValue("SettingsFolderPath", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver").ToString();
-						key.Close();
+						// OpenSubKey returns null when the key is absent; the default folder is then taken.
+						retVal = key == null ? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver" : key.GetValue("SettingsFolderPath", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver").ToString();
+						key?.Close();
 					}
 
 				} catch {
