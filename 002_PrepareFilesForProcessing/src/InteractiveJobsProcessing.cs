@@ -1308,14 +1308,17 @@ namespace PrepareFilesForProcessing
                                 archiveMailFolder = currentFolder;
                                 if (archiveMailFolder != null)
                                 {
+                                    // The move is logged only when it happened; a failed move
+                                    // is logged as an error.
                                     try
                                     {
                                         mailItem.Move(archiveMailFolder);
+                                        Utils.WriteLog(transactionID, true, "\"" + mailItem.Subject + "\";" + Resources.msgMoved + " " + archiveMailFolder.FolderPath, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                                     }
-                                    catch
+                                    catch (Exception ex)
                                     {
+                                        Utils.WriteLog(transactionID, false, "\"" + mailItem.Subject + "\";" + ex.Message, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                                     }
-                                    Utils.WriteLog(transactionID, true, "\"" + mailItem.Subject + "\";" + Resources.msgMoved + " " + archiveMailFolder.FolderPath, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                                 }
                             }
                         }
@@ -1345,15 +1348,16 @@ namespace PrepareFilesForProcessing
                                     try
                                     {
                                         // The item is saved before it is moved to the deleted
-                                        // items folder passed in. A failed move is ignored here,
-                                        // but the deletion is still logged.
+                                        // items folder passed in. The deletion is logged only when
+                                        // it happened; a failed move is logged as an error.
                                         mailItem.Save();
                                         mailItem.Move(deletedFolder);
+                                        Utils.WriteLog(transactionID, true, "\"" + mailItem.Subject + "\";" + Resources.msgDeleted, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                                     }
-                                    catch
+                                    catch (Exception ex)
                                     {
+                                        Utils.WriteLog(transactionID, false, "\"" + mailItem.Subject + "\";" + ex.Message, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                                     }
-                                    Utils.WriteLog(transactionID, true, "\"" + mailItem.Subject + "\";" + Resources.msgDeleted, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                                 }
                             }
                             else
