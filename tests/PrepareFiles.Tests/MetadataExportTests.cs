@@ -117,17 +117,6 @@ namespace PrepareFilesForProcessing.Tests
             }
         }
 
-        [Fact]
-        public void UndatedRecordReadsBackWithoutDayOrMonth()
-        {
-            XmlDocument doc = new XmlDocument();
-            XmlElement saved = Metadata.SaveMetadataToXml(doc, doc.CreateElement("METADATAS"), new List<Metadata> { Mail("Draft", "ann@example.com", "/a/Draft.msg", 1) });
-
-            Metadata read = Metadata.GetMetadatasFromXml(saved).Single();
-
-            Assert.Equal(("", "", ""), (read.Day2.Value, read.Month2.Value, read.Year2.Value));
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

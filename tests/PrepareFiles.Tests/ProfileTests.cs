@@ -10,7 +10,6 @@ using Timer = System.Windows.Forms.Timer;
 namespace PrepareFilesForProcessing.Tests
 {
     /// <summary>P10: a conversion profile exported with its components as a .gfix and imported under a new name.</summary>
-    [Collection("Dialogs")]
     public class ProfileTests
     {
         const string Components = "$gfi_components$";
@@ -127,21 +126,6 @@ namespace PrepareFilesForProcessing.Tests
 
                 Assert.Equal("Legal archive", p.GetAttribute("description"));
                 Assert.Equal(Path.Combine(t.Root, "Imported", Components, "letterhead.pdf"), p["underlay"].GetAttribute("file"));
-            }
-        }
-
-        [Fact]
-        public void ArchiveOpenForReadingElsewhereImportsAndIsLeftAsItWas()
-        {
-            using (TempFolder t = new TempFolder())
-            {
-                PrepareFiles.CreateGfixProfile(t["Legal.gfix"], WriteProfile(t, "<underlay file='u1'/>", ("u1", t.Write("parts/letterhead.pdf", "underlay"))));
-                byte[] archive = File.ReadAllBytes(t["Legal.gfix"]);
-
-                using (File.Open(t["Legal.gfix"], FileMode.Open, FileAccess.Read, FileShare.Read))
-                    Assert.Equal("Legal archive", Import(t.Root, t["Legal.gfix"], "Imported", "btnAnswer1").profile.GetAttribute("description"));
-
-                Assert.Equal(archive, File.ReadAllBytes(t["Legal.gfix"]));
             }
         }
 

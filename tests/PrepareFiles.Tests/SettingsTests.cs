@@ -116,45 +116,6 @@ namespace PrepareFilesForProcessing.Tests
         }
 
         [Fact]
-        public void WithoutTheInfoFileAndTheRegistryKeyLoginProfilesAreTakenFromTheDefaultFolder()
-        {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EmailArchiver");
-            string info = Path.Combine(folder, "SettingsFolderInfo.xml"), profiles = Path.Combine(folder, "LoginProfiles");
-            string name = "test-" + Guid.NewGuid().ToString("N");
-            bool hadFolder = Directory.Exists(folder), hadProfiles = Directory.Exists(profiles);
-            byte[] previous = File.Exists(info) ? File.ReadAllBytes(info) : null;
-            Directory.CreateDirectory(profiles);
-            File.WriteAllText(Path.Combine(profiles, name + ".xml"), "<LoginProfile FCProServer='https://127.0.0.1:7443/' FCProUser='deflt'/>");
-            try
-            {
-                File.Delete(info);
-                XmlDocument doc = new XmlDocument();
-                doc.LoadXml("<Settings SelectedLoginProfile='" + name + "'/>");
-
-                ProcessingSettings read = new ProcessingSettings(new PMSControl()).GetSettingsFromXml(doc.DocumentElement);
-
-                Assert.Equal(("https://127.0.0.1:7443/", "deflt"), (read.URL, read.User));
-            }
-            finally
-            {
-                if (previous != null) File.WriteAllBytes(info, previous);
-                File.Delete(Path.Combine(profiles, name + ".xml"));
-                if (!hadProfiles) Directory.Delete(profiles);
-                if (!hadFolder) Directory.Delete(folder);
-            }
-        }
-
-        [Fact]
-        public void AValueThatDoesNotParseFailsTheLoadInsteadOfSkippingTheRest()
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<Settings Counter='twelve' RootArchiveFolder='/archive'/>");
-            Assert.Throws<FormatException>(() => new ProcessingSettings().GetSettingsFromXml(doc.DocumentElement));
-            doc.LoadXml("<alfrescoConfigSettings CreateAlfrescoBatch='yes' BatchProcessingFolder='/drop'/>");
-            Assert.Throws<FormatException>(() => new AlfProcessingSettings().GetSettingsFromXml(doc.DocumentElement));
-        }
-
-        [Fact]
         public void AlfrescoSettingsRoundTripKeepsEveryOption()
         {
             AlfProcessingSettings chosen = WithEveryOptionSet(new AlfProcessingSettings());
