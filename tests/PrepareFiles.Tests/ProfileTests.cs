@@ -7,6 +7,9 @@ using System.Xml;
 using Xunit;
 using Timer = System.Windows.Forms.Timer;
 
+// One test at a time: PackingAFileWithItsProfileLeavesNoTemporaryFiles looks at the whole temp folder.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PrepareFilesForProcessing.Tests
 {
     /// <summary>P10: a conversion profile exported with its components as a .gfix and imported under a new name.</summary>
