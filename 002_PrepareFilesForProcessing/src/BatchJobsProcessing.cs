@@ -1007,11 +1007,10 @@ namespace PrepareFilesForProcessing.Batch
         {
             int code = 0;
             
-            //the file exists and it must be an executable
-            if (File.Exists(Environment.ExpandEnvironmentVariables(job.ProcessingSettings.ProcessExe)) && Path.GetExtension(job.ProcessingSettings.ProcessExe).ToLower() == ".exe")
+            //the file, its variables expanded, exists and it must be an executable
+            String fullPath = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(job.ProcessingSettings.ProcessExe));
+            if (File.Exists(fullPath) && Path.GetExtension(fullPath).ToLower() == ".exe")
             {
-                String fullPath = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(job.ProcessingSettings.ProcessExe));
-
                 if (fullPath.Length > 0 && File.Exists(fullPath))
                 {
                     if (job.ProcessingSettings.SequentialCall)
