@@ -42,32 +42,32 @@ namespace NETCommon
             return data;
         }
 
-        EventHandler<SmartCacheDependencyEventArgs> ar;
+        EventHandler<SmartCacheDependencyEventArgs> getDataHandlers;
         public event EventHandler<SmartCacheDependencyEventArgs> GetData
         {
             add
             {
-                EventHandler<SmartCacheDependencyEventArgs> p = ar;
-                EventHandler<SmartCacheDependencyEventArgs> xph;
-                // Lock-free add. The swap is retried until no other thread changed ar between the
-                // read and the CompareExchange.
+                EventHandler<SmartCacheDependencyEventArgs> current = getDataHandlers;
+                EventHandler<SmartCacheDependencyEventArgs> expected;
+                // Lock-free add. The swap is retried until no other thread changed getDataHandlers
+                // between the read and the CompareExchange.
                 do
                 {
-                    xph = p;
-                    EventHandler<SmartCacheDependencyEventArgs> trial = (EventHandler<SmartCacheDependencyEventArgs>)Delegate.Combine(xph, value);
-                    p = System.Threading.Interlocked.CompareExchange<EventHandler<SmartCacheDependencyEventArgs>>(ref ar, trial, xph);
-                } while (p != xph);
+                    expected = current;
+                    EventHandler<SmartCacheDependencyEventArgs> updated = (EventHandler<SmartCacheDependencyEventArgs>)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<EventHandler<SmartCacheDependencyEventArgs>>(ref getDataHandlers, updated, expected);
+                } while (current != expected);
             }
             remove
             {
-                EventHandler<SmartCacheDependencyEventArgs> p = ar;
-                EventHandler<SmartCacheDependencyEventArgs> xph;
+                EventHandler<SmartCacheDependencyEventArgs> current = getDataHandlers;
+                EventHandler<SmartCacheDependencyEventArgs> expected;
                 do
                 {
-                    xph = p;
-                    EventHandler<SmartCacheDependencyEventArgs> trial = (EventHandler<SmartCacheDependencyEventArgs>)Delegate.Remove(xph, value);
-                    p = System.Threading.Interlocked.CompareExchange<EventHandler<SmartCacheDependencyEventArgs>>(ref ar, trial, xph);
-                } while (p != xph);
+                    expected = current;
+                    EventHandler<SmartCacheDependencyEventArgs> updated = (EventHandler<SmartCacheDependencyEventArgs>)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<EventHandler<SmartCacheDependencyEventArgs>>(ref getDataHandlers, updated, expected);
+                } while (current != expected);
             }
         }
 
@@ -77,10 +77,10 @@ namespace NETCommon
             // was set, is cached as the result.
             try
             {
-                EventHandler<SmartCacheDependencyEventArgs> p = ar;
-                if (p != null)
+                EventHandler<SmartCacheDependencyEventArgs> handler = getDataHandlers;
+                if (handler != null)
                 {
-                    p(this, e);
+                    handler(this, e);
                 }
             }
             catch { };
