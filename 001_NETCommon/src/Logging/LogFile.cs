@@ -26,7 +26,7 @@ namespace NETCommon.Logging
         /// </summary>
         static char mainSeparatorChar;
         static char secondarySeparatorChar;
-        static int sepatatorCount;
+        static int separatorCount;
 
         static string mainSeparator;
         static string secondarySeparator;
@@ -113,7 +113,7 @@ namespace NETCommon.Logging
         {
             StringBuilder sbMain = new StringBuilder();
             StringBuilder sbSecond = new StringBuilder();
-            for (int i = 0; i < sepatatorCount; i++)
+            for (int i = 0; i < separatorCount; i++)
             {
                 sbMain.Append(mainSeparatorChar);
                 sbSecond.Append(secondarySeparatorChar);
@@ -134,7 +134,7 @@ namespace NETCommon.Logging
         {
             mainSeparatorChar = '-';
             secondarySeparatorChar = '-';
-            sepatatorCount = 100;
+            separatorCount = 100;
 
             writeTimeStamp = true;
             
@@ -482,11 +482,11 @@ namespace NETCommon.Logging
                 if (string.IsNullOrEmpty(logFilePath))
                 { return; }
                 
-                // Rotation happens once the file reaches maxLogSizeKB * 1024 in the units
-                // SafeGetFileSize returns. For example, with 5 set here the limit is 5120.
-                int intFileSizeKB = (int)NETCommon.Shell.FileName.SafeGetFileSize(logFilePath);
-                int intAllowedSizeKB = maxLogSizeKB * 1024;
-                if(intFileSizeKB < intAllowedSizeKB)
+                // Rotation happens once the file reaches maxLogSizeKB * 1024 bytes. For example,
+                // with 5 set here the limit is 5120.
+                int intFileSize = (int)NETCommon.Shell.FileName.SafeGetFileSize(logFilePath);
+                int intAllowedSize = maxLogSizeKB * 1024;
+                if(intFileSize < intAllowedSize)
                 { return; }
                 
                 string strNewName = NETCommon.Shell.FileName.GetUniquePath(logFilePath);
