@@ -155,7 +155,6 @@ namespace NETCommon.Shell
 
             }
             catch { }
-            #region sss
             DateTime dt = DateTime.Now;
 
             // Milliseconds are appended without padding, so 5 ms adds "5", not "005".
@@ -170,7 +169,6 @@ namespace NETCommon.Shell
             string filename = String.Concat(time,"$", pid, "_", tmp_count, ".", ext.Trim(new char[] { '.' }));
             tempf = Path.Combine(tempf, filename);
             return tempf;
-            #endregion
            
         }
 
