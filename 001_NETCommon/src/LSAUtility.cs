@@ -115,7 +115,7 @@ namespace NETCommon
             errorMessage = "";
 
             // Look up the accountName
-            LookupAccountName(null, accountName, (IntPtr)psid, ref psid_length, domainName, ref cbdomain, ref err);
+            LookupAccountName(null, accountName, psid, ref psid_length, domainName, ref cbdomain, ref err);
 
             // Create the buffer for the domain name.
             domainName = new StringBuilder(cbdomain);
@@ -124,7 +124,7 @@ namespace NETCommon
             psid = Marshal.AllocHGlobal(psid_length);
 
             // Retrieve the SID and domain name for specified account.
-            if (!LookupAccountName(null, accountName, (IntPtr)psid, ref psid_length, domainName, ref cbdomain, ref err))
+            if (!LookupAccountName(null, accountName, psid, ref psid_length, domainName, ref cbdomain, ref err))
             {
                 // This code is returned to the caller and also embedded in errorMessage.
                 error = Marshal.GetLastWin32Error();
@@ -133,7 +133,11 @@ namespace NETCommon
             }
 
             // The OR of every LSA_AccessPolicy bit, 0x1FFF.
-            uint POLICY_ALL_ACCESS = 0x00000800 | 0x00001000 | 0x00000400 | 0x00000200 | 0x00000100 | 0x00000080 | 0x00000040 | 0x00000020 | 0x00000010 | 0x00000008 | 0x00000004 | 0x00000002 | 0x00000001;
+            uint POLICY_ALL_ACCESS = (uint)(LSA_AccessPolicy.POLICY_LOOKUP_NAMES | LSA_AccessPolicy.POLICY_NOTIFICATION | LSA_AccessPolicy.POLICY_SERVER_ADMIN
+                | LSA_AccessPolicy.POLICY_AUDIT_LOG_ADMIN | LSA_AccessPolicy.POLICY_SET_AUDIT_REQUIREMENTS | LSA_AccessPolicy.POLICY_SET_DEFAULT_QUOTA_LIMITS
+                | LSA_AccessPolicy.POLICY_CREATE_PRIVILEGE | LSA_AccessPolicy.POLICY_CREATE_SECRET | LSA_AccessPolicy.POLICY_CREATE_ACCOUNT
+                | LSA_AccessPolicy.POLICY_TRUST_ADMIN | LSA_AccessPolicy.POLICY_GET_PRIVATE_INFORMATION | LSA_AccessPolicy.POLICY_VIEW_AUDIT_INFORMATION
+                | LSA_AccessPolicy.POLICY_VIEW_LOCAL_INFORMATION);
 
             int resultPolicy;
             IntPtr PolicyHandle = IntPtr.Zero;
@@ -165,7 +169,7 @@ namespace NETCommon
             userRights[0].MaximumLength = (UInt16)((privilegeName.Length + 1) * UnicodeEncoding.CharSize);
 
             // Add the right to the account
-            resultPolicy = LsaAddAccountRights(PolicyHandle, (IntPtr)psid, userRights, 1);
+            resultPolicy = LsaAddAccountRights(PolicyHandle, psid, userRights, 1);
 
             // A failure here still falls through to the cleanup below before the code is returned.
             if ((error = LsaNtStatusToWinError(resultPolicy)) != 0)
