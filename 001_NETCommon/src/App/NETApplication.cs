@@ -47,14 +47,7 @@ namespace NETCommon.App
         /// </summary>
         public static bool Init(string[] args, string appTitle, string appName)
         {
-            if (commandLine != null)
-            {
-                commandLine = new CommandLine(args);
-            }
-            else
-            {
-                commandLine = new CommandLine(args);
-            }
+            commandLine = new CommandLine(args);
 
             AppMessageBox.Caption = appTitle;
             applicationName = appName;
