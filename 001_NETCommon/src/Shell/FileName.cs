@@ -627,7 +627,7 @@ namespace NETCommon.Shell
 				try
 				{
 					if ((result = WNetGetUniversalNameW(path, REMOTE_NAME_INFO_LEVEL,
-						buffer, ref aBufferSize)) != 0)
+						buffer, ref aBufferSize)) != NOERROR)
 					{
 						throw new System.ComponentModel.Win32Exception(result);
 					}
