@@ -1,7 +1,7 @@
 // Stand-in for Aspose.Cells (a paid library that is not used here). Only the members that
-// PrepareFiles.4.cs (metadata spreadsheets) and BatchJobsProcessing.cs (licence) call are
-// offered. A workbook is held as a grid of values; .xls files are read and written with NPOI
-// (HSSF), .csv files as plain text.
+// PrepareFiles.MetadataExportAndAttachmentConversion.cs (metadata spreadsheets) and
+// BatchJobsProcessing.cs (licence) call are offered. A workbook is held as a grid of values; .xls
+// files are read and written with NPOI (HSSF), .csv files as plain text.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,7 @@
 // Stand-in for Aspose.Email (a paid library that is not used here). The archive code
-// (PrepareFiles.3.cs, .5.cs, .6.cs, AlfrescoExport.cs) only turns a saved .msg into an .eml:
-// MailMessage.Load reads the .msg with MsgReader, Save writes the .eml with MimeKit.
+// (PrepareFiles.VariablesFoldersAndExtraction.cs, .SaveEmail.cs, .SaveEmailsLocal.cs,
+// AlfrescoExport.cs) only turns a saved .msg into an .eml: MailMessage.Load reads the .msg with
+// MsgReader, Save writes the .eml with MimeKit.
 using System;
 using System.IO;
 using System.Text;

@@ -1,8 +1,8 @@
 // Stand-in for Aspose.Words (a paid library that is not used here). The cover page code
-// (PrepareFilesForProcessing.cs, PrepareFiles.8.cs) opens a template, replaces the variables
-// in its text and saves a filled copy with the same extension; only those members are offered.
-// Word documents (.docx, .docm, .dotx, .dotm) are edited through DocumentFormat.OpenXml, .txt
-// and .xml files as text. Other formats (such as the binary .doc) cannot be edited here: they
+// (PrepareFiles.GfixProfiles.cs, PrepareFiles.MergePdfAndCommandLine.cs) opens a template, replaces
+// the variables in its text and saves a filled copy with the same extension; only those members are
+// offered. Word documents (.docx, .docm, .dotx, .dotm) are edited through DocumentFormat.OpenXml,
+// .txt and .xml files as text. Other formats (such as the binary .doc) cannot be edited here: they
 // are saved back unchanged.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for ZipStorer, the single-file ZIP library that the profile import and export
-// (PrepareFilesForProcessing.cs) compile in under System.IO.Compression. It is not served, so
+// (PrepareFiles.GfixProfiles.cs) compile in under System.IO.Compression. It is not served, so
 // this class offers only the members those callers use and does the work with
 // System.IO.Compression.ZipArchive.
 using System.Collections.Generic;

@@ -13,7 +13,8 @@ namespace PrepareFilesForProcessing.Tests
 {
     /// <summary>
     /// The PMTX package of a merge: bookmark tree (PmtXml), the profile's merge options
-    /// (PMSControl) and the archive (PmtX), built as PrepareFiles.8.cs builds it and read back.
+    /// (PMSControl) and the archive (PmtX), built as PrepareFiles.MergePdfAndCommandLine.cs builds it
+    /// and read back.
     /// </summary>
     public class MergePackageTests
     {
@@ -43,8 +44,8 @@ namespace PrepareFilesForProcessing.Tests
                     Mark("Offer again", mail));
                 string pmtx = t["Offer.pmtx"], merged = t["out/Offer.pdf"];
 
-                // PrepareFiles.8.cs: the tree, the profile's options, the cover page filled in a
-                // copy, then the package.
+                // PrepareFiles.MergePdfAndCommandLine.cs: the tree, the profile's options, the cover page
+                // filled in a copy, then the package.
                 XmlDocument doc = PmtXml.SaveXml(t["merge.xml"], tree, merged, "Offer and attachments");
                 settings.PmsControl.SaveXml(doc.DocumentElement);
                 doc.Save(t["merge.xml"]);

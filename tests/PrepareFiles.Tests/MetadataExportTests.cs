@@ -13,7 +13,7 @@ namespace PrepareFilesForProcessing.Tests
     /// <summary>Metadata exported to .xls, .csv and .xml: a file per mail, or a shared file that exports add to.</summary>
     public class MetadataExportTests
     {
-        /// <summary>A mail's metadata, filled as PrepareFiles.6.cs fills it for an archived message.</summary>
+        /// <summary>A mail's metadata, filled as PrepareFiles.SaveEmailsLocal.cs fills it for an archived message.</summary>
         static Metadata Mail(string subject, string from, string path, int counter)
         {
             Metadata m = new Metadata();
@@ -102,7 +102,7 @@ namespace PrepareFilesForProcessing.Tests
             }
         }
 
-        /// <summary>Fails with PrepareFiles.4.cs:181 as it is: the new column goes in before the last existing one.</summary>
+        /// <summary>Fails with ExportMetadataAsExcelFile as it was: the new column went in before the last existing one.</summary>
         [Theory]
         [InlineData("XLS")]
         [InlineData("CSV")]
