@@ -498,7 +498,7 @@ namespace PrepareFilesForProcessing
                             {                                
                                 try
                                 {
-                                    var mailItem = (MailItem)null;
+                                    MailItem mailItem = null;
                                     if (Processing.outlookApp != null && Processing.outlookApp.Session != null)
                                     {
                                         try
@@ -670,7 +670,7 @@ namespace PrepareFilesForProcessing
                 {
                     // Any failure leaves sentFolder null, which turns off every Sent Items rule
                     // below.
-                    sentFolder = (MAPIFolder)(PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderSentMail));
+                    sentFolder = PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
                 }
                 catch
                 {
@@ -721,7 +721,7 @@ namespace PrepareFilesForProcessing
                             // Messages in Sent Items often give no From address this way. The
                             // configured sender is used instead, and if that is empty the current
                             // Outlook user is used.
-                            if (sourceMailItemSender.Length == 0 && sourceFolder != null && sentFolder != null && ((MAPIFolder)sourceFolder).EntryID == sentFolder.EntryID)
+                            if (sourceMailItemSender.Length == 0 && sourceFolder != null && sentFolder != null && sourceFolder.EntryID == sentFolder.EntryID)
                             {
                                 sourceMailItemSender = settings.CurrentFromAddress;
                                 if (sourceMailItemSender.Length == 0)
@@ -778,10 +778,10 @@ namespace PrepareFilesForProcessing
                                 var recipients = sourceMailItem.Recipients;                                    
                                 if (recipients.Count > 0)
                                 {
-                                    messageRecipientFirstTo = ((dynamic)recipients[1].PropertyAccessor).GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                                    messageRecipientFirstTo = recipients[1].PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
                                     foreach (Recipient recipient in recipients)
                                     {
-                                        var email = ((dynamic)recipient.PropertyAccessor).GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                                        var email = recipient.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
                                         messageRecipientsTo = messageRecipientsTo + email + ";";
                                     }
                                     messageRecipientsTo = messageRecipientsTo.TrimEnd(';');
@@ -912,8 +912,8 @@ namespace PrepareFilesForProcessing
                         // In Sent Items the filename pattern for sent items is used when it is
                         // set; in every other case the normal pattern is used. The isAttachment
                         // flag picks the attachment or the message variant. If sourceFolder is
-                        // null the cast throws, and %FILENAME% stays unreplaced.
-                        var archiveFilename = sentFolder != null && ((MAPIFolder)sourceFolder).EntryID == sentFolder.EntryID && 
+                        // null reading EntryID throws, and %FILENAME% stays unreplaced.
+                        var archiveFilename = sentFolder != null && sourceFolder.EntryID == sentFolder.EntryID && 
                             (isAttachment ? ProcessingSettings.ConvertATTFilenameForSentItems : ProcessingSettings.ConvertMSGFilenameForSentItems).Length > 0 ? 
                             (isAttachment ? ProcessingSettings.ConvertATTFilenameForSentItems : ProcessingSettings.ConvertMSGFilenameForSentItems) : isAttachment ? ProcessingSettings.AttachmentArchiveFilename : ProcessingSettings.MessageArchiveFilename;
 
@@ -1664,7 +1664,7 @@ namespace PrepareFilesForProcessing
                                 // Upload job
                                 try
                                 {
-                                    var jobResult = (ServiceProxy.JobResult)null;
+                                    ServiceProxy.JobResult jobResult = null;
                                     job.IsBusy = true;
                                     try
                                     {
