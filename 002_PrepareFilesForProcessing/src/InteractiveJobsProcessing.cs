@@ -12,7 +12,6 @@ using System.Xml;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Win32;
 using PrepareFilesForProcessing.Properties;
-using ServiceProxy = PrepareFilesForProcessing.ServiceReference1;
 using Exception = System.Exception;
 
 
@@ -1664,7 +1663,7 @@ namespace PrepareFilesForProcessing
                                 // Upload job
                                 try
                                 {
-                                    ServiceProxy.JobResult jobResult = null;
+                                    ServiceReference1.JobResult jobResult = null;
                                     job.IsBusy = true;
                                     try
                                     {
