@@ -777,10 +777,10 @@ namespace PrepareFilesForProcessing
                                 var recipients = sourceMailItem.Recipients;                                    
                                 if (recipients.Count > 0)
                                 {
-                                    messageRecipientFirstTo = recipients[1].PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                                    messageRecipientFirstTo = recipients[1].PropertyAccessor.GetProperty(PrepareFiles.PR_SMTP_ADDRESS).ToString();
                                     foreach (Recipient recipient in recipients)
                                     {
-                                        var email = recipient.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                                        var email = recipient.PropertyAccessor.GetProperty(PrepareFiles.PR_SMTP_ADDRESS).ToString();
                                         messageRecipientsTo = messageRecipientsTo + email + ";";
                                     }
                                     messageRecipientsTo = messageRecipientsTo.TrimEnd(';');
@@ -1750,10 +1750,10 @@ namespace PrepareFilesForProcessing
                                         // Update job info
                                         downloadStatus = job.ProcessingSettings.Client.GetStatus(job.JobId);
                                         var jobInfo = job.ProcessingSettings.Client.GetJob(job.JobId);
-                                        // A status above 5 is handled as a failure and 4 as
+                                        // A status above Downloaded is handled as a failure and Converted as
                                         // conversion done. Any other value keeps the job waiting
                                         // in uploaded.
-                                        if (downloadStatus > 5)
+                                        if (downloadStatus > (int)JobStatuses.Downloaded)
                                         {
                                             try
                                             {
@@ -1782,7 +1782,7 @@ namespace PrepareFilesForProcessing
                                             job.IsProcessing = false;
                                             continue;
                                         }
-                                        if (downloadStatus == 4)
+                                        if (downloadStatus == (int)JobStatuses.Converted)
                                         {
                                             job.Status = Job.JobStatus.converted;
                                             Utils.WriteLog(job.TransactionId, true, "\"" + job.OriginalFilename + "\";" + Path.ChangeExtension(job.FilePath, job.FileExtension) + ": " + Resources.endConversion, job.ProcessingSettings.DestinationLogFolder, job.ProcessingSettings.DestinationLogFilename, job.ProcessingSettings.CreateLog);
