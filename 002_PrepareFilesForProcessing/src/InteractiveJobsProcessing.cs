@@ -691,7 +691,7 @@ namespace PrepareFilesForProcessing
                     {
                         try
                         {
-                            // Headers comes from unshown code; a single header value is expected.
+                            // Headers is the Utils extension method; a single header value is expected.
                             // The address between < and > is taken. If there are no brackets the
                             // Substring throws, the error is caught, and the whole header value
                             // stays as the sender.
