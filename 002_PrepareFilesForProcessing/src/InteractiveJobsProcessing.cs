@@ -164,13 +164,13 @@ namespace PrepareFilesForProcessing
             public void ProcessJobError(string messageError)
             {
                 var filepath = FilePath;
-                var pdFresultFilepath = ResultPdfFilePath + "." + ProcessingSettings.MetadataType;
+                var metadataFilepath = ResultPdfFilePath + "." + ProcessingSettings.MetadataType;
                 // The job's sidecar file shares the file's path with a .CONFIG extension. It is
                 // moved together with the file so the pair can be inspected in the error folder.
                 var configFilepath = Path.ChangeExtension(filepath, ".CONFIG");
                 var errorFilepath = Path.Combine(ProcessingSettings.ErrorFolder, Path.GetFileName(filepath));
                 var errorConfigPath = Path.Combine(ProcessingSettings.ErrorFolder, Path.GetFileName(configFilepath));
-                var errorPdfPath = Path.Combine(ProcessingSettings.ErrorFolder, Path.GetFileName(pdFresultFilepath));
+                var errorMetadataPath = Path.Combine(ProcessingSettings.ErrorFolder, Path.GetFileName(metadataFilepath));
 
                 // With an empty ErrorFolder nothing is moved or copied: the files stay where they
                 // are. Each move below fails or succeeds on its own, and failures are ignored.
@@ -210,11 +210,11 @@ namespace PrepareFilesForProcessing
                             }
                                 
                         }
-                        if (ProcessingSettings.ErrorFolder.Length > 0 && File.Exists(pdFresultFilepath))
+                        if (ProcessingSettings.ErrorFolder.Length > 0 && File.Exists(metadataFilepath))
                         {
                             try
                             {
-                                File.Move(pdFresultFilepath, errorPdfPath);
+                                File.Move(metadataFilepath, errorMetadataPath);
                             }
                             catch
                             {
@@ -663,7 +663,7 @@ namespace PrepareFilesForProcessing
                 string messageRecipientsTo = "";
                 string messageRecipientFirstTo = "";
                 string messageIDHeader = "";
-                string tomessageIDHeader = "";
+                string threadIndexHeader = "";
                 MAPIFolder sentFolder = null;
                 try
                 {
@@ -815,7 +815,7 @@ namespace PrepareFilesForProcessing
                             }
                             if (threadIndexHeaders.Length == 1)
                             {
-                                tomessageIDHeader = threadIndexHeaders[0].Trim('\r', '\n');
+                                threadIndexHeader = threadIndexHeaders[0].Trim('\r', '\n');
                             }
                         }
                         catch
@@ -871,7 +871,7 @@ namespace PrepareFilesForProcessing
                             commandline = commandline.Replace("%FROM%", "\"" + EscapeArgument(sourceMailItemSender) + "\"");
                             commandline = commandline.Replace("%TO ALL%", "\"" + EscapeArgument(messageRecipientsTo) + "\"");
                             commandline = commandline.Replace("%TO FIRST%", "\"" + EscapeArgument(messageRecipientFirstTo) + "\"");
-                            commandline = commandline.Replace("%THREAD ID%", "\"" + EscapeArgument(tomessageIDHeader) + "\"");
+                            commandline = commandline.Replace("%THREAD ID%", "\"" + EscapeArgument(threadIndexHeader) + "\"");
                             commandline = commandline.Replace("%MESSAGE ID%", "\"" + EscapeArgument(messageIDHeader) + "\"");
                             commandline = commandline.Replace("%ATTACHMENT COUNT%", "\"" + attCount.ToString() + "\"");
                             commandline = commandline.Replace("%ATTACHMENT NAMES%", "\"" + EscapeArgument(attNames) + "\"");
@@ -917,9 +917,9 @@ namespace PrepareFilesForProcessing
                             (isAttachment ? ProcessingSettings.ConvertATTFilenameForSentItems : ProcessingSettings.ConvertMSGFilenameForSentItems) : isAttachment ? ProcessingSettings.AttachmentArchiveFilename : ProcessingSettings.MessageArchiveFilename;
 
                         // Filename
-                        var FILENAME = Utils.FilenameFromVariables(archiveFilename, sourceMailItem, false, sourceFolder, null, ProcessingSettings);                                            
-                        FILENAME = Utils.ReplaceInvalidChars(FILENAME.Trim(), false, "_");
-                        commandline = commandline.Replace("%FILENAME%", "\"" + FILENAME + "\"");
+                        var fileName = Utils.FilenameFromVariables(archiveFilename, sourceMailItem, false, sourceFolder, null, ProcessingSettings);                                            
+                        fileName = Utils.ReplaceInvalidChars(fileName.Trim(), false, "_");
+                        commandline = commandline.Replace("%FILENAME%", "\"" + fileName + "\"");
                     } 
                     catch
                     {
@@ -1653,9 +1653,9 @@ namespace PrepareFilesForProcessing
                                 }
 
                                 var ext = Path.GetExtension(job.FilePath).ToLower().TrimStart('.');
-                                var SettingsName = job.ProcessingSettings.ConversionProfile.Length > 0 ? job.ProcessingSettings.ConversionProfile : "";
+                                var settingsName = job.ProcessingSettings.ConversionProfile.Length > 0 ? job.ProcessingSettings.ConversionProfile : "";
                                 
-                                var data = new UploadJobData() { Ext = ext, SettingsName = SettingsName, MaxPages = 0,
+                                var data = new UploadJobData() { Ext = ext, SettingsName = settingsName, MaxPages = 0,
                                     Label = job.ResultPdfFilePath, FilePath = job.FilePath, Priority = job.ProcessingSettings.Priority,
                                     ProcessingSettings = job.ProcessingSettings
                                 };
