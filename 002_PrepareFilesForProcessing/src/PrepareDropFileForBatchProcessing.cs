@@ -325,19 +325,19 @@ namespace PrepareFilesForProcessing
                 Microsoft.Office.Interop.Outlook.Attachment att = null;
                 Microsoft.Office.Interop.Outlook.MailItem mailItem = null;
                 
-                Microsoft.Office.Interop.Outlook.MAPIFolder deletedItemsFolder = null;
+                Microsoft.Office.Interop.Outlook.MAPIFolder sentMailFolder = null;
 
                 try
                 {
                     // Looks up Sent Items of the store behind the active explorer's current
                     // folder. If the lookup fails, the default template is used.
-                    deletedItemsFolder = PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
+                    sentMailFolder = PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
                 }
                 catch { }
 
                 // The alternate template applies only when the current folder is that Sent
                 // Items folder and ConvertATTFilenameForSentItems is not empty.
-                string msgFilename = deletedItemsFolder != null && currentMailFolder.EntryID == deletedItemsFolder.EntryID && processingSettings.ConvertATTFilenameForSentItems.Length > 0 ? 
+                string msgFilename = sentMailFolder != null && currentMailFolder.EntryID == sentMailFolder.EntryID && processingSettings.ConvertATTFilenameForSentItems.Length > 0 ? 
                                 processingSettings.ConvertATTFilenameForSentItems : processingSettings.AttachmentPDFConversionFilename;
 
                 try
@@ -443,9 +443,9 @@ namespace PrepareFilesForProcessing
                             Marshal.ReleaseComObject(currentMailFolder);
                         }
 
-                        if (deletedItemsFolder != null)
+                        if (sentMailFolder != null)
                         {
-                            Marshal.ReleaseComObject(deletedItemsFolder);
+                            Marshal.ReleaseComObject(sentMailFolder);
                         }
                     }
                     catch { }
@@ -507,16 +507,16 @@ namespace PrepareFilesForProcessing
 
                 if (emails.Count > 0)
                 {
-                    Microsoft.Office.Interop.Outlook.MAPIFolder deletedItemFolder = null;
+                    Microsoft.Office.Interop.Outlook.MAPIFolder sentMailFolder = null;
                     try
                     {
-                        deletedItemFolder = PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
+                        sentMailFolder = PrepareFiles.OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
                     }
                     catch { }
 
                     // Same template switch as for attachments, using
                     // ConvertMSGFilenameForSentItems.
-                    string msgFilename = deletedItemFolder != null && currentMailFolder.EntryID == deletedItemFolder.EntryID && processingSettings.ConvertMSGFilenameForSentItems.Length > 0 ? 
+                    string msgFilename = sentMailFolder != null && currentMailFolder.EntryID == sentMailFolder.EntryID && processingSettings.ConvertMSGFilenameForSentItems.Length > 0 ? 
                                          processingSettings.ConvertMSGFilenameForSentItems : processingSettings.MessagePDFConversionFilename;
 
                     try
@@ -636,7 +636,7 @@ namespace PrepareFilesForProcessing
                     {
                         try
                         {
-                            // deletedItemsFolder comes from the caller and deletedItemFolder was
+                            // deletedItemsFolder comes from the caller and sentMailFolder was
                             // looked up here. They are separate references and each is released.
                             if (currentMailFolder != null)
                             {
@@ -648,9 +648,9 @@ namespace PrepareFilesForProcessing
                                 Marshal.ReleaseComObject(deletedItemsFolder);
                             }
 
-                            if (deletedItemFolder != null)
+                            if (sentMailFolder != null)
                             {
-                                Marshal.ReleaseComObject(deletedItemFolder);
+                                Marshal.ReleaseComObject(sentMailFolder);
                             }
                         }
                         catch { }
