@@ -493,7 +493,7 @@ namespace PrepareFilesForProcessing
             {
                 int saved = 0;
                 int notSaved = 0;
-                int message = 0;
+                int attachmentsToSave = 0;
                 int notAttSaved = 0;
                 string attStatus = "";
 
@@ -521,8 +521,8 @@ namespace PrepareFilesForProcessing
 
                     try
                     {
-                        // Only ARCHIVE counts attachments. For other types message stays 0, so no
-                        // attachment status is added.
+                        // Only ARCHIVE counts attachments. For other types attachmentsToSave stays 0,
+                        // so no attachment status is added.
                         if (conversionType == "ARCHIVE")
                         {
                             //Get the number of attachments to save
@@ -534,10 +534,10 @@ namespace PrepareFilesForProcessing
                                     {
                                         // Attachments that Utils.IsEmbbededAtt accepts are left
                                         // out of the total. For example, mails with 2, 0 and 1
-                                        // remaining attachments give message = 3.
+                                        // remaining attachments give attachmentsToSave = 3.
                                         if (!Utils.IsEmbbededAtt(att))
                                         {
-                                            message += 1;
+                                            attachmentsToSave += 1;
                                         }
                                     }
                                 }
@@ -607,10 +607,10 @@ namespace PrepareFilesForProcessing
 
                         // With 3 counted attachments and 2 copied, the status line reads "2/3
                         // <attCopied> 1".
-                        if (processingSettings.ExtractAttachments && message > 0)
+                        if (processingSettings.ExtractAttachments && attachmentsToSave > 0)
                         {
-                            notAttSaved = message - PrepareFiles.AttCopiedLocal;
-                            attStatus = "\r\n" + PrepareFiles.AttCopiedLocal.ToString() + "/" + message.ToString() + " " + Properties.Resources.attCopied + " " + notAttSaved.ToString();
+                            notAttSaved = attachmentsToSave - PrepareFiles.AttCopiedLocal;
+                            attStatus = "\r\n" + PrepareFiles.AttCopiedLocal.ToString() + "/" + attachmentsToSave.ToString() + " " + Properties.Resources.attCopied + " " + notAttSaved.ToString();
                         }
 
                         // MSG and EML exports report saved/total unless run from the command line.
