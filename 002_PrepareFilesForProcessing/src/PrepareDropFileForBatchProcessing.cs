@@ -337,7 +337,7 @@ namespace PrepareFilesForProcessing
 
                 // The alternate template applies only when the current folder is that Sent
                 // Items folder and ConvertATTFilenameForSentItems is not empty.
-                string msgFilename = sentMailFolder != null && currentMailFolder.EntryID == sentMailFolder.EntryID && processingSettings.ConvertATTFilenameForSentItems.Length > 0 ? 
+                string attFilename = sentMailFolder != null && currentMailFolder.EntryID == sentMailFolder.EntryID && processingSettings.ConvertATTFilenameForSentItems.Length > 0 ? 
                                 processingSettings.ConvertATTFilenameForSentItems : processingSettings.AttachmentPDFConversionFilename;
 
                 try
@@ -363,7 +363,7 @@ namespace PrepareFilesForProcessing
                             // ".PDF" is appended unless the template itself ends in ".pdf" in any
                             // case. For example, the template "Report" suggests "Report.PDF". The
                             // test looks at the template, not at the expanded name.
-                            saveFileDialog.FileName = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(msgFilename, mailItem, false, currentMailFolder, att, processingSettings).Trim(), false, "_") + (!msgFilename.ToLower().EndsWith(".pdf") ? ".PDF" : "");
+                            saveFileDialog.FileName = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(attFilename, mailItem, false, currentMailFolder, att, processingSettings).Trim(), false, "_") + (!attFilename.ToLower().EndsWith(".pdf") ? ".PDF" : "");
                             
                             // The remembered folder is offered only while RootArchiveFolder exists
                             // on disk.
