@@ -492,8 +492,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                     OnUpdateStatusEvent(new JobEventArgs
                                     {
-                                        Filename = (String)job.OriginalFilename,
-                                        CntQueue = (int)QueueFiles,
+                                        Filename = job.OriginalFilename,
+                                        CntQueue = QueueFiles,
                                         Error = "",
                                         CntErrors = ErrorsCount,
                                         CmdFilename = "",
@@ -573,8 +573,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                                 OnUpdateStatusEvent(new JobEventArgs
                                                 {
-                                                    Filename = (String)job.OriginalFilename,
-                                                    CntQueue = (int)QueueFiles,
+                                                    Filename = job.OriginalFilename,
+                                                    CntQueue = QueueFiles,
                                                     Error = curErrFileFullName,
                                                     CntErrors = ErrorsCount,
                                                     CmdFilename = "",
@@ -648,8 +648,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                                         OnUpdateStatusEvent(new JobEventArgs
                                                         {
-                                                            Filename = (String)job.OriginalFilename,
-                                                            CntQueue = (int)QueueFiles,
+                                                            Filename = job.OriginalFilename,
+                                                            CntQueue = QueueFiles,
                                                             Error = curErrFileFullName,
                                                             CntErrors = ErrorsCount,
                                                             CmdFilename = "",
@@ -726,8 +726,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                             OnUpdateStatusEvent(new JobEventArgs
                                             {
-                                                Filename = (String)job.OriginalFilename,
-                                                CntQueue = (int)QueueFiles,
+                                                Filename = job.OriginalFilename,
+                                                CntQueue = QueueFiles,
                                                 Error = curErrFileFullName,
                                                 CntErrors = ErrorsCount,
                                                 CmdFilename = "",
@@ -783,12 +783,12 @@ namespace PrepareFilesForProcessing.Batch
                                                 // Update queue status
                                                 OnUpdateStatusEvent(new JobEventArgs
                                                 {
-                                                    Filename = (String)job.OriginalFilename,
-                                                    CntQueue = (int)QueueFiles,
+                                                    Filename = job.OriginalFilename,
+                                                    CntQueue = QueueFiles,
                                                     Error = "",
                                                     CntErrors = ErrorsCount,
-                                                    CmdFilename = (String)jobName,
-                                                    TagCmdFilename = (String)tagCmdFilename
+                                                    CmdFilename = jobName,
+                                                    TagCmdFilename = tagCmdFilename
                                                 });
                                             }
                                         }
@@ -825,8 +825,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                                 OnUpdateStatusEvent(new JobEventArgs
                                                 {
-                                                    Filename = (String)job.OriginalFilename,
-                                                    CntQueue = (int)QueueFiles - 1,
+                                                    Filename = job.OriginalFilename,
+                                                    CntQueue = QueueFiles - 1,
                                                     Error = curErrFileFullName,
                                                     CntErrors = ErrorsCount,
                                                     CmdFilename = "",
@@ -846,8 +846,8 @@ namespace PrepareFilesForProcessing.Batch
                                         catch { }
                                         OnUpdateStatusEvent(new JobEventArgs
                                         {
-                                            Filename = (String)job.OriginalFilename,
-                                            CntQueue = (int)QueueFiles,
+                                            Filename = job.OriginalFilename,
+                                            CntQueue = QueueFiles,
                                             Error = "",
                                             CntErrors = ErrorsCount,
                                             CmdFilename = "",
@@ -883,8 +883,8 @@ namespace PrepareFilesForProcessing.Batch
                                             catch { }
                                             OnUpdateStatusEvent(new JobEventArgs
                                             {
-                                                Filename = (String)job.OriginalFilename,
-                                                CntQueue = (int)QueueFiles,
+                                                Filename = job.OriginalFilename,
+                                                CntQueue = QueueFiles,
                                                 Error = "",
                                                 CntErrors = ErrorsCount,
                                                 CmdFilename = "",
@@ -914,8 +914,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                                 OnUpdateStatusEvent(new JobEventArgs
                                                 {
-                                                    Filename = (String)job.OriginalFilename,
-                                                    CntQueue = (int)QueueFiles,
+                                                    Filename = job.OriginalFilename,
+                                                    CntQueue = QueueFiles,
                                                     Error = curErrFileFullName,
                                                     CntErrors = ErrorsCount,
                                                     CmdFilename = "",
@@ -955,8 +955,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                             OnUpdateStatusEvent(new JobEventArgs
                                             {
-                                                Filename = (String)job.OriginalFilename,
-                                                CntQueue = (int)QueueFiles,
+                                                Filename = job.OriginalFilename,
+                                                CntQueue = QueueFiles,
                                                 Error = curErrFileFullName,
                                                 CntErrors = ErrorsCount,
                                                 CmdFilename = "",
@@ -976,8 +976,8 @@ namespace PrepareFilesForProcessing.Batch
                                     catch { }
                                     OnUpdateStatusEvent(new JobEventArgs
                                     {
-                                        Filename = (String)job.OriginalFilename,
-                                        CntQueue = (int)QueueFiles,
+                                        Filename = job.OriginalFilename,
+                                        CntQueue = QueueFiles,
                                         Error = "",
                                         CntErrors = ErrorsCount,
                                         CmdFilename = "",
