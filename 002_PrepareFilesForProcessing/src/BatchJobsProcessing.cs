@@ -116,8 +116,6 @@ namespace PrepareFilesForProcessing.Batch
                             folder.DestinationLogFolder = newFolder.DestinationLogFolder;
                             folder.SelectedProfile = newFolder.SelectedProfile;
 
-                            bool connected = false;
-
                             // The server address and user name are compared ignoring case, but the
                             // password is compared exactly. A reconnect happens only when one of
                             // these or the timeout has changed.
