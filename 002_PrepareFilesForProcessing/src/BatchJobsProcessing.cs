@@ -664,7 +664,7 @@ namespace PrepareFilesForProcessing.Batch
                                                 break;
                                             }
 
-                                            if (status == 4)
+                                            if (status == (int)InteractiveJobsProcessing.Processing.JobStatuses.Converted)
                                             {
                                                 job.Status = Job.JobStatus.converted;
 
