@@ -573,8 +573,8 @@ namespace PrepareFilesForProcessing.Batch
                             BatchJobsProcessing.AddEmailSettingsToFolder(this.MailId, configPath);
                             Application outlookApp = GetOutlookApplication();
                             MailItem mail = null;
-                            MAPIFolder Archive = null;
-                            Folder InboxFolder = null;
+                            MAPIFolder deletedFolder = null;
+                            Folder currentMailFolder = null;
                             if (outlookApp != null && outlookApp.Session != null)
                             {
                                 try
@@ -583,17 +583,17 @@ namespace PrepareFilesForProcessing.Batch
                                     // it the mail is left unchanged and its saved settings stay in
                                     // the folder.
                                     mail = outlookApp.Session.GetItemFromID(this.MailId, Type.Missing) as MailItem;
-                                    InboxFolder = outlookApp.ActiveExplorer().CurrentFolder as Folder;
+                                    currentMailFolder = outlookApp.ActiveExplorer().CurrentFolder as Folder;
                                     // The target folder is the Deleted Items folder of the store
                                     // of the folder currently open in Outlook.
-                                    Archive = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderDeletedItems);
+                                    deletedFolder = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderDeletedItems);
                                 }
                                 catch { }
-                                if (mail != null && Archive != null && InboxFolder != null)
+                                if (mail != null && deletedFolder != null && currentMailFolder != null)
                                 {
                                     try
                                     {
-                                        PrepareFiles.ApplySettingsAfterArchive(this.ProcessingSettings, mail, Archive, InboxFolder, this.TransactionId);
+                                        PrepareFiles.ApplySettingsAfterArchive(this.ProcessingSettings, mail, deletedFolder, currentMailFolder, this.TransactionId);
                                         // Saved mail settings are removed only after the settings
                                         // were applied.
                                         BatchJobsProcessing.DeleteEmailSettingsFromFolder(this.MailId, configPath);
