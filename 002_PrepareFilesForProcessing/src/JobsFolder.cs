@@ -331,14 +331,14 @@ namespace PrepareFilesForProcessing.Batch
             // The settings file, when present, takes precedence over the registry value. If
             // neither is found, settingsFolderPath stays empty and the profile and config paths
             // become relative.
-            string registryFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver", "SettingsFolderInfo.xml");
-            if (File.Exists(registryFilePath))
+            string folderInfoPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver", "SettingsFolderInfo.xml");
+            if (File.Exists(folderInfoPath))
             {
                 try
                 {
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.XmlResolver = null;
-                    xDoc.Load(registryFilePath);
+                    xDoc.Load(folderInfoPath);
                     XmlElement config = xDoc.DocumentElement;
 
                     if (config.HasAttribute("RootFolderPath"))
