@@ -50,8 +50,6 @@ namespace PrepareFilesForProcessing.Batch
                                     // empty AllowedExtensions means no new job is added.
                                     if (profile == conversionProfile)
                                     {
-                                        var inFormats = AllowedExtensions[ext];
-                                        string fileExt = Path.GetExtension(newjob.FilePath).ToLower().TrimStart('.');
                                         Jobs[fileConfig] = newjob;
                                     }
                                 }
