@@ -116,8 +116,6 @@ namespace PrepareFilesForProcessing.Batch
                             folder.DestinationLogFolder = newFolder.DestinationLogFolder;
                             folder.SelectedProfile = newFolder.SelectedProfile;
 
-                            bool connected = false;
-
                             // The server address and user name are compared ignoring case, but the
                             // password is compared exactly. A reconnect happens only when one of
                             // these or the timeout has changed.
@@ -492,8 +490,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                     OnUpdateStatusEvent(new JobEventArgs
                                     {
-                                        Filename = (String)job.OriginalFilename,
-                                        CntQueue = (int)QueueFiles,
+                                        Filename = job.OriginalFilename,
+                                        CntQueue = QueueFiles,
                                         Error = "",
                                         CntErrors = ErrorsCount,
                                         CmdFilename = "",
@@ -573,8 +571,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                                 OnUpdateStatusEvent(new JobEventArgs
                                                 {
-                                                    Filename = (String)job.OriginalFilename,
-                                                    CntQueue = (int)QueueFiles,
+                                                    Filename = job.OriginalFilename,
+                                                    CntQueue = QueueFiles,
                                                     Error = curErrFileFullName,
                                                     CntErrors = ErrorsCount,
                                                     CmdFilename = "",
@@ -648,8 +646,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                                         OnUpdateStatusEvent(new JobEventArgs
                                                         {
-                                                            Filename = (String)job.OriginalFilename,
-                                                            CntQueue = (int)QueueFiles,
+                                                            Filename = job.OriginalFilename,
+                                                            CntQueue = QueueFiles,
                                                             Error = curErrFileFullName,
                                                             CntErrors = ErrorsCount,
                                                             CmdFilename = "",
@@ -666,7 +664,7 @@ namespace PrepareFilesForProcessing.Batch
                                                 break;
                                             }
 
-                                            if (status == 4)
+                                            if (status == (int)InteractiveJobsProcessing.Processing.JobStatuses.Converted)
                                             {
                                                 job.Status = Job.JobStatus.converted;
 
@@ -726,8 +724,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                             OnUpdateStatusEvent(new JobEventArgs
                                             {
-                                                Filename = (String)job.OriginalFilename,
-                                                CntQueue = (int)QueueFiles,
+                                                Filename = job.OriginalFilename,
+                                                CntQueue = QueueFiles,
                                                 Error = curErrFileFullName,
                                                 CntErrors = ErrorsCount,
                                                 CmdFilename = "",
@@ -783,12 +781,12 @@ namespace PrepareFilesForProcessing.Batch
                                                 // Update queue status
                                                 OnUpdateStatusEvent(new JobEventArgs
                                                 {
-                                                    Filename = (String)job.OriginalFilename,
-                                                    CntQueue = (int)QueueFiles,
+                                                    Filename = job.OriginalFilename,
+                                                    CntQueue = QueueFiles,
                                                     Error = "",
                                                     CntErrors = ErrorsCount,
-                                                    CmdFilename = (String)jobName,
-                                                    TagCmdFilename = (String)tagCmdFilename
+                                                    CmdFilename = jobName,
+                                                    TagCmdFilename = tagCmdFilename
                                                 });
                                             }
                                         }
@@ -825,8 +823,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                                 OnUpdateStatusEvent(new JobEventArgs
                                                 {
-                                                    Filename = (String)job.OriginalFilename,
-                                                    CntQueue = (int)QueueFiles - 1,
+                                                    Filename = job.OriginalFilename,
+                                                    CntQueue = QueueFiles - 1,
                                                     Error = curErrFileFullName,
                                                     CntErrors = ErrorsCount,
                                                     CmdFilename = "",
@@ -846,8 +844,8 @@ namespace PrepareFilesForProcessing.Batch
                                         catch { }
                                         OnUpdateStatusEvent(new JobEventArgs
                                         {
-                                            Filename = (String)job.OriginalFilename,
-                                            CntQueue = (int)QueueFiles,
+                                            Filename = job.OriginalFilename,
+                                            CntQueue = QueueFiles,
                                             Error = "",
                                             CntErrors = ErrorsCount,
                                             CmdFilename = "",
@@ -883,8 +881,8 @@ namespace PrepareFilesForProcessing.Batch
                                             catch { }
                                             OnUpdateStatusEvent(new JobEventArgs
                                             {
-                                                Filename = (String)job.OriginalFilename,
-                                                CntQueue = (int)QueueFiles,
+                                                Filename = job.OriginalFilename,
+                                                CntQueue = QueueFiles,
                                                 Error = "",
                                                 CntErrors = ErrorsCount,
                                                 CmdFilename = "",
@@ -914,8 +912,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                                 OnUpdateStatusEvent(new JobEventArgs
                                                 {
-                                                    Filename = (String)job.OriginalFilename,
-                                                    CntQueue = (int)QueueFiles,
+                                                    Filename = job.OriginalFilename,
+                                                    CntQueue = QueueFiles,
                                                     Error = curErrFileFullName,
                                                     CntErrors = ErrorsCount,
                                                     CmdFilename = "",
@@ -955,8 +953,8 @@ namespace PrepareFilesForProcessing.Batch
 
                                             OnUpdateStatusEvent(new JobEventArgs
                                             {
-                                                Filename = (String)job.OriginalFilename,
-                                                CntQueue = (int)QueueFiles,
+                                                Filename = job.OriginalFilename,
+                                                CntQueue = QueueFiles,
                                                 Error = curErrFileFullName,
                                                 CntErrors = ErrorsCount,
                                                 CmdFilename = "",
@@ -976,8 +974,8 @@ namespace PrepareFilesForProcessing.Batch
                                     catch { }
                                     OnUpdateStatusEvent(new JobEventArgs
                                     {
-                                        Filename = (String)job.OriginalFilename,
-                                        CntQueue = (int)QueueFiles,
+                                        Filename = job.OriginalFilename,
+                                        CntQueue = QueueFiles,
                                         Error = "",
                                         CntErrors = ErrorsCount,
                                         CmdFilename = "",
