@@ -53,7 +53,7 @@ namespace PrepareFilesForProcessing
                         // Sent Items of the store behind the folder shown in the active explorer.
                         // Folders are matched by EntryID because the two COM wrappers are distinct
                         // objects even when they point at the same folder.
-                        DefaultSent = (MAPIFolder)outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
+                        DefaultSent = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
                         // Messages in Sent Items often lack a parseable From header, so the sender
                         // falls back to the configured address and then to the session user's
                         // address.
@@ -334,7 +334,7 @@ namespace PrepareFilesForProcessing
                         // metadata agree.
                         try
                         {
-                            DefaultSent = (MAPIFolder)outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
+                            DefaultSent = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
                             if (from.Length == 0 && (folder != null) && (DefaultSent != null) && (folder.EntryID == DefaultSent.EntryID))
                             {
                                 from = settings.CurrentFromAddress;

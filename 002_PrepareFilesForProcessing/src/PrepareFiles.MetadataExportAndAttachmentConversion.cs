@@ -843,7 +843,7 @@ namespace PrepareFilesForProcessing
             Microsoft.Office.Interop.Outlook.MAPIFolder sentfolder = null;
             try
             {
-                sentfolder = (Microsoft.Office.Interop.Outlook.MAPIFolder)OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(
+                sentfolder = OutlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(
                     Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
             }
             catch { }

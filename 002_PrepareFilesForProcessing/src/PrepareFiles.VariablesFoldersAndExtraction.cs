@@ -35,7 +35,7 @@ namespace PrepareFilesForProcessing
             MAPIFolder defaultOutlookFolder = null;
             // Looks up the Sent Mail folder of the store that holds the folder shown in the active
             // explorer. If that fails, it stays null and the sender fallback below is skipped.
-            try { defaultOutlookFolder = ((Store)((_Explorer)outlookApp.ActiveExplorer()).CurrentFolder.Store).GetDefaultFolder(OlDefaultFolders.olFolderSentMail); } catch { }
+            try { defaultOutlookFolder = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderSentMail); } catch { }
             try
             {
                 // Email variables are only available when there is a message item
