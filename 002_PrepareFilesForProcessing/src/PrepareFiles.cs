@@ -638,7 +638,7 @@ namespace PrepareFilesForProcessing
             string threadId = "";
             string parentMsgId = "";
             string parentThreadId = "";
-            MAPIFolder destinationFolder = null;
+            MAPIFolder sentFolder = null;
 
             try
             {
@@ -668,14 +668,14 @@ namespace PrepareFilesForProcessing
                 }
                 try
                 {
-                    destinationFolder = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(
+                    sentFolder = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(
                                             OlDefaultFolders.olFolderSentMail);
 
                     // Only messages in the store's Sent Items folder fall back to the configured
                     // sender address, and then to the current session user when that setting is
                     // empty.
                     if (msgFrom.Length == 0 && folder != null &&
-                        destinationFolder != null && folder.EntryID == destinationFolder.EntryID)
+                        sentFolder != null && folder.EntryID == sentFolder.EntryID)
                     {
                         msgFrom = settings.CurrentFromAddress;
                         if (msgFrom.Length == 0)
@@ -902,8 +902,8 @@ namespace PrepareFilesForProcessing
             {
                 // The Sent Items folder was fetched through COM only for comparison, so its
                 // reference is released on every path.
-                if (destinationFolder != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(destinationFolder);
+                if (sentFolder != null)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(sentFolder);
             }
             catch
             {
