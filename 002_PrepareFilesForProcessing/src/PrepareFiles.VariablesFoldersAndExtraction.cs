@@ -614,13 +614,13 @@ namespace PrepareFilesForProcessing
                             if (att.FileName.ToLower().EndsWith(".msg") && settings.ExportExtension == "EML")
                             {
                                 // Change extension from Msg to Eml
-                                var ftpFilePath = Path.ChangeExtension(attFilePath, ".EML");
+                                var emlFilePath = Path.ChangeExtension(attFilePath, ".EML");
 
                                 // Save Msg as Eml
                                 var mailmessage = Aspose.Email.Mail.MailMessage.Load(attFilePath, new Aspose.Email.Mail.MsgLoadOptions());
 
                                 // Save as Eml
-                                mailmessage.Save(ftpFilePath, Aspose.Email.Mail.SaveOptions.DefaultEml);
+                                mailmessage.Save(emlFilePath, Aspose.Email.Mail.SaveOptions.DefaultEml);
 
                                 // Delete temp Msg
                                 try
@@ -631,7 +631,7 @@ namespace PrepareFilesForProcessing
                                     }
                                 }
                                 catch { }
-                                attFilePath = ftpFilePath;
+                                attFilePath = emlFilePath;
                             }
 
                             // Log this
