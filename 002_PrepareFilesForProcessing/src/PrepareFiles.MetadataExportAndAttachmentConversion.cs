@@ -418,22 +418,22 @@ namespace PrepareFilesForProcessing
             return xmlMetadata;
         }
 
-        public static void ExportMetadataFileAsXml(ProcessingSettings settings, List<Metadata> xlsMetadatas, string singleMetadataFilePath)
+        public static void ExportMetadataFileAsXml(ProcessingSettings settings, List<Metadata> metadatas, string singleMetadataFilePath)
         {
             lock (syncLock)
             {
-                if (xlsMetadatas == null || xlsMetadatas.Count == 0) return;
+                if (metadatas == null || metadatas.Count == 0) return;
                 if (settings == null) return;
 
                 try
                 {
-                    string xlsFilePath = Path.Combine(settings.DestinationMetadataFolder, settings.DestinationMetadataFilename + "." + settings.MetadataType.ToLower());
+                    string xmlFilePath = Path.Combine(settings.DestinationMetadataFolder, settings.DestinationMetadataFilename + "." + settings.MetadataType.ToLower());
 
                     try
                     {
-                        if (!Directory.Exists(Path.GetDirectoryName(xlsFilePath)))
+                        if (!Directory.Exists(Path.GetDirectoryName(xmlFilePath)))
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(xlsFilePath));
+                            Directory.CreateDirectory(Path.GetDirectoryName(xmlFilePath));
                         }
                     }
                     catch { }
@@ -452,9 +452,9 @@ namespace PrepareFilesForProcessing
                         XmlElement xmlMetadataMain = metadataXmlDoc.CreateElement("documents");
 
                         XmlElement xmlMetadata = null;
-                        if (xlsMetadatas.Count > 0)
+                        if (metadatas.Count > 0)
                         {
-                            xmlMetadata = CreateMetadataForFile(settings, xlsMetadatas, metadataXmlDoc);
+                            xmlMetadata = CreateMetadataForFile(settings, metadatas, metadataXmlDoc);
                         }
                         // When CreateMetadataForFile fails, an empty <documents> root is still
                         // saved.
@@ -472,9 +472,9 @@ namespace PrepareFilesForProcessing
                         //Update metadata file
                         XmlDocument metadataXmlDoc = new XmlDocument();
                         XmlElement xmlMetadataMain = null;
-                        if (System.IO.File.Exists(xlsFilePath))
+                        if (System.IO.File.Exists(xmlFilePath))
                         {
-                            metadataXmlDoc.Load(xlsFilePath);
+                            metadataXmlDoc.Load(xmlFilePath);
                             xmlMetadataMain = metadataXmlDoc.DocumentElement;
                         }
                         else
@@ -483,9 +483,9 @@ namespace PrepareFilesForProcessing
                         }
 
                         XmlElement xmlMetadata = null;
-                        if (xlsMetadatas.Count > 0)
+                        if (metadatas.Count > 0)
                         {
-                            xmlMetadata = CreateMetadataForFile(settings, xlsMetadatas, metadataXmlDoc);
+                            xmlMetadata = CreateMetadataForFile(settings, metadatas, metadataXmlDoc);
                         }
                         if (xmlMetadata != null)
                         {
@@ -493,7 +493,7 @@ namespace PrepareFilesForProcessing
                         }
 
                         metadataXmlDoc.AppendChild(xmlMetadataMain);
-                        metadataXmlDoc.Save(xlsFilePath);
+                        metadataXmlDoc.Save(xmlFilePath);
                     }
                 }
                 catch { }
@@ -523,7 +523,7 @@ namespace PrepareFilesForProcessing
 
             string attachmentFile = "";
             string resultFile = "";
-            string xlsError = "";
+            string logMessage = "";
             int transactionId = GetCurrentTransactionId();
 
             Redemption.RDOAttachment item = null;
@@ -553,8 +553,8 @@ namespace PrepareFilesForProcessing
 
                     if (newpath.Length >= MAX_PATH)
                     {
-                        xlsError = "\"" + att.FileName + "\";" + newpath + ": " + Resources.pathTooLong;
-                        Utils.WriteLog(transactionId, false, xlsError, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                        logMessage = "\"" + att.FileName + "\";" + newpath + ": " + Resources.pathTooLong;
+                        Utils.WriteLog(transactionId, false, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                         return resultjob;
                     }
 
@@ -627,14 +627,14 @@ namespace PrepareFilesForProcessing
 
                 // Counted only after the copy and its config are written.
                 attCopiedLocal++;
-                xlsError = "\"" + att.FileName + "\";" + tempFilePath + ": " + Resources.attSavedLocal;
-                Utils.WriteLog(transactionId, true, xlsError, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                logMessage = "\"" + att.FileName + "\";" + tempFilePath + ": " + Resources.attSavedLocal;
+                Utils.WriteLog(transactionId, true, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
 
             }
             catch (Exception ex2)
             {
-                xlsError = "\"" + att.FileName + "\";" + attachmentFile + ": " + Resources.attSaving + " - " + ex2.Message + ".";
-                Utils.WriteLog(transactionId, false, xlsError, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                logMessage = "\"" + att.FileName + "\";" + attachmentFile + ": " + Resources.attSaving + " - " + ex2.Message + ".";
+                Utils.WriteLog(transactionId, false, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                 // On failure the method returns null even if a job object was already built.
                 return null;
             }
@@ -683,7 +683,7 @@ namespace PrepareFilesForProcessing
 
             string attachmentFile = "";
             string resultFile = "";
-            string xlsError = "";
+            string logMessage = "";
             string zipentryfilename = "";
             int transactionId = GetCurrentTransactionId();
 
@@ -716,8 +716,8 @@ namespace PrepareFilesForProcessing
 
                     if (newpath.Length >= MAX_PATH)
                     {
-                        xlsError = "\"" + att.FileName + "\";" + newpath + ": " + Resources.pathTooLong;
-                        Utils.WriteLog(transactionId, false, xlsError, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                        logMessage = "\"" + att.FileName + "\";" + newpath + ": " + Resources.pathTooLong;
+                        Utils.WriteLog(transactionId, false, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                         return resultjob;
                     }
 
@@ -790,14 +790,14 @@ namespace PrepareFilesForProcessing
                     pdfResultFilePath, overrideFilename, "", att.FileName, false, settings, new List<Metadata>(), new Metadata());
 
                 attCopiedLocal++;
-                xlsError = "\"" + att.FileName + "\";" + tempFilePath + ": " + Resources.attSavedLocal;
-                Utils.WriteLog(transactionId, true, xlsError, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                logMessage = "\"" + att.FileName + "\";" + tempFilePath + ": " + Resources.attSavedLocal;
+                Utils.WriteLog(transactionId, true, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
 
             }
             catch (Exception ex2)
             {
-                xlsError = "\"" + att.FileName + "\";" + attachmentFile + ": " + Resources.attSaving + " - " + ex2.Message + ".";
-                Utils.WriteLog(transactionId, false, xlsError, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                logMessage = "\"" + att.FileName + "\";" + attachmentFile + ": " + Resources.attSaving + " - " + ex2.Message + ".";
+                Utils.WriteLog(transactionId, false, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                 return null;
             }
             finally
@@ -884,7 +884,7 @@ namespace PrepareFilesForProcessing
                     Job pdfjob = null;
                     // The cast assumes each attachment belongs to a MailItem. Any other parent
                     // throws, and the outer catch ends the loop for the remaining attachments.
-                    Microsoft.Office.Interop.Outlook.MailItem oldatt = (Microsoft.Office.Interop.Outlook.MailItem)att.Parent;
+                    Microsoft.Office.Interop.Outlook.MailItem parentMail = (Microsoft.Office.Interop.Outlook.MailItem)att.Parent;
 
                     SaveCount(settings);
 
@@ -897,7 +897,7 @@ namespace PrepareFilesForProcessing
                     }
                     else
                     {
-                        finalResult = Path.Combine(destinationFolder, Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(filenameModel, oldatt, false, currentFolder, att, settings).Trim(), false, "_") + ((!filenameModel.ToLower().EndsWith(".pdf")) ? ".PDF" : ""));
+                        finalResult = Path.Combine(destinationFolder, Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(filenameModel, parentMail, false, currentFolder, att, settings).Trim(), false, "_") + ((!filenameModel.ToLower().EndsWith(".pdf")) ? ".PDF" : ""));
                     }
 
                     // "None" as the profile means a plain save; any other profile takes the ZIP
@@ -905,12 +905,12 @@ namespace PrepareFilesForProcessing
                     if (settings.SelectedGfiProfile == Resources.none)
                     {
                         pdfjob = SaveAttachment(finalResult, tempJobPath,
-                        att, oldatt, currentFolder, settings, emailResult);
+                        att, parentMail, currentFolder, settings, emailResult);
                     }
                     else
                     {
                         pdfjob = SaveAttachmentWithGfi(finalResult, tempJobPath,
-                        att, oldatt, currentFolder, settings, emailResult);
+                        att, parentMail, currentFolder, settings, emailResult);
                     }
                     if (pdfjob != null)
                     {
