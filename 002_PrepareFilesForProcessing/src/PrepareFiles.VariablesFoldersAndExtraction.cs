@@ -105,8 +105,7 @@ namespace PrepareFilesForProcessing
                             {
                                 // Outlook collections are 1-based, so index 1 is the first
                                 // recipient.
-                                var tmpRecipient = recipients[1];
-                                var tmpAccessor = tmpRecipient.PropertyAccessor;
+                                var tmpAccessor = recipients[1].PropertyAccessor;
                                 // PR_SMTP_ADDRESS is read through the property accessor so that
                                 // the result is the SMTP address, not the display name.
                                 emailTo = tmpAccessor.GetProperty(PR_SMTP_ADDRESS).ToString();

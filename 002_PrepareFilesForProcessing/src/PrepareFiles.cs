@@ -180,7 +180,6 @@ namespace PrepareFilesForProcessing
 
                         if (destinationFolder != null)
                         {
-                            string folderName = destinationFolder.Name;
                             // The move is logged only when it happened; a failed move is logged
                             // as an error.
                             try
@@ -390,8 +389,7 @@ namespace PrepareFilesForProcessing
                             Job job = new Job(configFilePath);
 
                             job.JobId = jobId;
-                            Guid guid = Guid.NewGuid();
-                            job.InternalGuid = guid.ToString();
+                            job.InternalGuid = Guid.NewGuid().ToString();
                             if (job.IsValid)
                             {
                                 //set client info to job processing settings
