@@ -6,7 +6,6 @@ using Microsoft.Office;
 using System.Xml;
 using System.Windows.Forms;
 using System.IO.Compression;
-using PMSettings = PrepareFilesForProcessing;
 
 namespace PrepareFilesForProcessing
 {

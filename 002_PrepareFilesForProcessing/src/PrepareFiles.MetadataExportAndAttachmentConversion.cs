@@ -5,7 +5,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 using static PrepareFilesForProcessing.InteractiveJobsProcessing;
-using PMSettings = PrepareFilesForProcessing;
 using PrepareFilesForProcessing.Properties;
 using System.Linq;
 
