@@ -35,7 +35,7 @@ namespace PrepareFilesForProcessing
             MAPIFolder defaultOutlookFolder = null;
             // Looks up the Sent Mail folder of the store that holds the folder shown in the active
             // explorer. If that fails, it stays null and the sender fallback below is skipped.
-            try { defaultOutlookFolder = ((Store)((_Explorer)outlookApp.ActiveExplorer()).CurrentFolder.Store).GetDefaultFolder(OlDefaultFolders.olFolderSentMail); } catch { }
+            try { defaultOutlookFolder = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(OlDefaultFolders.olFolderSentMail); } catch { }
             try
             {
                 // Email variables are only available when there is a message item
@@ -105,8 +105,7 @@ namespace PrepareFilesForProcessing
                             {
                                 // Outlook collections are 1-based, so index 1 is the first
                                 // recipient.
-                                var tmpRecipient = recipients[1];
-                                var tmpAccessor = tmpRecipient.PropertyAccessor;
+                                var tmpAccessor = recipients[1].PropertyAccessor;
                                 // PR_SMTP_ADDRESS is read through the property accessor so that
                                 // the result is the SMTP address, not the display name.
                                 emailTo = tmpAccessor.GetProperty(PR_SMTP_ADDRESS).ToString();
@@ -614,13 +613,13 @@ namespace PrepareFilesForProcessing
                             if (att.FileName.ToLower().EndsWith(".msg") && settings.ExportExtension == "EML")
                             {
                                 // Change extension from Msg to Eml
-                                var ftpFilePath = Path.ChangeExtension(attFilePath, ".EML");
+                                var emlFilePath = Path.ChangeExtension(attFilePath, ".EML");
 
                                 // Save Msg as Eml
                                 var mailmessage = Aspose.Email.Mail.MailMessage.Load(attFilePath, new Aspose.Email.Mail.MsgLoadOptions());
 
                                 // Save as Eml
-                                mailmessage.Save(ftpFilePath, Aspose.Email.Mail.SaveOptions.DefaultEml);
+                                mailmessage.Save(emlFilePath, Aspose.Email.Mail.SaveOptions.DefaultEml);
 
                                 // Delete temp Msg
                                 try
@@ -631,7 +630,7 @@ namespace PrepareFilesForProcessing
                                     }
                                 }
                                 catch { }
-                                attFilePath = ftpFilePath;
+                                attFilePath = emlFilePath;
                             }
 
                             // Log this
