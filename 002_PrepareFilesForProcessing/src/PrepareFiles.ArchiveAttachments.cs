@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using PMSettings = PrepareFilesForProcessing;
 using Redemption;
 using Microsoft.Office.Interop.Outlook;
 using static PrepareFilesForProcessing.InteractiveJobsProcessing;
@@ -15,7 +14,7 @@ namespace PrepareFilesForProcessing
     public partial class PrepareFiles
     {
         static Job SaveAtt(string pdfFilename, string localAttachmentFolder, Attachment att, MailItem parentAtt,
-            Folder currentFolder, MAPIFolder outlookDeleteFolder, PMSettings.ProcessingSettings settings)
+            Folder currentFolder, MAPIFolder outlookDeleteFolder, ProcessingSettings settings)
         {
 
             if (att is null)
@@ -424,7 +423,7 @@ namespace PrepareFilesForProcessing
         /// raw file.
         /// </summary>
         static Job SaveAttWithGfi(string pdfFilename, string localAttachmentFolder, Attachment att, MailItem parentAtt,
-                    Folder currentFolder, MAPIFolder outlookDeleteFolder, PMSettings.ProcessingSettings settings)
+                    Folder currentFolder, MAPIFolder outlookDeleteFolder, ProcessingSettings settings)
         {
             if (att is null) return null;
 
@@ -837,7 +836,7 @@ namespace PrepareFilesForProcessing
         /// </summary>
         public static List<Job> SaveAttachmentsLocal(List<Attachment> selectedAttachments,
                 Folder currentFolder, MAPIFolder outlookDeleteFolder,
-                PMSettings.ProcessingSettings settings, bool isLicense, bool convertPDF)
+                ProcessingSettings settings, bool isLicense, bool convertPDF)
         {
             List<Job> jobs = new List<Job>();
 

@@ -11,7 +11,6 @@ using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Xml.Schema;
 using System.Security.Cryptography;
-using PMSettings = PrepareFilesForProcessing;
 using Microsoft.Win32;
 using Redemption;
 

@@ -7,7 +7,6 @@ using System.Xml;
 using System.Diagnostics;
 using Microsoft.Office.Interop.Outlook;
 using System.Windows.Forms;
-using PMSettings = PrepareFilesForProcessing;
 using static PrepareFilesForProcessing.InteractiveJobsProcessing;
 using System.Dynamic;
 using Microsoft.Win32;
