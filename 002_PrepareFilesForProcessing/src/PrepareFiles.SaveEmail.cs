@@ -97,7 +97,7 @@ namespace PrepareFilesForProcessing {
                 // any non-ARCHIVE conversion. The same condition guards job creation and the
                 // config file below.
                 if (conversionType == "ARCHIVE" && settings.ExportOption.Contains("PDF") || conversionType != "ARCHIVE") {
-                    logString = "\"" + ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject + "\";" + filenameFullDest + ": " + Properties.Resources.msgSavedLocal;
+                    logString = "\"" + email.Subject + "\";" + filenameFullDest + ": " + Properties.Resources.msgSavedLocal;
                     Utils.WriteLog(transactionId, true, logString, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                 }
 
@@ -140,7 +140,7 @@ namespace PrepareFilesForProcessing {
                     //still too long, return
                     if (pdfFilenameNew.Length >= MAX_PATH) {
                         string msg = Properties.Resources.pathTooLong;
-                        logString = "\"" + ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject + "\";" + pdfFilenameNew + ": " + msg;
+                        logString = "\"" + email.Subject + "\";" + pdfFilenameNew + ": " + msg;
                         Utils.WriteLog(transactionId, false, logString, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                         return null;
                     }
@@ -284,7 +284,7 @@ namespace PrepareFilesForProcessing {
                             }
                         }
                         catch {
-                            logString = "\"" + ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject + "\";" + filePath + ": " + Properties.Resources.savingAttMail + " - " + Properties.Resources.failed + ".";
+                            logString = "\"" + email.Subject + "\";" + filePath + ": " + Properties.Resources.savingAttMail + " - " + Properties.Resources.failed + ".";
                             Utils.WriteLog(transactionId, false, logString, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                         }
                     }
@@ -296,7 +296,7 @@ namespace PrepareFilesForProcessing {
                     if (conversionType == "ARCHIVE" && settings.ExportOption.Contains("PDF") || conversionType != "ARCHIVE") {
                         job = new Job(settings, xmlMetas);
                         job.TransactionId = transactionId;
-                        job.OriginalFilename = ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject;
+                        job.OriginalFilename = email.Subject;
                         job.FilePath = filePath;
                         job.FileExtension = settings.ExportExtension.Trim('.');
                         job.ResultPdfFilePath = pdfFile;
@@ -314,7 +314,7 @@ namespace PrepareFilesForProcessing {
                     string configFilename = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".CONFIG");
                     // The config file is named after the local message file and placed beside it,
                     // so batch processing can pair the two.
-                    WriteConfigFileForBachProcessing(transactionId, configFilename, mailId, conversionType, filePath, settings.ExportExtension.Trim('.'), pdfFile, overrideFilename, attFilePaths, ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject, false, settings, xmlMetas, xmlMeta);
+                    WriteConfigFileForBachProcessing(transactionId, configFilename, mailId, conversionType, filePath, settings.ExportExtension.Trim('.'), pdfFile, overrideFilename, attFilePaths, email.Subject, false, settings, xmlMetas, xmlMeta);
                 }
 
                 // This counter increases for every mail that reaches this point, including
@@ -384,7 +384,7 @@ namespace PrepareFilesForProcessing {
 
                                         if (exepath.Length > 0 && File.Exists(exepath))
                                         {
-                                            if (RunExternalExe(transactionId, exepath, ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject, settings, commandline) != 0)
+                                            if (RunExternalExe(transactionId, exepath, email.Subject, settings, commandline) != 0)
                                                 throw new Exception(Properties.Resources.errorCommandline);
                                         }
                                     }
@@ -417,7 +417,7 @@ namespace PrepareFilesForProcessing {
                         }
 
                         // In command-line mode this line is built but not written to the log.
-                        logString = "\"" + ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject + "\";" + filePath + ": " + Properties.Resources.msgSavedLocal;
+                        logString = "\"" + email.Subject + "\";" + filePath + ": " + Properties.Resources.msgSavedLocal;
 
                         if (!settings.UseCommandline)
                             Utils.WriteLog(transactionId, true, logString, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
@@ -433,7 +433,7 @@ namespace PrepareFilesForProcessing {
             }
             catch (Exception ex) {
                 string msg = Properties.Resources.msgSaving;
-                logString = "\"" + ((Microsoft.Office.Interop.Outlook._MailItem)email).Subject + "\";" + filePath + msg + " - " + ex.Message + ".";
+                logString = "\"" + email.Subject + "\";" + filePath + msg + " - " + ex.Message + ".";
                 Utils.WriteLog(transactionId, false, logString, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                 return null;
             }
