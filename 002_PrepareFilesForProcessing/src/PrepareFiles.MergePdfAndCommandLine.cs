@@ -42,7 +42,7 @@ namespace PrepareFilesForProcessing
 
             Microsoft.Office.Interop.Outlook.MAPIFolder sentItems = null;
             try {
-                sentItems = ((Microsoft.Office.Interop.Outlook._Store)((Microsoft.Office.Interop.Outlook._Explorer)PrepareFiles.outlookApp.ActiveExplorer()).CurrentFolder.Store).GetDefaultFolder(
+                sentItems = PrepareFiles.outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(
                           Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
             } catch {
             }
@@ -248,7 +248,7 @@ namespace PrepareFilesForProcessing
 			int transactionID = GetCurrentTransactionId();
 
 			try {
-				firstEmail = ((Microsoft.Office.Interop.Outlook.MailItem)(selectedEmails[0]));
+				firstEmail = selectedEmails[0];
 				if (firstEmail != null) originalFilename = firstEmail.Subject;
 
                 foreach (MailItem eMail in selectedEmails) {
@@ -359,12 +359,12 @@ namespace PrepareFilesForProcessing
 			int transactionID = GetCurrentTransactionId();
 
 			try {
-				firstAttachment = ((Microsoft.Office.Interop.Outlook.Attachment)(selectedAttachments[0]));
+				firstAttachment = selectedAttachments[0];
 				if (firstAttachment != null) {
 					originalFilename = firstAttachment.FileName;
 					// Attachment metadata and filename templates are resolved from the parent
 					// message of the first attachment.
-					firstAttachmentMe = (MailItem)((Attachment)(selectedAttachments[0])).Parent;
+					firstAttachmentMe = (MailItem)selectedAttachments[0].Parent;
 				}
 				foreach (Attachment att in selectedAttachments) {
 					string filePmf = SaveAttachmentForMergedPDF(transactionID, pdfMergedFile, att, msgBookmark, settings);
@@ -419,7 +419,7 @@ namespace PrepareFilesForProcessing
 
 			Microsoft.Office.Interop.Outlook.MAPIFolder sentItems = null;
 			try {
-				sentItems = ((Microsoft.Office.Interop.Outlook._Store)((Microsoft.Office.Interop.Outlook._Explorer)outlookApp.ActiveExplorer()).CurrentFolder.Store).GetDefaultFolder(
+				sentItems = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(
 						  Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
 			} catch {
 			}
@@ -442,7 +442,7 @@ namespace PrepareFilesForProcessing
 					if (from.Length == 0 && currentFolder != null && sentItems != null && currentFolder.EntryID == sentItems.EntryID) {
 						from = settings.CurrentFromAddress;
 						if (from.Length == 0) {
-							from = ((Microsoft.Office.Interop.Outlook._Explorer)outlookApp.ActiveExplorer()).Session.CurrentUser.Address;
+							from = outlookApp.ActiveExplorer().Session.CurrentUser.Address;
 						}
 					}
 				}
