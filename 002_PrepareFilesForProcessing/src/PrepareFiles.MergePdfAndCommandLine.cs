@@ -178,7 +178,7 @@ namespace PrepareFilesForProcessing
 
 
         private static string SaveEmailForMergedPDF(int transactionID, MailItem email, Bookmark msgBookmark, ProcessingSettings settings) {
-            string htmlFilename = "";
+            string savedMsgFile = "";
             string localEmailFn = System.IO.Path.GetTempFileName();
             string localMsgFn = System.IO.Path.ChangeExtension(localEmailFn, ".MSG");
 
@@ -200,7 +200,7 @@ namespace PrepareFilesForProcessing
                 // If logon or the conversion failed, msg is null and this throws. The failure is
                 // logged and an empty name is returned.
                 msg.SaveAs(localMsgFn, Microsoft.Office.Interop.Outlook.OlSaveAsType.olMSG);
-                htmlFilename = localMsgFn;
+                savedMsgFile = localMsgFn;
 
                 string logResult = "\"" + email.Subject + "\";" + localMsgFn + ": " + PrepareFilesForProcessing.Properties.Resources.msgSavedLocal;
                 Utils.WriteLog(transactionID, true, logResult, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
@@ -208,7 +208,7 @@ namespace PrepareFilesForProcessing
 
                 // create the bookmarks
                 try {
-                    msgBookmark.Children.Add(new Bookmark(email.Subject, htmlFilename, new List<Bookmark>()));
+                    msgBookmark.Children.Add(new Bookmark(email.Subject, savedMsgFile, new List<Bookmark>()));
                 } catch {
                 }
             } catch (System.Exception ex) {
@@ -225,7 +225,7 @@ namespace PrepareFilesForProcessing
                 } catch {
                 }
             }
-            return htmlFilename;
+            return savedMsgFile;
         }
 
 		/// <summary>
@@ -237,7 +237,7 @@ namespace PrepareFilesForProcessing
 		{
 			List<String> createdMsgFiles = new List<string>();
 			Job retVal = null;
-			string tempUploadFile = "";
+			string saveFolder = "";
 
 			bookMarkTree = new Bookmark("ROOT", "", new List<Bookmark>());
 			Bookmark msgBookmark = new Bookmark(Path.GetFileNameWithoutExtension(pdfMergedFile), "", new List<Bookmark>());
@@ -263,15 +263,15 @@ namespace PrepareFilesForProcessing
                 try {
 					// Background output is used only when the result is not emailed.
 					if (settings.BackgroundProcessing && !emailResult) {
-						tempUploadFile = settings.BackgroundProcessingFolder;
+						saveFolder = settings.BackgroundProcessingFolder;
 					}
 					else {
-						tempUploadFile = tempUploadsFolder;
+						saveFolder = tempUploadsFolder;
 					}
-					if (!Directory.Exists(tempUploadFile)) {
-						try { Directory.CreateDirectory(tempUploadFile); } catch { }
+					if (!Directory.Exists(saveFolder)) {
+						try { Directory.CreateDirectory(saveFolder); } catch { }
 					}
-					retVal = CreatePmtxFromFiles(transactionID, pdfMergedFile, overrideFilename, originalFilename, tempUploadFile, settings, emailResult, firstEmail, currentFolder, false, null);
+					retVal = CreatePmtxFromFiles(transactionID, pdfMergedFile, overrideFilename, originalFilename, saveFolder, settings, emailResult, firstEmail, currentFolder, false, null);
 				}
 				catch {
 				}
@@ -347,14 +347,14 @@ namespace PrepareFilesForProcessing
 		{
 			List<String> createdAttFiles = new List<string>();
 			Job retVal = null;
-			string tempUploadFile = "";
+			string saveFolder = "";
 
 			bookMarkTree = new Bookmark("ROOT", "", new List<Bookmark>());
 			Bookmark msgBookmark = new Bookmark(Path.GetFileNameWithoutExtension(pdfMergedFile), "", new List<Bookmark>());
 			bookMarkTree.Children.Add(msgBookmark);
 
 			Attachment firstAttachment = null;
-			MailItem firstAttachmentMe = null;
+			MailItem firstAttachmentParent = null;
 			String originalFilename = "";
 			int transactionID = GetCurrentTransactionId();
 
@@ -364,7 +364,7 @@ namespace PrepareFilesForProcessing
 					originalFilename = firstAttachment.FileName;
 					// Attachment metadata and filename templates are resolved from the parent
 					// message of the first attachment.
-					firstAttachmentMe = (MailItem)selectedAttachments[0].Parent;
+					firstAttachmentParent = (MailItem)selectedAttachments[0].Parent;
 				}
 				foreach (Attachment att in selectedAttachments) {
 					string filePmf = SaveAttachmentForMergedPDF(transactionID, pdfMergedFile, att, msgBookmark, settings);
@@ -375,15 +375,15 @@ namespace PrepareFilesForProcessing
 				}
 				try {
 					if (settings.BackgroundProcessing && !emailResult) {
-						tempUploadFile = settings.BackgroundProcessingFolder;
+						saveFolder = settings.BackgroundProcessingFolder;
 					}
 					else {
-						tempUploadFile = tempUploadsFolder;
+						saveFolder = tempUploadsFolder;
 					}
-					if (!Directory.Exists(tempUploadFile)) {
-						try { Directory.CreateDirectory(tempUploadFile); } catch { }
+					if (!Directory.Exists(saveFolder)) {
+						try { Directory.CreateDirectory(saveFolder); } catch { }
 					}
-                    retVal = CreatePmtxFromFiles(transactionID, pdfMergedFile, overrideFilename, originalFilename, tempUploadFile, settings, emailResult, firstAttachmentMe, currentFolder, true, firstAttachment);
+                    retVal = CreatePmtxFromFiles(transactionID, pdfMergedFile, overrideFilename, originalFilename, saveFolder, settings, emailResult, firstAttachmentParent, currentFolder, true, firstAttachment);
 				}
 				catch {
 				}
@@ -479,8 +479,8 @@ namespace PrepareFilesForProcessing
 							toFirst = pa.GetProperty(PR_SMTP_ADDRESS).ToString();
 							foreach (Recipient recip in recips) {
 								pa = recip.PropertyAccessor;
-								string search = pa.GetProperty(PR_SMTP_ADDRESS).ToString();
-								toAll += search + ";";
+								string smtpAddress = pa.GetProperty(PR_SMTP_ADDRESS).ToString();
+								toAll += smtpAddress + ";";
 							}
 							toAll = toAll.TrimEnd(new char[] { ';' });
 						}
