@@ -32,10 +32,10 @@ namespace PrepareFilesForProcessing
                                           Path.ChangeExtension(Path.GetFileName(attachmentPath),
                                                                 Path.GetExtension(att.FileName)));
 
-            string msgPath = "", mp = "", strMes = "", destinationPath = "", finalPath = "", metadataPath = "";
+            string msgPath = "", logMessage = "", attArchivePath = "", destinationPath = "", finalPath = "", metadataPath = "";
 
             int transactionId = GetCurrentTransactionId();
-            Metadata pdfData = new();
+            Metadata singleMeta = new();
             List<Metadata> metadataList = new();
             Job job = null;
 
@@ -87,9 +87,9 @@ namespace PrepareFilesForProcessing
 
                 if (settings.ExportOption.Contains("PDF"))
                 {
-                    mp = "\"" + att.FileName + "\";" + newPath + ": " +
+                    logMessage = "\"" + att.FileName + "\";" + newPath + ": " +
                           PrepareFilesForProcessing.Properties.Resources.attSavedLocal;
-                    Utils.WriteLog(transactionId, true, mp, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                    Utils.WriteLog(transactionId, true, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                 }
 
 
@@ -103,8 +103,8 @@ namespace PrepareFilesForProcessing
                     string fn = Utils.ReduceFilePath(settings.RootArchiveFolder, destinationPath);
                     if (fn.Length >= MAX_PATH)
                     {
-                        mp = "\"" + att.FileName + "\";" + fn + ": " + PrepareFilesForProcessing.Properties.Resources.pathTooLong;
-                        Utils.WriteLog(transactionId, false, mp, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                        logMessage = "\"" + att.FileName + "\";" + fn + ": " + PrepareFilesForProcessing.Properties.Resources.pathTooLong;
+                        Utils.WriteLog(transactionId, false, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                         return job;
                     }
                     destinationPath = fn;
@@ -146,36 +146,36 @@ namespace PrepareFilesForProcessing
                 // This is the archive name for the attachment kept in its own format. It is the
                 // final PDF path with the attachment's extension, so "X-1.PDF" becomes "X-1.docx"
                 // for a .docx attachment.
-                strMes = Path.ChangeExtension(destinationPath, Path.GetExtension(att.FileName));
+                attArchivePath = Path.ChangeExtension(destinationPath, Path.GetExtension(att.FileName));
 
-                pdfData = MetadataForMessage(null, parentAtt, currentFolder, settings);
+                singleMeta = MetadataForMessage(null, parentAtt, currentFolder, settings);
 
-                if (pdfData is not null)
+                if (singleMeta is not null)
                 {
                     // For MSG or EML output, the descriptive data describes the attachment in its
-                    // own format at strMes. For PDF output, it describes the PDF at
+                    // own format at attArchivePath. For PDF output, it describes the PDF at
                     // destinationPath.
                     if (settings.ExportExtension == "MSG" || settings.ExportExtension == "EML")
                     {
-                        pdfData.Extension.Value = "ATT";
-                        pdfData.FileType.Value = Path.GetExtension(att.FileName).Trim('.').ToUpper();
+                        singleMeta.Extension.Value = "ATT";
+                        singleMeta.FileType.Value = Path.GetExtension(att.FileName).Trim('.').ToUpper();
                     }
                     else
                     {
-                        pdfData.Extension.Value = "PDF";
-                        pdfData.FileType.Value = "PDF";
+                        singleMeta.Extension.Value = "PDF";
+                        singleMeta.FileType.Value = "PDF";
                     }
                     if (settings.ExportExtension == "MSG" || settings.ExportExtension == "EML")
                     {
-                        pdfData.Path.Value = strMes;
+                        singleMeta.Path.Value = attArchivePath;
                     }
                     else
                     {
-                        pdfData.Path.Value = destinationPath;
+                        singleMeta.Path.Value = destinationPath;
                     }
-                    pdfData.Counter.Value = settings.Counter.ToString();
-                    pdfData.Username.Value = Utils.FolderPathFromVariables("%USERNAME%");
-                    pdfData.FileName.Value = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(convertFilename, parentAtt, false, currentFolder, att, settings).Trim(), false, "_");
+                    singleMeta.Counter.Value = settings.Counter.ToString();
+                    singleMeta.Username.Value = Utils.FolderPathFromVariables("%USERNAME%");
+                    singleMeta.FileName.Value = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(convertFilename, parentAtt, false, currentFolder, att, settings).Trim(), false, "_");
                 }
 
                 // conversionType is never changed after this point, so the archive branch below is
@@ -188,20 +188,20 @@ namespace PrepareFilesForProcessing
                 }
                 if (settings.ExportOption.Contains("MSG") || settings.ExportOption.Contains("EML"))
                 {
-                    Metadata _pdfData = MetadataFromVariables(settings.MetadataVariables,
+                    Metadata archivedAttMeta = MetadataFromVariables(settings.MetadataVariables,
                               null, parentAtt, currentFolder, settings);
-                    if (_pdfData is not null)
+                    if (archivedAttMeta is not null)
                     {
                         if (settings.ExportExtension == "MSG" || settings.ExportExtension == "EML")
                         {
-                            _pdfData.Extension.Value = "ATTARCHIVED";
-                            _pdfData.FileType.Value = Path.GetExtension(att.FileName).Trim('.').ToUpper();
-                            _pdfData.Path.Value = strMes;
+                            archivedAttMeta.Extension.Value = "ATTARCHIVED";
+                            archivedAttMeta.FileType.Value = Path.GetExtension(att.FileName).Trim('.').ToUpper();
+                            archivedAttMeta.Path.Value = attArchivePath;
                         }
-                        _pdfData.Counter.Value = settings.Counter.ToString();
-                        _pdfData.Username.Value = Utils.FolderPathFromVariables("%USERNAME%");
-                        _pdfData.FileName.Value = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(convertFilename, parentAtt, false, currentFolder, att, settings).Trim(), false, "_");
-                        metadataList.Add(_pdfData);
+                        archivedAttMeta.Counter.Value = settings.Counter.ToString();
+                        archivedAttMeta.Username.Value = Utils.FolderPathFromVariables("%USERNAME%");
+                        archivedAttMeta.FileName.Value = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(convertFilename, parentAtt, false, currentFolder, att, settings).Trim(), false, "_");
+                        metadataList.Add(archivedAttMeta);
                     }
 
                     if (settings.ExportMetadata)
@@ -216,7 +216,7 @@ namespace PrepareFilesForProcessing
                             metadataPath = Path.Combine(Path.GetDirectoryName(destinationPath),
                                                         Path.GetFileNameWithoutExtension(destinationPath) +
                                                          "." + settings.MetadataType.ToUpper());
-                            if (File.Exists(metadataPath) || string.Equals(Path.GetExtension(strMes), "." + settings.MetadataType, StringComparison.OrdinalIgnoreCase))
+                            if (File.Exists(metadataPath) || string.Equals(Path.GetExtension(attArchivePath), "." + settings.MetadataType, StringComparison.OrdinalIgnoreCase))
                             {
                                 metadataPath = destinationPath + "." + settings.MetadataType.ToUpper();
                             }
@@ -281,7 +281,7 @@ namespace PrepareFilesForProcessing
 
                     WriteConfigFileForBachProcessing(transactionId, configFile, mailId, conversionType, msgPath,
                                     Path.GetExtension(att.FileName).Trim('.'),
-                                    destinationPath, overrideFilename, "", att.FileName, false, settings, metadataList, pdfData);
+                                    destinationPath, overrideFilename, "", att.FileName, false, settings, metadataList, singleMeta);
                 }
 
 
@@ -295,9 +295,9 @@ namespace PrepareFilesForProcessing
                     {
                         if (File.Exists(newPath))
                         {
-                            string destPath = Path.GetDirectoryName(strMes);
+                            string destPath = Path.GetDirectoryName(attArchivePath);
 
-                            string relativeFolderPath = Path.GetDirectoryName(strMes).Replace(settings.RootArchiveFolder, "").TrimStart('\\', '/');
+                            string relativeFolderPath = Path.GetDirectoryName(attArchivePath).Replace(settings.RootArchiveFolder, "").TrimStart('\\', '/');
 
                             if (!Directory.Exists(destPath))
                             {
@@ -313,7 +313,7 @@ namespace PrepareFilesForProcessing
                                     string exe = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(settings.ProcessExe));
                                     if (File.Exists(exe) && Path.GetExtension(exe).ToLower() == ".exe")
                                     {
-                                        string parameters = ReplaceCommandlineParams(settings.Commandline, newPath, pdfData.FileType.Value, true, parentAtt, currentFolder, settings);
+                                        string parameters = ReplaceCommandlineParams(settings.Commandline, newPath, singleMeta.FileType.Value, true, parentAtt, currentFolder, settings);
 
                                         if (exe.Length > 0 && File.Exists(exe))
                                         {
@@ -347,10 +347,10 @@ namespace PrepareFilesForProcessing
                                 if (!settings.UseCommandline)
                                 {
                                     // Without the command line option, the local copy is moved
-                                    // into the archive under strMes. Any error here, including a
+                                    // into the archive under attArchivePath. Any error here, including a
                                     // file that already exists, is swallowed, and the success
                                     // message below is still logged.
-                                    File.Move(newPath, strMes);
+                                    File.Move(newPath, attArchivePath);
                                 }
                             }
                             catch
@@ -359,13 +359,13 @@ namespace PrepareFilesForProcessing
                             }
                         }
 
-                        mp = "\"" + att.FileName + "\";" + strMes + ": " + PrepareFilesForProcessing.Properties.Resources.msgSavedLocal;
+                        logMessage = "\"" + att.FileName + "\";" + attArchivePath + ": " + PrepareFilesForProcessing.Properties.Resources.msgSavedLocal;
 
                         // In command-line mode the success line is not written here; logging is
                         // left to RunExternalExe.
                         if (!settings.UseCommandline)
                         {
-                            Utils.WriteLog(transactionId, true, mp, settings.DestinationLogFolder,settings.DestinationLogFilename, settings.CreateLog);
+                            Utils.WriteLog(transactionId, true, logMessage, settings.DestinationLogFolder,settings.DestinationLogFilename, settings.CreateLog);
                         }
                     }
                 }
@@ -374,9 +374,9 @@ namespace PrepareFilesForProcessing
             }
             catch (System.Exception err)
             {
-                mp = "\"" + att.FileName + "\";" + msgPath + ": " + PrepareFilesForProcessing.Properties.Resources.attSaving + " - " + err.Message + ".";
+                logMessage = "\"" + att.FileName + "\";" + msgPath + ": " + PrepareFilesForProcessing.Properties.Resources.attSaving + " - " + err.Message + ".";
 
-                Utils.WriteLog(transactionId, false, mp, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                Utils.WriteLog(transactionId, false, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                 return null;
             }
             finally
@@ -445,10 +445,10 @@ namespace PrepareFilesForProcessing
 
             string gfiFile = Path.Combine(settingsFolderPath, "Profiles", settings.SelectedGfiProfile + ".gfi");
 
-            string msgPath = "", mp = "", strMes = "", destinationPath = "", finalPath = "", metadataPath = "";
+            string msgPath = "", logMessage = "", attArchivePath = "", destinationPath = "", finalPath = "", metadataPath = "";
 
             int transactionId = GetCurrentTransactionId();
-            Metadata pdfData = new();
+            Metadata singleMeta = new();
             List<Metadata> metadataList = new();
             Job job = null;
 
@@ -502,9 +502,9 @@ namespace PrepareFilesForProcessing
 
                 if (settings.ExportOption.Contains("PDF"))
                 {
-                    mp = "\"" + att.FileName + "\";" + newPath + ": " +
+                    logMessage = "\"" + att.FileName + "\";" + newPath + ": " +
                           PrepareFilesForProcessing.Properties.Resources.attSavedLocal;
-                    Utils.WriteLog(transactionId, true, mp, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                    Utils.WriteLog(transactionId, true, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                 }
 
 
@@ -515,8 +515,8 @@ namespace PrepareFilesForProcessing
                     string fn = Utils.ReduceFilePath(settings.RootArchiveFolder, destinationPath);
                     if (fn.Length >= MAX_PATH)
                     {
-                        mp = "\"" + att.FileName + "\";" + fn + ": " + PrepareFilesForProcessing.Properties.Resources.pathTooLong;
-                        Utils.WriteLog(transactionId, false, mp, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                        logMessage = "\"" + att.FileName + "\";" + fn + ": " + PrepareFilesForProcessing.Properties.Resources.pathTooLong;
+                        Utils.WriteLog(transactionId, false, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                         return job;
                     }
                     destinationPath = fn;
@@ -548,7 +548,7 @@ namespace PrepareFilesForProcessing
                 }
 
                 destinationPath = finalPath;
-                strMes = Path.ChangeExtension(destinationPath, Path.GetExtension(att.FileName));
+                attArchivePath = Path.ChangeExtension(destinationPath, Path.GetExtension(att.FileName));
 
                 // The ZIP is built for every option other than a plain MSG or EML. Inside it, the
                 // attachment keeps its own name with invalid characters replaced. If the
@@ -560,31 +560,31 @@ namespace PrepareFilesForProcessing
                 }
                 
 
-                pdfData = MetadataForMessage(null, parentAtt, currentFolder, settings);
+                singleMeta = MetadataForMessage(null, parentAtt, currentFolder, settings);
 
-                if (pdfData is not null)
+                if (singleMeta is not null)
                 {
                     if (settings.ExportExtension == "MSG" || settings.ExportExtension == "EML")
                     {
-                        pdfData.Extension.Value = "ATT";
-                        pdfData.FileType.Value = Path.GetExtension(att.FileName).Trim('.').ToUpper();
+                        singleMeta.Extension.Value = "ATT";
+                        singleMeta.FileType.Value = Path.GetExtension(att.FileName).Trim('.').ToUpper();
                     }
                     else
                     {
-                        pdfData.Extension.Value = "PDF";
-                        pdfData.FileType.Value = "PDF";
+                        singleMeta.Extension.Value = "PDF";
+                        singleMeta.FileType.Value = "PDF";
                     }
                     if (settings.ExportExtension == "MSG" || settings.ExportExtension == "EML")
                     {
-                        pdfData.Path.Value = strMes;
+                        singleMeta.Path.Value = attArchivePath;
                     }
                     else
                     {
-                        pdfData.Path.Value = destinationPath;
+                        singleMeta.Path.Value = destinationPath;
                     }
-                    pdfData.Counter.Value = settings.Counter.ToString();
-                    pdfData.Username.Value = Utils.FolderPathFromVariables("%USERNAME%");
-                    pdfData.FileName.Value = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(convertFilename, parentAtt, false, currentFolder, att, settings).Trim(), false, "_");
+                    singleMeta.Counter.Value = settings.Counter.ToString();
+                    singleMeta.Username.Value = Utils.FolderPathFromVariables("%USERNAME%");
+                    singleMeta.FileName.Value = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(convertFilename, parentAtt, false, currentFolder, att, settings).Trim(), false, "_");
 
                 }
 
@@ -596,20 +596,20 @@ namespace PrepareFilesForProcessing
                 }
                 if (settings.ExportOption.Contains("MSG") || settings.ExportOption.Contains("EML"))
                 {
-                    Metadata _pdfData = MetadataFromVariables(settings.MetadataVariables,
+                    Metadata archivedAttMeta = MetadataFromVariables(settings.MetadataVariables,
                               null, parentAtt, currentFolder, settings);
-                    if (_pdfData is not null)
+                    if (archivedAttMeta is not null)
                     {
                         if (settings.ExportExtension == "MSG" || settings.ExportExtension == "EML")
                         {
-                            _pdfData.Extension.Value = "ATTARCHIVED";
-                            _pdfData.FileType.Value = Path.GetExtension(att.FileName).Trim('.').ToUpper();
-                            _pdfData.Path.Value = strMes;
+                            archivedAttMeta.Extension.Value = "ATTARCHIVED";
+                            archivedAttMeta.FileType.Value = Path.GetExtension(att.FileName).Trim('.').ToUpper();
+                            archivedAttMeta.Path.Value = attArchivePath;
                         }
-                        _pdfData.Counter.Value = settings.Counter.ToString();
-                        _pdfData.Username.Value = Utils.FolderPathFromVariables("%USERNAME%");
-                        _pdfData.FileName.Value = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(convertFilename, parentAtt, false, currentFolder, att, settings).Trim(), false, "_");
-                        metadataList.Add(_pdfData);
+                        archivedAttMeta.Counter.Value = settings.Counter.ToString();
+                        archivedAttMeta.Username.Value = Utils.FolderPathFromVariables("%USERNAME%");
+                        archivedAttMeta.FileName.Value = Utils.ReplaceInvalidChars(Utils.FilenameFromVariables(convertFilename, parentAtt, false, currentFolder, att, settings).Trim(), false, "_");
+                        metadataList.Add(archivedAttMeta);
                     }
 
                     if (settings.ExportMetadata)
@@ -619,7 +619,7 @@ namespace PrepareFilesForProcessing
                             metadataPath = Path.Combine(Path.GetDirectoryName(destinationPath),
                                                         Path.GetFileNameWithoutExtension(destinationPath) +
                                                          "." + settings.MetadataType.ToUpper());
-                            if (File.Exists(metadataPath) || string.Equals(Path.GetExtension(strMes), "." + settings.MetadataType, StringComparison.OrdinalIgnoreCase))
+                            if (File.Exists(metadataPath) || string.Equals(Path.GetExtension(attArchivePath), "." + settings.MetadataType, StringComparison.OrdinalIgnoreCase))
                             {
                                 metadataPath = destinationPath + "." + settings.MetadataType.ToUpper();
                             }
@@ -691,7 +691,7 @@ namespace PrepareFilesForProcessing
                    
                     WriteConfigFileForBachProcessing(transactionId, configFile, mailId, conversionType, zipPath,
                               Path.GetExtension(att.FileName).Trim('.'),
-                              destinationPath, overrideFilename, "", att.FileName, false, settings, metadataList, pdfData);
+                              destinationPath, overrideFilename, "", att.FileName, false, settings, metadataList, singleMeta);
                 }
 
 
@@ -703,9 +703,9 @@ namespace PrepareFilesForProcessing
                     {
                         if (File.Exists(newPath))
                         {
-                            string destPath = Path.GetDirectoryName(strMes);
+                            string destPath = Path.GetDirectoryName(attArchivePath);
 
-                            string relativeFolderPath = Path.GetDirectoryName(strMes).Replace(settings.RootArchiveFolder, "").TrimStart('\\', '/');
+                            string relativeFolderPath = Path.GetDirectoryName(attArchivePath).Replace(settings.RootArchiveFolder, "").TrimStart('\\', '/');
 
                             if (!Directory.Exists(destPath))
                             {
@@ -719,7 +719,7 @@ namespace PrepareFilesForProcessing
                                     string exe = Environment.ExpandEnvironmentVariables(Utils.FolderPathFromVariables(settings.ProcessExe));
                                     if (File.Exists(exe) && Path.GetExtension(exe).ToLower() == ".exe")
                                     {
-                                        string parameters = ReplaceCommandlineParams(settings.Commandline, newPath, pdfData.FileType.Value, true, parentAtt, currentFolder, settings);
+                                        string parameters = ReplaceCommandlineParams(settings.Commandline, newPath, singleMeta.FileType.Value, true, parentAtt, currentFolder, settings);
 
                                         if (exe.Length > 0 && File.Exists(exe))
                                         {
@@ -747,7 +747,7 @@ namespace PrepareFilesForProcessing
 
                                 if (!settings.UseCommandline)
                                 {
-                                    File.Move(newPath, strMes);
+                                    File.Move(newPath, attArchivePath);
                                 }
                             }
                             catch
@@ -756,11 +756,11 @@ namespace PrepareFilesForProcessing
                             }
                         }
 
-                        mp = "\"" + att.FileName + "\";" + strMes + ": " + PrepareFilesForProcessing.Properties.Resources.msgSavedLocal;
+                        logMessage = "\"" + att.FileName + "\";" + attArchivePath + ": " + PrepareFilesForProcessing.Properties.Resources.msgSavedLocal;
 
                         if (!settings.UseCommandline)
                         {
-                            Utils.WriteLog(transactionId, true, mp, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                            Utils.WriteLog(transactionId, true, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                         }
                     }
                 }
@@ -769,9 +769,9 @@ namespace PrepareFilesForProcessing
             }
             catch (System.Exception err)
             {
-                mp = "\"" + att.FileName + "\";" + msgPath + ": " + PrepareFilesForProcessing.Properties.Resources.attSaving + " - " + err.Message + ".";
+                logMessage = "\"" + att.FileName + "\";" + msgPath + ": " + PrepareFilesForProcessing.Properties.Resources.attSaving + " - " + err.Message + ".";
 
-                Utils.WriteLog(transactionId, false, mp, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
+                Utils.WriteLog(transactionId, false, logMessage, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
                 return null;
             }
             finally
