@@ -49,7 +49,7 @@ namespace PrepareFilesForProcessing
             string emailZipFilename = Path.Combine(localEmailFolder, Path.ChangeExtension(Path.GetFileNameWithoutExtension(localEmail), ".ZIP"));
             string configFilename = Path.Combine(settingsFolderPath, "Profiles", settings.SelectedGfiProfile + ".gfi");
             string msgfilename = "";
-            string pdffilename = "";
+            string targetPdfFile = "";
             string logMessage = "";
             string metadataFilename = "";
             int transactionId = GetCurrentTransactionId();
@@ -136,18 +136,18 @@ namespace PrepareFilesForProcessing
                     {
                         savedFolder = Path.Combine(localEmailFolder, folderVar);
                     }
-                    pdffilename = Path.Combine(Path.Combine(settings.RootArchiveFolder, folderVar), filename + ".PDF");
+                    targetPdfFile = Path.Combine(Path.Combine(settings.RootArchiveFolder, folderVar), filename + ".PDF");
                 }
                 else
                 {
-                    pdffilename = pdfFilename;
+                    targetPdfFile = pdfFilename;
                 }
 
                 // Paths at or over MAX_PATH are shortened once. If they are still too long, the
                 // message is logged and skipped with a null job. The finally block still runs.
-                if (pdffilename.Length >= MAX_PATH)
+                if (targetPdfFile.Length >= MAX_PATH)
                 {
-                    string reducedPath = Utils.ReduceFilePath(settings.RootArchiveFolder, pdffilename);
+                    string reducedPath = Utils.ReduceFilePath(settings.RootArchiveFolder, targetPdfFile);
                     if (reducedPath.Length >= MAX_PATH)
                     {
                         logMessage = "\"" + email.Subject + "\";" + reducedPath + ": " + Properties.Resources.pathTooLong;
@@ -156,10 +156,10 @@ namespace PrepareFilesForProcessing
                     }
                     else
                     {
-                        pdffilename = reducedPath;
-                        if (!Directory.Exists(Path.GetDirectoryName(pdffilename)))
+                        targetPdfFile = reducedPath;
+                        if (!Directory.Exists(Path.GetDirectoryName(targetPdfFile)))
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(pdffilename));
+                            Directory.CreateDirectory(Path.GetDirectoryName(targetPdfFile));
                         }
                     }
                 }
@@ -170,10 +170,10 @@ namespace PrepareFilesForProcessing
                 {
                     // An empty subject falls back to the PDF file name. Invalid characters become
                     // underscores.
-                    string emailName = Utils.ReplaceInvalidChars(email.Subject != null && email.Subject.Length > 0 ? email.Subject : Path.GetFileName(pdffilename), false, "_") + "." + settings.ExportExtension;
-                    CreateZip(emailZipFilename, configFilename, localMSGEmail, emailName, email, currentFolder, settings, pdffilename);
+                    string emailName = Utils.ReplaceInvalidChars(email.Subject != null && email.Subject.Length > 0 ? email.Subject : Path.GetFileName(targetPdfFile), false, "_") + "." + settings.ExportExtension;
+                    CreateZip(emailZipFilename, configFilename, localMSGEmail, emailName, email, currentFolder, settings, targetPdfFile);
                 }
-                pdfFilename = pdffilename;
+                pdfFilename = targetPdfFile;
 
                 // Unless overriding is on, a free name is found by appending -1, -2, and so on.
                 // Only files present at this moment are checked. For example, Report.PDF becomes
@@ -181,9 +181,9 @@ namespace PrepareFilesForProcessing
                 if (!overrideFilename)
                 {
                     // check if the file name already exists in the archiving folder
-                    if (Directory.Exists(Path.GetDirectoryName(pdffilename)))
+                    if (Directory.Exists(Path.GetDirectoryName(targetPdfFile)))
                     {
-                        var existingFiles = Directory.GetFiles(Path.GetDirectoryName(pdffilename), "*.*");
+                        var existingFiles = Directory.GetFiles(Path.GetDirectoryName(targetPdfFile), "*.*");
                         if (existingFiles.Length > 0)
                         {
                             if (!Utils.CheckName(pdfFilename, existingFiles))
@@ -191,7 +191,7 @@ namespace PrepareFilesForProcessing
                                 Int32 index = 1;
                                 while (true)
                                 {
-                                    pdfFilename = Path.Combine(Path.GetDirectoryName(pdffilename), Path.GetFileNameWithoutExtension(pdffilename) + "-" + index.ToString() + ".PDF");
+                                    pdfFilename = Path.Combine(Path.GetDirectoryName(targetPdfFile), Path.GetFileNameWithoutExtension(targetPdfFile) + "-" + index.ToString() + ".PDF");
                                     if (Utils.CheckName(pdfFilename, existingFiles))
                                     {
                                         break;
@@ -203,7 +203,7 @@ namespace PrepareFilesForProcessing
                     }
                 }
                 // The unique name is copied back so every later step uses the de-duplicated path.
-                pdffilename = pdfFilename;
+                targetPdfFile = pdfFilename;
 
                 string attachmentPaths = "";
                 string longEntryId = email.EntryID;
@@ -286,7 +286,7 @@ namespace PrepareFilesForProcessing
                     attachmentFolder = Path.Combine(savedFolder, Path.GetFileNameWithoutExtension(msgfilename));
                     // Attachments are extracted to a folder named after the MSG stem under
                     // savedFolder. pdfAttFolder is the matching folder beside the final PDF.
-                    string pdfAttFolder = Path.Combine(Path.GetDirectoryName(pdffilename), Path.GetFileNameWithoutExtension(pdffilename));
+                    string pdfAttFolder = Path.Combine(Path.GetDirectoryName(targetPdfFile), Path.GetFileNameWithoutExtension(targetPdfFile));
                     if (settings.ExtractAttachments)
                     {
                         try
@@ -340,7 +340,7 @@ namespace PrepareFilesForProcessing
                         job.OriginalFilename = email.Subject;
                         job.FilePath = emailZipFilename;
                         job.FileExtension = settings.ExportExtension.Trim(new char[] { '.' });
-                        job.ResultPdfFilePath = pdffilename;
+                        job.ResultPdfFilePath = targetPdfFile;
                         job.Override = overrideFilename;
                         job.ConversionType = conversionType;
                         job.AttachmentPaths = attachmentPaths;
@@ -354,7 +354,7 @@ namespace PrepareFilesForProcessing
                 {
                     //-- commandline --
                     string fileConfig = Path.Combine(Path.GetDirectoryName(localMSGEmail), Path.GetFileNameWithoutExtension(localMSGEmail) + ".CONFIG");
-                    WriteConfigFileForBachProcessing(transactionId, fileConfig, longEntryId, conversionType, emailZipFilename, settings.ExportExtension.Trim(new char[] { '.' }), pdffilename, overrideFilename, attachmentPaths, email.Subject,
+                    WriteConfigFileForBachProcessing(transactionId, fileConfig, longEntryId, conversionType, emailZipFilename, settings.ExportExtension.Trim(new char[] { '.' }), targetPdfFile, overrideFilename, attachmentPaths, email.Subject,
                                                         false, settings, privateMetas, singleMeta);
                 }
 
@@ -370,14 +370,14 @@ namespace PrepareFilesForProcessing
                         {
                             // The final MSG or EML takes the unique PDF path with its extension
                             // swapped, so both share the same name.
-                            msgfilename = Path.ChangeExtension(pdffilename, "." + settings.ExportExtension);
+                            msgfilename = Path.ChangeExtension(targetPdfFile, "." + settings.ExportExtension);
 
                             // move it to archiving folders if exists
                             string pathPart = Path.GetDirectoryName(msgfilename);
                             // This is the archive subfolder relative to RootArchiveFolder. It is
                             // used to cut the temp prefix out of each attachment path so the path
                             // can be rebuilt under the final location.
-                            string pathName = Path.GetDirectoryName(pdffilename).Replace(settings.RootArchiveFolder, "").TrimStart(new char[] { '\\', '/' });
+                            string pathName = Path.GetDirectoryName(targetPdfFile).Replace(settings.RootArchiveFolder, "").TrimStart(new char[] { '\\', '/' });
                             if (!Directory.Exists(pathPart))
                             {
                                 Directory.CreateDirectory(pathPart);
@@ -437,10 +437,10 @@ namespace PrepareFilesForProcessing
                                         // The metadata file is named after the PDF stem. If that
                                         // file already exists, the full PDF name plus the type is
                                         // used instead, for example Report.PDF.XML.
-                                        metadataFilename = Path.Combine(Path.GetDirectoryName(pdffilename), Path.GetFileNameWithoutExtension(pdffilename) + "." + settings.MetadataType.ToUpper());
+                                        metadataFilename = Path.Combine(Path.GetDirectoryName(targetPdfFile), Path.GetFileNameWithoutExtension(targetPdfFile) + "." + settings.MetadataType.ToUpper());
                                         if (File.Exists(metadataFilename))
                                         {
-                                            metadataFilename = pdffilename + "." + settings.MetadataType.ToUpper();
+                                            metadataFilename = targetPdfFile + "." + settings.MetadataType.ToUpper();
                                         }
                                         // CSV goes through the Excel exporter with its flag set to
                                         // true. Any other type writes no file.
@@ -594,7 +594,7 @@ namespace PrepareFilesForProcessing
         /// </summary>
         public static List<Job> SaveEmailsLocal(List<MailItem> selectedEmails, Folder currentFolder, MAPIFolder outlookDeleteFolder, ProcessingSettings settings, string conversionType, bool isLicense, bool convertPDF, bool emailResult)
         {
-            List<Job> jobIds = new List<Job>();
+            List<Job> jobs = new List<Job>();
             string pdffilename = "";
             string saveFolder = "";
             MAPIFolder sentItemsFolder = null;
@@ -643,7 +643,7 @@ namespace PrepareFilesForProcessing
                 }
                 catch
                 {
-                    return jobIds;
+                    return jobs;
                 }
             }
 
@@ -666,22 +666,22 @@ namespace PrepareFilesForProcessing
                         }
                     }
 
-                    Job id = null;
+                    Job job = null;
 
                     // The GFI path is used only when a profile other than the "none" entry is
                     // selected.
                     if (settings.SelectedGfiProfile == Properties.Resources.none)
                     {
-                        id = SaveEmail(pdffilename, saveFolder, mailItem, currentFolder, outlookDeleteFolder, settings, conversionType, emailResult);
+                        job = SaveEmail(pdffilename, saveFolder, mailItem, currentFolder, outlookDeleteFolder, settings, conversionType, emailResult);
                     }
                     else
                     {
-                        id = SaveEmailWithGfi(pdffilename, saveFolder, mailItem, currentFolder, outlookDeleteFolder, settings, conversionType, emailResult);
+                        job = SaveEmailWithGfi(pdffilename, saveFolder, mailItem, currentFolder, outlookDeleteFolder, settings, conversionType, emailResult);
                     }
 
-                    if (id != null)
+                    if (job != null)
                     {
-                        jobIds.Add(id);
+                        jobs.Add(job);
                     }
 
                     if (!isLicense)
@@ -709,7 +709,7 @@ namespace PrepareFilesForProcessing
                 catch { }
             }
 
-            return jobIds;
+            return jobs;
         }
     }
 }
