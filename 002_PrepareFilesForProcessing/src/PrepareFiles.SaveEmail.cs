@@ -328,14 +328,14 @@ namespace PrepareFilesForProcessing {
                             // The final message path is the de-duplicated target with the export
                             // extension in place of .PDF.
                             filePath = Path.ChangeExtension(pdfFile, "." + settings.ExportExtension);
-                            string dirPdfUploadedFile = Path.GetDirectoryName(filePath);
+                            string messageArchiveFolder = Path.GetDirectoryName(filePath);
                             // This relative folder under RootArchiveFolder is stripped from
                             // attachment paths so each attachment lands under a folder named after
                             // the final message.
                             string path = Path.GetDirectoryName(pdfFile).Replace(settings.RootArchiveFolder, "").TrimStart('\\', '/');
 
-                            if (!Directory.Exists(dirPdfUploadedFile))
-                                Directory.CreateDirectory(dirPdfUploadedFile);
+                            if (!Directory.Exists(messageArchiveFolder))
+                                Directory.CreateDirectory(messageArchiveFolder);
 
                             if (Directory.Exists(subFolder)) {
                                 var files = Directory.GetFiles(subFolder, "*.*", System.IO.SearchOption.AllDirectories);
