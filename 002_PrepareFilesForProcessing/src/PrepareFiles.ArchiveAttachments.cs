@@ -35,7 +35,7 @@ namespace PrepareFilesForProcessing
             string msgPath = "", logMessage = "", attArchivePath = "", destinationPath = "", finalPath = "", metadataPath = "";
 
             int transactionId = GetCurrentTransactionId();
-            Metadata singleMeta = new();
+            Metadata singleMeta;
             List<Metadata> metadataList = new();
             Job job = null;
 
@@ -448,7 +448,7 @@ namespace PrepareFilesForProcessing
             string msgPath = "", logMessage = "", attArchivePath = "", destinationPath = "", finalPath = "", metadataPath = "";
 
             int transactionId = GetCurrentTransactionId();
-            Metadata singleMeta = new();
+            Metadata singleMeta;
             List<Metadata> metadataList = new();
             Job job = null;
 

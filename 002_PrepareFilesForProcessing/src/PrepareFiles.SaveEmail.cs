@@ -170,11 +170,9 @@ namespace PrepareFilesForProcessing {
 
                 string mailId = email.EntryID;
 
-                Metadata xmlMeta = new Metadata();
-
-                // The Metadata created above is replaced here and may come back null; the
-                // command-line step then takes the file type from the export extension.
-                xmlMeta = MetadataForMessage(null, email, currentFolder, settings);
+                // MetadataForMessage may return null; the command-line step then takes the file
+                // type from the export extension.
+                Metadata xmlMeta = MetadataForMessage(null, email, currentFolder, settings);
                 if (xmlMeta != null) {
                     if (settings.ExportExtension == "MSG") {
                         xmlMeta.Extension.Value = "MSG";

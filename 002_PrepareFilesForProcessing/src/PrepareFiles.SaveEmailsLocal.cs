@@ -209,10 +209,9 @@ namespace PrepareFilesForProcessing
                 string longEntryId = email.EntryID;
 
                 // in all cases
-                Metadata singleMeta = new Metadata();
                 // singleMeta is built in every mode and passed to the batch config. Its Path is
                 // only set when exporting plain MSG or EML.
-                singleMeta = MetadataForMessage(null, email, currentFolder, settings);
+                Metadata singleMeta = MetadataForMessage(null, email, currentFolder, settings);
                 if (singleMeta != null)
                 {
                     if (settings.ExportExtension == "MSG")
