@@ -153,8 +153,7 @@ namespace PrepareFilesForProcessing
 					oneJob.SendByEmail = emailResult;
 					oneJob.IsAttachment = isAttachment;
 					oneJob.att = att;
-                    Guid uniqueID = Guid.NewGuid();
-					oneJob.InternalGuid = uniqueID.ToString();
+					oneJob.InternalGuid = Guid.NewGuid().ToString();
 				}
 			}
 			catch {

@@ -303,8 +303,7 @@ namespace PrepareFilesForProcessing {
                         job.AttachmentPaths = attFilePaths;
                         job.MailId = mailId;
 
-                        Guid uniqueId = Guid.NewGuid();
-                        job.InternalGuid = uniqueId.ToString();
+                        job.InternalGuid = Guid.NewGuid().ToString();
                     }
                 }
 

@@ -344,8 +344,7 @@ namespace PrepareFilesForProcessing
                         job.ConversionType = conversionType;
                         job.AttachmentPaths = attachmentPaths;
                         job.MailId = longEntryId;
-                        Guid guid = System.Guid.NewGuid();
-                        job.InternalGuid = guid.ToString();
+                        job.InternalGuid = Guid.NewGuid().ToString();
                     }
                 }
 
