@@ -947,7 +947,6 @@ namespace PrepareFilesForProcessing
                         idx++;
                     }
                 }
-                filename = unique;
             }
 
             return unique;
