@@ -7,7 +7,6 @@ using System.Xml;
 using System.Diagnostics;
 using Microsoft.Office.Interop.Outlook;
 using System.Windows.Forms;
-using PMSettings = PrepareFilesForProcessing;
 using static PrepareFilesForProcessing.InteractiveJobsProcessing;
 using System.Dynamic;
 using Microsoft.Win32;
@@ -43,7 +42,7 @@ namespace PrepareFilesForProcessing
 
             Microsoft.Office.Interop.Outlook.MAPIFolder sentItems = null;
             try {
-                sentItems = ((Microsoft.Office.Interop.Outlook._Store)((Microsoft.Office.Interop.Outlook._Explorer)PrepareFiles.outlookApp.ActiveExplorer()).CurrentFolder.Store).GetDefaultFolder(
+                sentItems = PrepareFiles.outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(
                           Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
             } catch {
             }
@@ -154,8 +153,7 @@ namespace PrepareFilesForProcessing
 					oneJob.SendByEmail = emailResult;
 					oneJob.IsAttachment = isAttachment;
 					oneJob.att = att;
-                    Guid uniqueID = Guid.NewGuid();
-					oneJob.InternalGuid = uniqueID.ToString();
+					oneJob.InternalGuid = Guid.NewGuid().ToString();
 				}
 			}
 			catch {
@@ -179,7 +177,7 @@ namespace PrepareFilesForProcessing
 
 
         private static string SaveEmailForMergedPDF(int transactionID, MailItem email, Bookmark msgBookmark, ProcessingSettings settings) {
-            string htmlFilename = "";
+            string savedMsgFile = "";
             string localEmailFn = System.IO.Path.GetTempFileName();
             string localMsgFn = System.IO.Path.ChangeExtension(localEmailFn, ".MSG");
 
@@ -201,7 +199,7 @@ namespace PrepareFilesForProcessing
                 // If logon or the conversion failed, msg is null and this throws. The failure is
                 // logged and an empty name is returned.
                 msg.SaveAs(localMsgFn, Microsoft.Office.Interop.Outlook.OlSaveAsType.olMSG);
-                htmlFilename = localMsgFn;
+                savedMsgFile = localMsgFn;
 
                 string logResult = "\"" + email.Subject + "\";" + localMsgFn + ": " + PrepareFilesForProcessing.Properties.Resources.msgSavedLocal;
                 Utils.WriteLog(transactionID, true, logResult, settings.DestinationLogFolder, settings.DestinationLogFilename, settings.CreateLog);
@@ -209,7 +207,7 @@ namespace PrepareFilesForProcessing
 
                 // create the bookmarks
                 try {
-                    msgBookmark.Children.Add(new Bookmark(email.Subject, htmlFilename, new List<Bookmark>()));
+                    msgBookmark.Children.Add(new Bookmark(email.Subject, savedMsgFile, new List<Bookmark>()));
                 } catch {
                 }
             } catch (System.Exception ex) {
@@ -226,7 +224,7 @@ namespace PrepareFilesForProcessing
                 } catch {
                 }
             }
-            return htmlFilename;
+            return savedMsgFile;
         }
 
 		/// <summary>
@@ -238,7 +236,7 @@ namespace PrepareFilesForProcessing
 		{
 			List<String> createdMsgFiles = new List<string>();
 			Job retVal = null;
-			string tempUploadFile = "";
+			string saveFolder = "";
 
 			bookMarkTree = new Bookmark("ROOT", "", new List<Bookmark>());
 			Bookmark msgBookmark = new Bookmark(Path.GetFileNameWithoutExtension(pdfMergedFile), "", new List<Bookmark>());
@@ -249,7 +247,7 @@ namespace PrepareFilesForProcessing
 			int transactionID = GetCurrentTransactionId();
 
 			try {
-				firstEmail = ((Microsoft.Office.Interop.Outlook.MailItem)(selectedEmails[0]));
+				firstEmail = selectedEmails[0];
 				if (firstEmail != null) originalFilename = firstEmail.Subject;
 
                 foreach (MailItem eMail in selectedEmails) {
@@ -264,15 +262,15 @@ namespace PrepareFilesForProcessing
                 try {
 					// Background output is used only when the result is not emailed.
 					if (settings.BackgroundProcessing && !emailResult) {
-						tempUploadFile = settings.BackgroundProcessingFolder;
+						saveFolder = settings.BackgroundProcessingFolder;
 					}
 					else {
-						tempUploadFile = tempUploadsFolder;
+						saveFolder = tempUploadsFolder;
 					}
-					if (!Directory.Exists(tempUploadFile)) {
-						try { Directory.CreateDirectory(tempUploadFile); } catch { }
+					if (!Directory.Exists(saveFolder)) {
+						try { Directory.CreateDirectory(saveFolder); } catch { }
 					}
-					retVal = CreatePmtxFromFiles(transactionID, pdfMergedFile, overrideFilename, originalFilename, tempUploadFile, settings, emailResult, firstEmail, currentFolder, false, null);
+					retVal = CreatePmtxFromFiles(transactionID, pdfMergedFile, overrideFilename, originalFilename, saveFolder, settings, emailResult, firstEmail, currentFolder, false, null);
 				}
 				catch {
 				}
@@ -348,24 +346,24 @@ namespace PrepareFilesForProcessing
 		{
 			List<String> createdAttFiles = new List<string>();
 			Job retVal = null;
-			string tempUploadFile = "";
+			string saveFolder = "";
 
 			bookMarkTree = new Bookmark("ROOT", "", new List<Bookmark>());
 			Bookmark msgBookmark = new Bookmark(Path.GetFileNameWithoutExtension(pdfMergedFile), "", new List<Bookmark>());
 			bookMarkTree.Children.Add(msgBookmark);
 
 			Attachment firstAttachment = null;
-			MailItem firstAttachmentMe = null;
+			MailItem firstAttachmentParent = null;
 			String originalFilename = "";
 			int transactionID = GetCurrentTransactionId();
 
 			try {
-				firstAttachment = ((Microsoft.Office.Interop.Outlook.Attachment)(selectedAttachments[0]));
+				firstAttachment = selectedAttachments[0];
 				if (firstAttachment != null) {
 					originalFilename = firstAttachment.FileName;
 					// Attachment metadata and filename templates are resolved from the parent
 					// message of the first attachment.
-					firstAttachmentMe = (MailItem)((Attachment)(selectedAttachments[0])).Parent;
+					firstAttachmentParent = (MailItem)selectedAttachments[0].Parent;
 				}
 				foreach (Attachment att in selectedAttachments) {
 					string filePmf = SaveAttachmentForMergedPDF(transactionID, pdfMergedFile, att, msgBookmark, settings);
@@ -376,15 +374,15 @@ namespace PrepareFilesForProcessing
 				}
 				try {
 					if (settings.BackgroundProcessing && !emailResult) {
-						tempUploadFile = settings.BackgroundProcessingFolder;
+						saveFolder = settings.BackgroundProcessingFolder;
 					}
 					else {
-						tempUploadFile = tempUploadsFolder;
+						saveFolder = tempUploadsFolder;
 					}
-					if (!Directory.Exists(tempUploadFile)) {
-						try { Directory.CreateDirectory(tempUploadFile); } catch { }
+					if (!Directory.Exists(saveFolder)) {
+						try { Directory.CreateDirectory(saveFolder); } catch { }
 					}
-                    retVal = CreatePmtxFromFiles(transactionID, pdfMergedFile, overrideFilename, originalFilename, tempUploadFile, settings, emailResult, firstAttachmentMe, currentFolder, true, firstAttachment);
+                    retVal = CreatePmtxFromFiles(transactionID, pdfMergedFile, overrideFilename, originalFilename, saveFolder, settings, emailResult, firstAttachmentParent, currentFolder, true, firstAttachment);
 				}
 				catch {
 				}
@@ -420,7 +418,7 @@ namespace PrepareFilesForProcessing
 
 			Microsoft.Office.Interop.Outlook.MAPIFolder sentItems = null;
 			try {
-				sentItems = ((Microsoft.Office.Interop.Outlook._Store)((Microsoft.Office.Interop.Outlook._Explorer)outlookApp.ActiveExplorer()).CurrentFolder.Store).GetDefaultFolder(
+				sentItems = outlookApp.ActiveExplorer().CurrentFolder.Store.GetDefaultFolder(
 						  Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
 			} catch {
 			}
@@ -443,7 +441,7 @@ namespace PrepareFilesForProcessing
 					if (from.Length == 0 && currentFolder != null && sentItems != null && currentFolder.EntryID == sentItems.EntryID) {
 						from = settings.CurrentFromAddress;
 						if (from.Length == 0) {
-							from = ((Microsoft.Office.Interop.Outlook._Explorer)outlookApp.ActiveExplorer()).Session.CurrentUser.Address;
+							from = outlookApp.ActiveExplorer().Session.CurrentUser.Address;
 						}
 					}
 				}
@@ -480,8 +478,8 @@ namespace PrepareFilesForProcessing
 							toFirst = pa.GetProperty(PR_SMTP_ADDRESS).ToString();
 							foreach (Recipient recip in recips) {
 								pa = recip.PropertyAccessor;
-								string search = pa.GetProperty(PR_SMTP_ADDRESS).ToString();
-								toAll += search + ";";
+								string smtpAddress = pa.GetProperty(PR_SMTP_ADDRESS).ToString();
+								toAll += smtpAddress + ";";
 							}
 							toAll = toAll.TrimEnd(new char[] { ';' });
 						}
