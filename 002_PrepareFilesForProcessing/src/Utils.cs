@@ -49,8 +49,8 @@ namespace PrepareFilesForProcessing
             {
                 // The tag 0x37140003 is read as a 32-bit integer; the result is false only when
                 // this value is not 4 and the Outlook type is not olOLE.
-                int isOle = (int)att.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x37140003");
-                if (isOle != 4 && att.Type != Microsoft.Office.Interop.Outlook.OlAttachmentType.olOLE) 
+                int attachFlags = (int)att.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x37140003");
+                if (attachFlags != 4 && att.Type != Microsoft.Office.Interop.Outlook.OlAttachmentType.olOLE) 
                 {
                     res = false;
                 }
@@ -97,8 +97,8 @@ namespace PrepareFilesForProcessing
             {
                 systemFileName = systemFileName.Replace('/', '\\');
                 // Windows' invalid characters count on every system, so names come out as there.
-                var regexSearch = Path.GetInvalidFileNameChars().Union("\\:*?\"<>|");
-                foreach (char c in regexSearch)
+                var invalidChars = Path.GetInvalidFileNameChars().Union("\\:*?\"<>|");
+                foreach (char c in invalidChars)
                 {
                     // For folders the backslash is left alone because it separates the path
                     // levels.
@@ -294,7 +294,7 @@ namespace PrepareFilesForProcessing
             string res = definedPath;
             string fromAddress = "";
             string allTo = "";
-            string firstFromName = "";
+            string toHeader = "";
             string firstTo = "";
             string messageID = "";
             string threadID = "";
@@ -339,17 +339,17 @@ namespace PrepareFilesForProcessing
                 string[] hToAddresses = mail.Headers("To");
                 if (hToAddresses.Length == 1)
                 {
-                    firstFromName = hToAddresses[0];
-                    if (firstFromName.Length > 0)
+                    toHeader = hToAddresses[0];
+                    if (toHeader.Length > 0)
                     {
-                        firstTo = firstFromName.Substring(firstFromName.IndexOf('<') + 1, firstFromName.IndexOf('>') - firstFromName.IndexOf('<') - 1);
+                        firstTo = toHeader.Substring(toHeader.IndexOf('<') + 1, toHeader.IndexOf('>') - toHeader.IndexOf('<') - 1);
                         // Walks the To header one "<...>" pair at a time, collecting every address
                         // separated by ';' and cutting each pair off after its '>'.
-                        while (firstFromName.IndexOf('<') >= 0)
+                        while (toHeader.IndexOf('<') >= 0)
                         {
-                            string address = firstFromName.Substring(firstFromName.IndexOf('<') + 1, firstFromName.IndexOf('>') - firstFromName.IndexOf('<') - 1);
+                            string address = toHeader.Substring(toHeader.IndexOf('<') + 1, toHeader.IndexOf('>') - toHeader.IndexOf('<') - 1);
                             allTo += address + ";";
-                            firstFromName = firstFromName.Substring(firstFromName.IndexOf('>') + 1);
+                            toHeader = toHeader.Substring(toHeader.IndexOf('>') + 1);
                         }
                         allTo = allTo.TrimEnd(new char[] { ';' });
                     }
@@ -461,19 +461,19 @@ namespace PrepareFilesForProcessing
             string res = path;
             try
             {
-                string nameVariables = res.Substring(root.Length);
-                string attachmentExtension = Path.GetExtension(nameVariables);
-                nameVariables = nameVariables.Substring(0, nameVariables.Length - attachmentExtension.Length);
-                string[] vars = nameVariables.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
-                string[] array2 = null;
-                for (int i = vars.Length - 1; i >= 0; i--)
+                string relativePath = res.Substring(root.Length);
+                string extension = Path.GetExtension(relativePath);
+                relativePath = relativePath.Substring(0, relativePath.Length - extension.Length);
+                string[] levels = relativePath.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] existingFiles = null;
+                for (int i = levels.Length - 1; i >= 0; i--)
                 {
-                    string var = vars[i];
+                    string level = levels[i];
                     try
                     {
                         // The directory listing is refreshed for each new candidate, since
                         // shortening an earlier level changes the target folder.
-                        array2 = Directory.GetFiles(Path.GetDirectoryName(res), "*.*");
+                        existingFiles = Directory.GetFiles(Path.GetDirectoryName(res), "*.*");
                     }
                     catch
                     {
@@ -481,36 +481,36 @@ namespace PrepareFilesForProcessing
                     // A level is cut only while it has more than one character left for the length
                     // rule; a name clash keeps cutting as long as the path fits.
                     while (
-                        (var.Length > 1 && (res.Length >= MAX_PATH)) ||
-                         ((!Utils.CheckName(res, array2)) && (res.Length < MAX_PATH))
+                        (level.Length > 1 && (res.Length >= MAX_PATH)) ||
+                         ((!Utils.CheckName(res, existingFiles)) && (res.Length < MAX_PATH))
                            )
                     {
-                        var = var.Substring(0, var.Length - 1);
+                        level = level.Substring(0, level.Length - 1);
                         res = root + "\\";
-                        for (int j = 0; j < vars.Length; j++)
+                        for (int j = 0; j < levels.Length; j++)
                         {
                             // Compares by value, so every level with the same text as the one
                             // being shortened is replaced too.
-                            if (vars[j] != vars[i])
+                            if (levels[j] != levels[i])
                             {
-                                res = res + vars[j] + "\\";
+                                res = res + levels[j] + "\\";
                             }
                             else
                             {
-                                res = res + var + "\\";
+                                res = res + level + "\\";
                             }
                         }
-                        res = res.TrimEnd(new char[] { '\\' }) + attachmentExtension;
+                        res = res.TrimEnd(new char[] { '\\' }) + extension;
                         try
                         {
-                            array2 = Directory.GetFiles(Path.GetDirectoryName(res), "*.*");
+                            existingFiles = Directory.GetFiles(Path.GetDirectoryName(res), "*.*");
                         }
                         catch
                         {
                         }
                     }
                     // The shortened level stays shortened while earlier levels are cut.
-                    vars[i] = var;
+                    levels[i] = level;
                     // Stops as soon as the length fits; earlier levels are left untouched.
                     if (res.Length < MAX_PATH)
                     {
@@ -573,24 +573,24 @@ namespace PrepareFilesForProcessing
 					string extLog = Path.GetExtension(destinationLogFilename).ToLower();
 					string pathLog = Path.Combine(destinationLogFolder, 
                         destinationLogFilename + (extLog != "" ? "" : ".txt"));
-					string[] array = new string[0];
+					string[] lines = new string[0];
 					if (!System.IO.Directory.Exists(destinationLogFolder))
 					{
 						System.IO.Directory.CreateDirectory(destinationLogFolder);
 					}
 					if (System.IO.File.Exists(pathLog))
 					{
-						array = System.IO.File.ReadAllLines(pathLog);
-						if (array != null && array.Length > 0)
+						lines = System.IO.File.ReadAllLines(pathLog);
+						if (lines != null && lines.Length > 0)
 						{
-							string[] fieldsLine8 = array[array.Length - 1].Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-							foreach (string line8 in fieldsLine8)
+							string[] lastLineFields = lines[lines.Length - 1].Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+							foreach (string field in lastLineFields)
 							{
-								if (line8.Trim('"') == PrepareFilesForProcessing.Properties.Resources.connectFailed)
+								if (field.Trim('"') == PrepareFilesForProcessing.Properties.Resources.connectFailed)
 								{
-									array[array.Length - 1] = "\"" + System.DateTime.Now + "\";\"" + PrepareFilesForProcessing.Properties.Resources.connectFailed + "\"";
+									lines[lines.Length - 1] = "\"" + System.DateTime.Now + "\";\"" + PrepareFilesForProcessing.Properties.Resources.connectFailed + "\"";
 									res = true;
-									System.IO.File.WriteAllLines(pathLog, array);
+									System.IO.File.WriteAllLines(pathLog, lines);
 								}
 							}
 						}
