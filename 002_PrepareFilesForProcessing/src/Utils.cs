@@ -368,11 +368,11 @@ namespace PrepareFilesForProcessing
                     if (hToAddresses.Count > 0)
                     {
                         Microsoft.Office.Interop.Outlook.PropertyAccessor pa = hToAddresses[1].PropertyAccessor;
-                        firstTo = pa.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                        firstTo = pa.GetProperty(PrepareFiles.PR_SMTP_ADDRESS).ToString();
                         foreach (Microsoft.Office.Interop.Outlook.Recipient recip in hToAddresses)
                         {
                             pa = recip.PropertyAccessor;
-                            string to = pa.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                            string to = pa.GetProperty(PrepareFiles.PR_SMTP_ADDRESS).ToString();
                             allTo += to + ";";
                         }
                         allTo = allTo.TrimEnd(new char[] { ';' });
