@@ -624,7 +624,6 @@ namespace PrepareFilesForProcessing
                     int error = WNetGetConnection(originalPath.Substring(0, 2), sb, ref size);
                     if (error == 0)
                     {
-                        DirectoryInfo dir = new DirectoryInfo(originalPath);
                         string path = Path.GetFullPath(originalPath)
                             .Substring(Path.GetPathRoot(originalPath).Length);
                         return Path.Combine(sb.ToString().TrimEnd(), path);
