@@ -30,18 +30,18 @@ namespace PrepareFilesForProcessing
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.Load(fileName);
-                    XmlElement metadatasElement = doc.DocumentElement;
+                    XmlElement settingsElement = doc.DocumentElement;
                     // Counters persisted from earlier runs are loaded so numbering carries on
                     // across sessions. A missing or unreadable file keeps the default of 1.
-                    if (metadatasElement.HasAttribute("CounterPDF"))
+                    if (settingsElement.HasAttribute("CounterPDF"))
                     {
                         counterPDF = 1;
-                        counterPDF = int.Parse(metadatasElement.Attributes["CounterPDF"].Value);
+                        counterPDF = int.Parse(settingsElement.Attributes["CounterPDF"].Value);
                     }
-                    if (metadatasElement.HasAttribute("CounterMSG"))
+                    if (settingsElement.HasAttribute("CounterMSG"))
                     {
                         counterMSG = 1;
-                        counterMSG = int.Parse(metadatasElement.Attributes["CounterMSG"].Value);
+                        counterMSG = int.Parse(settingsElement.Attributes["CounterMSG"].Value);
                     }
                 }
             }
@@ -170,8 +170,8 @@ namespace PrepareFilesForProcessing
                         foreach (Outlook.Recipient recip in recips)
                         {
                             pa = recip.PropertyAccessor;
-                            string strEntryID = pa.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
-                            strToAll = strToAll + strEntryID + ";";
+                            string strSmtpAddress = pa.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                            strToAll = strToAll + strSmtpAddress + ";";
                         }
                         strToAll = strToAll.TrimEnd(';');
                     }
@@ -292,7 +292,7 @@ namespace PrepareFilesForProcessing
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.Load(fileName);
-                    XmlElement metadatasElement = doc.DocumentElement;
+                    XmlElement settingsElement = doc.DocumentElement;
                     // PDF and message names use separate counters, so each sequence runs on its
                     // own. The value is substituted first and then incremented, so the first name
                     // gets 1 and the next gets 2.
@@ -307,7 +307,7 @@ namespace PrepareFilesForProcessing
                             // in the file. The document is saved only when the file existed at
                             // load, so the counter is never persisted when the settings file is
                             // absent.
-                            foreach (XmlAttribute att in metadatasElement.Attributes)
+                            foreach (XmlAttribute att in settingsElement.Attributes)
                             {
                                 if (att.Name == "CounterPDF")
                                 {
@@ -324,7 +324,7 @@ namespace PrepareFilesForProcessing
                         if (changeCounter)
                         {
                             counterMSG++;
-                            foreach (XmlAttribute att in metadatasElement.Attributes)
+                            foreach (XmlAttribute att in settingsElement.Attributes)
                             {
                                 if (att.Name == "CounterMSG")
                                 {
@@ -472,15 +472,15 @@ namespace PrepareFilesForProcessing
                 {
                     string value = metadata["type"].InnerText.ToString();
 
-                    XmlElement xmlAttribute = doc.CreateElement("metadata");
+                    XmlElement typeElement = doc.CreateElement("metadata");
                     XmlAttribute a = doc.CreateAttribute("name");
                     a.Value = "type";
-                    xmlAttribute.Attributes.Append(a);
+                    typeElement.Attributes.Append(a);
                     XmlAttribute a1 = doc.CreateAttribute("value");
                     a1.Value = value;
-                    xmlAttribute.Attributes.Append(a1);
+                    typeElement.Attributes.Append(a1);
 
-                    metadatasElement.AppendChild(xmlAttribute);
+                    metadatasElement.AppendChild(typeElement);
                 }
 
                 if (metadata["name"] != null)
@@ -495,15 +495,15 @@ namespace PrepareFilesForProcessing
 
                     string value = PMSettings.Utils.ReplaceInvalidChars(metadata["name"].InnerText.ToString(), false, replacementChar);
 
-                    XmlElement xmlAttribute1 = doc.CreateElement("metadata");
+                    XmlElement nameElement = doc.CreateElement("metadata");
                     XmlAttribute a2 = doc.CreateAttribute("name");
                     a2.Value = "cm:name";
-                    xmlAttribute1.Attributes.Append(a2);
+                    nameElement.Attributes.Append(a2);
                     XmlAttribute a1 = doc.CreateAttribute("value");
                     a1.Value = value;
-                    xmlAttribute1.Attributes.Append(a1);
+                    nameElement.Attributes.Append(a1);
 
-                    metadatasElement.AppendChild(xmlAttribute1);
+                    metadatasElement.AppendChild(nameElement);
                 }
 
                 if (metadata["title"] != null)
@@ -516,14 +516,14 @@ namespace PrepareFilesForProcessing
 
                     string value = PMSettings.Utils.ReplaceInvalidChars(metadata["title"].InnerText.ToString(), false, replacementChar);
 
-                    XmlElement xmlAttribute2 = doc.CreateElement("metadata");
+                    XmlElement titleElement = doc.CreateElement("metadata");
                     XmlAttribute a2 = doc.CreateAttribute("name");
                     a2.Value = "cm:title";
-                    xmlAttribute2.Attributes.Append(a2);
+                    titleElement.Attributes.Append(a2);
                     XmlAttribute a1 = doc.CreateAttribute("value");
                     a1.Value = value;
-                    xmlAttribute2.Attributes.Append(a1);
-                    metadatasElement.AppendChild(xmlAttribute2);
+                    titleElement.Attributes.Append(a1);
+                    metadatasElement.AppendChild(titleElement);
                 }
 
                 if (metadata["metadatas"] != null)
