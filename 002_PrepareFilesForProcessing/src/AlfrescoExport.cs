@@ -166,11 +166,11 @@ namespace PrepareFilesForProcessing
                     if (recips.Count > 0)
                     {
                         Outlook.PropertyAccessor pa = recips[1].PropertyAccessor;
-                        strToFirst = pa.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                        strToFirst = pa.GetProperty(PrepareFiles.PR_SMTP_ADDRESS).ToString();
                         foreach (Outlook.Recipient recip in recips)
                         {
                             pa = recip.PropertyAccessor;
-                            string strSmtpAddress = pa.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                            string strSmtpAddress = pa.GetProperty(PrepareFiles.PR_SMTP_ADDRESS).ToString();
                             strToAll = strToAll + strSmtpAddress + ";";
                         }
                         strToAll = strToAll.TrimEnd(';');
