@@ -8,7 +8,6 @@ using System.Globalization;
 using ICSharpCode.SharpZipLib.Core;
 using Aspose.Email.Mail;
 using Microsoft.Win32;
-using PMSettings = PrepareFilesForProcessing;
 using System.Runtime.InteropServices;
 
 namespace PrepareFilesForProcessing
@@ -25,7 +24,7 @@ namespace PrepareFilesForProcessing
             AlfrescoExport.MergedFiles = 0;
             try
             {
-                string fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver\\" + PMSettings.Utils.ReplaceInvalidChars(Environment.UserName, false), "alfrescoConfigSettings.XML");
+                string fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver\\" + Utils.ReplaceInvalidChars(Environment.UserName, false), "alfrescoConfigSettings.XML");
                 if (File.Exists(fileName))
                 {
                     XmlDocument doc = new XmlDocument();
@@ -76,7 +75,7 @@ namespace PrepareFilesForProcessing
         {
             string path = definedPath;         
             // Only %USERNAME% is expanded here; other variables need a mail item.
-            path = path.Replace("%USERNAME%", PMSettings.Utils.ReplaceInvalidChars(Environment.UserName, true));
+            path = path.Replace("%USERNAME%", Utils.ReplaceInvalidChars(Environment.UserName, true));
             return path;
         }
 
@@ -238,20 +237,20 @@ namespace PrepareFilesForProcessing
 
             // Date and time tokens use the received time and the current culture's short formats.
             // They are cleaned so separators such as '/' cannot form folders.
-            path = path.Replace("%MESSAGE DATE%", PMSettings.Utils.ReplaceInvalidChars(mail.ReceivedTime.Date.ToShortDateString(), false));
-            path = path.Replace("%MESSAGE TIME%", PMSettings.Utils.ReplaceInvalidChars(mail.ReceivedTime.ToShortTimeString(), false));
-            path = path.Replace("%DAY%", PMSettings.Utils.ReplaceInvalidChars(mail.ReceivedTime.Day.ToString(), false));
-            path = path.Replace("%DAY2%", PMSettings.Utils.ReplaceInvalidChars(mail.ReceivedTime.ToString("dd"), false));
-            path = path.Replace("%MONTH%", PMSettings.Utils.ReplaceInvalidChars(mail.ReceivedTime.Month.ToString(), false));
-            path = path.Replace("%MONTH2%", PMSettings.Utils.ReplaceInvalidChars(mail.ReceivedTime.ToString("MM"), false));
-            path = path.Replace("%YEAR%", PMSettings.Utils.ReplaceInvalidChars(mail.ReceivedTime.Year.ToString(), false));
-            path = path.Replace("%YEAR2%", PMSettings.Utils.ReplaceInvalidChars(mail.ReceivedTime.ToString("yy"), false));
-            path = path.Replace("%SUBJECT%", PMSettings.Utils.ReplaceInvalidChars(mail.Subject != null ? mail.Subject : "", false));
-            path = path.Replace("%FROM%", PMSettings.Utils.ReplaceInvalidChars(strFrom, false));
-            path = path.Replace("%BCC ALL%", PMSettings.Utils.ReplaceInvalidChars(strBCCAll, false));
-            path = path.Replace("%CC ALL%", PMSettings.Utils.ReplaceInvalidChars(strCCAll, false));
-            path = path.Replace("%TO ALL%", PMSettings.Utils.ReplaceInvalidChars(strToAll, false));
-            path = path.Replace("%TO FIRST%", PMSettings.Utils.ReplaceInvalidChars(strToFirst, false));
+            path = path.Replace("%MESSAGE DATE%", Utils.ReplaceInvalidChars(mail.ReceivedTime.Date.ToShortDateString(), false));
+            path = path.Replace("%MESSAGE TIME%", Utils.ReplaceInvalidChars(mail.ReceivedTime.ToShortTimeString(), false));
+            path = path.Replace("%DAY%", Utils.ReplaceInvalidChars(mail.ReceivedTime.Day.ToString(), false));
+            path = path.Replace("%DAY2%", Utils.ReplaceInvalidChars(mail.ReceivedTime.ToString("dd"), false));
+            path = path.Replace("%MONTH%", Utils.ReplaceInvalidChars(mail.ReceivedTime.Month.ToString(), false));
+            path = path.Replace("%MONTH2%", Utils.ReplaceInvalidChars(mail.ReceivedTime.ToString("MM"), false));
+            path = path.Replace("%YEAR%", Utils.ReplaceInvalidChars(mail.ReceivedTime.Year.ToString(), false));
+            path = path.Replace("%YEAR2%", Utils.ReplaceInvalidChars(mail.ReceivedTime.ToString("yy"), false));
+            path = path.Replace("%SUBJECT%", Utils.ReplaceInvalidChars(mail.Subject != null ? mail.Subject : "", false));
+            path = path.Replace("%FROM%", Utils.ReplaceInvalidChars(strFrom, false));
+            path = path.Replace("%BCC ALL%", Utils.ReplaceInvalidChars(strBCCAll, false));
+            path = path.Replace("%CC ALL%", Utils.ReplaceInvalidChars(strCCAll, false));
+            path = path.Replace("%TO ALL%", Utils.ReplaceInvalidChars(strToAll, false));
+            path = path.Replace("%TO FIRST%", Utils.ReplaceInvalidChars(strToFirst, false));
 
             string folderName = "";
             string folderPath = "";
@@ -268,13 +267,13 @@ namespace PrepareFilesForProcessing
             }
             catch { }
 
-            path = path.Replace("%OL NAME%", PMSettings.Utils.ReplaceInvalidChars(folderName, false));
+            path = path.Replace("%OL NAME%", Utils.ReplaceInvalidChars(folderName, false));
             // Passing true keeps backslashes, so %OL PATH% can build nested folders.
-            path = path.Replace("%OL PATH%", PMSettings.Utils.ReplaceInvalidChars(folderPath, true));
+            path = path.Replace("%OL PATH%", Utils.ReplaceInvalidChars(folderPath, true));
             path = path.Replace("%OL USER%", alfrescoSettings != null ? alfrescoSettings.CurrentUser : "");
 
-            path = path.Replace("%THREAD ID%", PMSettings.Utils.ReplaceInvalidChars(strThreadID, false));
-            path = path.Replace("%MESSAGE ID%", PMSettings.Utils.ReplaceInvalidChars(strMessageID, false));
+            path = path.Replace("%THREAD ID%", Utils.ReplaceInvalidChars(strThreadID, false));
+            path = path.Replace("%MESSAGE ID%", Utils.ReplaceInvalidChars(strMessageID, false));
 
             // Only a template that contains %COUNTER% advances a counter. Other templates leave
             // both counters and the settings file unchanged.
@@ -285,7 +284,7 @@ namespace PrepareFilesForProcessing
                 changeCounter = true;
             }
 
-            string fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver\\" + PMSettings.Utils.ReplaceInvalidChars(Environment.UserName, false), "alfrescoConfigSettings.XML");
+            string fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\EmailArchiver\\" + Utils.ReplaceInvalidChars(Environment.UserName, false), "alfrescoConfigSettings.XML");
             try
             {
                 if (File.Exists(fileName))
@@ -364,7 +363,7 @@ namespace PrepareFilesForProcessing
 
             // The final pass strips any characters that substituted values could not contain in a
             // file name. isFolder selects the folder-path variant, which keeps separators.
-            return PMSettings.Utils.ReplaceInvalidChars(path, isFolder);
+            return Utils.ReplaceInvalidChars(path, isFolder);
         }
 
         /// <summary>
@@ -402,7 +401,7 @@ namespace PrepareFilesForProcessing
 
                     // files is refreshed after every rebuild so the clash check compares against
                     // the folder the new path points to.
-                    while ((foldername.Length > 1 && newPath.Length >= MAX_PATH) || (PMSettings.Utils.CheckName(newPath, files) == false && newPath.Length < MAX_PATH))
+                    while ((foldername.Length > 1 && newPath.Length >= MAX_PATH) || (Utils.CheckName(newPath, files) == false && newPath.Length < MAX_PATH))
                     {
                         foldername = foldername.Substring(0, foldername.Length - 1);
                         newPath = root + "\\";
@@ -493,7 +492,7 @@ namespace PrepareFilesForProcessing
                         replacementChar = metadata["ReplacementChar"].InnerText.ToString();
                     }
 
-                    string value = PMSettings.Utils.ReplaceInvalidChars(metadata["name"].InnerText.ToString(), false, replacementChar);
+                    string value = Utils.ReplaceInvalidChars(metadata["name"].InnerText.ToString(), false, replacementChar);
 
                     XmlElement nameElement = doc.CreateElement("metadata");
                     XmlAttribute a2 = doc.CreateAttribute("name");
@@ -514,7 +513,7 @@ namespace PrepareFilesForProcessing
                         replacementChar = metadata["ReplacementChar"].InnerText.ToString();
                     }
 
-                    string value = PMSettings.Utils.ReplaceInvalidChars(metadata["title"].InnerText.ToString(), false, replacementChar);
+                    string value = Utils.ReplaceInvalidChars(metadata["title"].InnerText.ToString(), false, replacementChar);
 
                     XmlElement titleElement = doc.CreateElement("metadata");
                     XmlAttribute a2 = doc.CreateAttribute("name");
@@ -623,7 +622,7 @@ namespace PrepareFilesForProcessing
         {
             int transactionID = GetCurrentTransactionId();
 
-            string backgroundProcessingPath = PMSettings.Utils.FolderPathFromVariables(alfrescoSettings.BatchProcessingFolder);
+            string backgroundProcessingPath = Utils.FolderPathFromVariables(alfrescoSettings.BatchProcessingFolder);
             if (!Directory.Exists(backgroundProcessingPath))
             {
                 Directory.CreateDirectory(backgroundProcessingPath);
@@ -643,7 +642,7 @@ namespace PrepareFilesForProcessing
 
                 if (folderpathMSG.Length > 0)
                 {
-                    dest = Path.Combine(dest, PMSettings.Utils.ReplaceInvalidChars(folderpathMSG, true));
+                    dest = Path.Combine(dest, Utils.ReplaceInvalidChars(folderpathMSG, true));
                 }
 
                 if (dest.Length > 0 && !Directory.Exists(dest))
@@ -651,7 +650,7 @@ namespace PrepareFilesForProcessing
                     Directory.CreateDirectory(dest);
                 }
 
-                string newPathMSG = Path.Combine(dest, PMSettings.Utils.ReplaceInvalidChars(replacedValueMSG, false) + ".MSG");
+                string newPathMSG = Path.Combine(dest, Utils.ReplaceInvalidChars(replacedValueMSG, false) + ".MSG");
 
                 string[] files = Directory.GetFiles(dest, "*.*");
 
@@ -660,13 +659,13 @@ namespace PrepareFilesForProcessing
                 // On a name clash, "-1", "-2", … is appended before the extension, and the first
                 // free name is kept. Because CheckName is checked against the list read once
                 // above, files created later are not seen.
-                if (files.Length > 0 && !PMSettings.Utils.CheckName(filePath, files))
+                if (files.Length > 0 && !Utils.CheckName(filePath, files))
                 {
                     int add = 1;
                     while (true)
                     {
                         filePath = Path.Combine(Path.GetDirectoryName(newPathMSG), Path.GetFileNameWithoutExtension(newPathMSG) + "-" + add + Path.GetExtension(newPathMSG));
-                        if (PMSettings.Utils.CheckName(filePath, files))
+                        if (Utils.CheckName(filePath, files))
                         {
                             break;
                         }
@@ -687,7 +686,7 @@ namespace PrepareFilesForProcessing
 
                     if (newFilePath.Length >= MAX_PATH)
                     {
-                        PMSettings.Utils.WriteLog(transactionID, false, bigName, FolderPathFromVariables(alfrescoSettings.DestinationLogFolder), alfrescoSettings.DestinationLogFilename, alfrescoSettings.CreateLog);
+                        Utils.WriteLog(transactionID, false, bigName, FolderPathFromVariables(alfrescoSettings.DestinationLogFolder), alfrescoSettings.DestinationLogFilename, alfrescoSettings.CreateLog);
                         return;
                     }
                     else
@@ -749,11 +748,11 @@ namespace PrepareFilesForProcessing
                     XmlElement pathPDFElement = doc.CreateElement("PDF_FILE_PATH");
                     // These paths are relative: folder pattern plus name, without the batch folder
                     // root. They record where the PDF and message should end up in the archive.
-                    pathPDFElement.InnerText = Path.Combine(PMSettings.Utils.ReplaceInvalidChars(folderpathPDF, true), PMSettings.Utils.ReplaceInvalidChars(replacedValuePDF, false) + ".PDF");
+                    pathPDFElement.InnerText = Path.Combine(Utils.ReplaceInvalidChars(folderpathPDF, true), Utils.ReplaceInvalidChars(replacedValuePDF, false) + ".PDF");
                     metadatasElement.AppendChild(pathPDFElement);
 
                     XmlElement pathMSGElement = doc.CreateElement("MSG_FILE_PATH");
-                    pathMSGElement.InnerText = Path.Combine(PMSettings.Utils.ReplaceInvalidChars(folderpathMSG, true), PMSettings.Utils.ReplaceInvalidChars(replacedValueMSG, false) + "." + alfrescoSettings.ExportExtension);
+                    pathMSGElement.InnerText = Path.Combine(Utils.ReplaceInvalidChars(folderpathMSG, true), Utils.ReplaceInvalidChars(replacedValueMSG, false) + "." + alfrescoSettings.ExportExtension);
                     metadatasElement.AppendChild(pathMSGElement);
                     
                     XmlElement ConfigElement = doc.CreateElement("CONFIG_SETTINGS");
@@ -794,7 +793,7 @@ namespace PrepareFilesForProcessing
 
 
                     string outputMessage = "\"" + pathElement.InnerText + "\";" + Properties.Resources.msgAlfSaved;
-                    PMSettings.Utils.WriteLog(transactionID, true, outputMessage, FolderPathFromVariables(alfrescoSettings.DestinationLogFolder), alfrescoSettings.DestinationLogFilename, alfrescoSettings.CreateLog);
+                    Utils.WriteLog(transactionID, true, outputMessage, FolderPathFromVariables(alfrescoSettings.DestinationLogFolder), alfrescoSettings.DestinationLogFilename, alfrescoSettings.CreateLog);
 
                     // Counts only messages whose file and sidecar were both written.
                     AlfrescoExport.MergedFiles++;
@@ -803,7 +802,7 @@ namespace PrepareFilesForProcessing
             catch (Exception ex)
             {
                 string errorMessage = "\"" + filePath + "\";" + Properties.Resources.savingForAlf + " - " + ex.Message;
-                PMSettings.Utils.WriteLog(transactionID, false, errorMessage, FolderPathFromVariables(alfrescoSettings.DestinationLogFolder), alfrescoSettings.DestinationLogFilename, alfrescoSettings.CreateLog);
+                Utils.WriteLog(transactionID, false, errorMessage, FolderPathFromVariables(alfrescoSettings.DestinationLogFolder), alfrescoSettings.DestinationLogFilename, alfrescoSettings.CreateLog);
             }
         }
 
@@ -820,19 +819,19 @@ namespace PrepareFilesForProcessing
                     {
                         if ((alfrescoSettings.ExportOption).Contains("MSG") || (alfrescoSettings.ExportOption).Contains("EML"))
                         {
-                            PMSettings.Utils.DisplayError(Properties.Resources.rootArchiveFolderMSG);
+                            Utils.DisplayError(Properties.Resources.rootArchiveFolderMSG);
                             return;
                         }
                     }
                     if (FolderPathFromVariables(alfrescoSettings.RootArchiveFolderPDF).Length == 0 && (alfrescoSettings.ExportOption).Contains("PDF"))
                     {
-                        PMSettings.Utils.DisplayError(Properties.Resources.rootArchiveFolderPDF);
+                        Utils.DisplayError(Properties.Resources.rootArchiveFolderPDF);
                         return;
                     }
                     if ((alfrescoSettings.TemplateMSG.Length == 0 && ((alfrescoSettings.ExportOption).Contains("MSG") || (alfrescoSettings.ExportOption).Contains("EML"))) ||
                          (alfrescoSettings.TemplatePDF.Length == 0 && (alfrescoSettings.ExportOption).Contains("PDF")))
                     {
-                        PMSettings.Utils.DisplayError(Properties.Resources.templateNotDefined);
+                        Utils.DisplayError(Properties.Resources.templateNotDefined);
                         return;
                     }
                 }
@@ -873,19 +872,19 @@ namespace PrepareFilesForProcessing
                 {
                     if ((alfrescoSettings.ExportOption).Contains("MSG") || (alfrescoSettings.ExportOption).Contains("EML"))
                     {
-                        PMSettings.Utils.DisplayError(Properties.Resources.rootArchiveFolderMSG);
+                        Utils.DisplayError(Properties.Resources.rootArchiveFolderMSG);
                         return;
                     }
                 }
                 if (FolderPathFromVariables(alfrescoSettings.RootArchiveFolderPDF).Length == 0 && (alfrescoSettings.ExportOption).Contains("PDF"))
                 {
-                    PMSettings.Utils.DisplayError(Properties.Resources.rootArchiveFolderPDF);
+                    Utils.DisplayError(Properties.Resources.rootArchiveFolderPDF);
                     return;
                 }
                 if ((alfrescoSettings.TemplateMSG.Length == 0 && ((alfrescoSettings.ExportOption).Contains("MSG") || (alfrescoSettings.ExportOption).Contains("EML"))) ||
                      (alfrescoSettings.TemplatePDF.Length == 0 && (alfrescoSettings.ExportOption).Contains("PDF")))
                 {
-                    PMSettings.Utils.DisplayError(Properties.Resources.templateNotDefined);
+                    Utils.DisplayError(Properties.Resources.templateNotDefined);
                     return;
                 }
             }
