@@ -527,7 +527,7 @@ namespace PrepareFilesForProcessing
 
                 if (metadata["metadatas"] != null)
                 {
-                    XmlElement metadatas = (XmlElement)metadata["metadatas"];
+                    XmlElement metadatas = metadata["metadatas"];
 
                     if (metadatas.ChildNodes != null && metadatas.ChildNodes.Count > 0)
                     {
