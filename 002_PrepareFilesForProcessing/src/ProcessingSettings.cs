@@ -312,9 +312,9 @@ namespace PrepareFilesForProcessing {
     /// </summary>
     public ProcessingSettings(PMSControl pmsControl) {
       PmsControl = pmsControl;
-      string value = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\EmailArchiver";
+      string defaultSettingsFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\EmailArchiver";
       string folderInfoFilename = "SettingsFolderInfo.xml";
-      string folderInfoPath = Path.Combine(value, folderInfoFilename);
+      string folderInfoPath = Path.Combine(defaultSettingsFolder, folderInfoFilename);
       // Both branches swallow every exception. A broken info file or denied access therefore
       // leaves settingsFolderPath at its initial value instead of stopping construction.
       if (File.Exists(folderInfoPath)) {
@@ -336,7 +336,7 @@ namespace PrepareFilesForProcessing {
           {
             // The default passed to GetValue is used when the key exists but has no
             // SettingsFolderPath value.
-            settingsFolderPath = key == null ? value : key.GetValue("SettingsFolderPath", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\EmailArchiver").ToString();
+            settingsFolderPath = key == null ? defaultSettingsFolder : key.GetValue("SettingsFolderPath", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\EmailArchiver").ToString();
             key?.Close();
           } 
         } catch { }
