@@ -806,13 +806,12 @@ namespace PrepareFilesForProcessing {
     /// swallowed and gives null. The result is also null when the root is not an Outlook Folder.
     /// </summary>
     public Microsoft.Office.Interop.Outlook.Folder GetDefaultFolder(Microsoft.Office.Interop.Outlook.Folder currentMailFolder) {
-      object currentStore = null;
+      Microsoft.Office.Interop.Outlook.Store currentStore = null;
       Microsoft.Office.Interop.Outlook.MAPIFolder currentDefaultFolder = null;
       try {
         currentStore = currentMailFolder.Store;
-        // The cast to Store is needed because currentStore is declared as object.
         if (currentStore != null) {
-          currentDefaultFolder = ((Microsoft.Office.Interop.Outlook.Store)currentStore).GetRootFolder();
+          currentDefaultFolder = currentStore.GetRootFolder();
         }
       } catch {}
       return currentDefaultFolder as Microsoft.Office.Interop.Outlook.Folder;
