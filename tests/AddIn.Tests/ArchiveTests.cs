@@ -11,8 +11,8 @@ namespace AddIn.Tests
 {
     /// <summary>
     /// The add-in's archive commands run as Outlook calls them (ThisAddIn.Startup, then the
-    /// command): P1 selected mails, P2 a folder tree, P5 selected attachments, P9 the Alfresco drop
-    /// folder, P12 the licence gate (every run here is unlicensed).
+    /// command): selected mails, a folder tree, selected attachments, the Alfresco drop folder, and
+    /// the licence gate (every run here is unlicensed).
     /// </summary>
     public class ArchiveTests
     {
@@ -33,7 +33,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P1_SelectedMailIsArchivedAsMsgWithAttachmentsMetadataAndCategory()
+        public void SelectedMailIsArchivedAsMsgWithAttachmentsMetadataAndCategory()
         {
             using (AddInRun run = WithReport())
             {
@@ -56,7 +56,7 @@ namespace AddIn.Tests
         [Theory]
         [InlineData("CSV")]
         [InlineData("XML")]
-        public void P1_PerMailMetadataIsWrittenIntoANewFolderWithNoSharedMetadataFolder(string type)
+        public void PerMailMetadataIsWrittenIntoANewFolderWithNoSharedMetadataFolder(string type)
         {
             using (AddInRun run = WithReport())
             {
@@ -68,7 +68,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P1_EmlExportWritesEmlFilesAndRecordsThemNotTheMsg()
+        public void EmlExportWritesEmlFilesAndRecordsThemNotTheMsg()
         {
             using (AddInRun run = WithReport())
             {
@@ -88,7 +88,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P1_ConversionProfileVariantArchivesWithXlsMetadataForMailAndAttachments()
+        public void ConversionProfileVariantArchivesWithXlsMetadataForMailAndAttachments()
         {
             using (AddInRun run = WithReport())
             {
@@ -110,7 +110,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P1_ArchivedMailIsMovedToTheChosenFolder()
+        public void ArchivedMailIsMovedToTheChosenFolder()
         {
             using (AddInRun run = WithReport())
             {
@@ -124,7 +124,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P1_ArchivedMailIsDeletedOnlyWhenTheUserSaysYes()
+        public void ArchivedMailIsDeletedOnlyWhenTheUserSaysYes()
         {
             using (AddInRun run = WithReport())
             {
@@ -142,7 +142,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P1_ArchivedMailIsDeletedWithoutAQuestion()
+        public void ArchivedMailIsDeletedWithoutAQuestion()
         {
             using (AddInRun run = WithReport())
             {
@@ -155,7 +155,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P1_ExternalCommandGetsTheSavedMailInsteadOfTheArchive()
+        public void ExternalCommandGetsTheSavedMailInsteadOfTheArchive()
         {
             using (AddInRun run = WithReport())
             {
@@ -177,7 +177,7 @@ namespace AddIn.Tests
         [Theory]
         [InlineData("none")]
         [InlineData("Legal")]
-        public void P1_ExternalCommandIsFoundThroughAnEnvironmentVariableInItsPath(string profile)
+        public void ExternalCommandIsFoundThroughAnEnvironmentVariableInItsPath(string profile)
         {
             using (AddInRun run = WithReport())
             {
@@ -199,7 +199,7 @@ namespace AddIn.Tests
         [InlineData("Legal", "#!/bin/sh\nexit 3\n", true)]
         [InlineData("none", "not a program", false)]
         [InlineData("Legal", "not a program", false)]
-        public void P1_MailIsNotDeletedWhenTheExternalCommandFails(string profile, string program, bool executable)
+        public void MailIsNotDeletedWhenTheExternalCommandFails(string profile, string program, bool executable)
         {
             using (AddInRun run = WithReport())
             {
@@ -223,7 +223,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P1_NameClashGetsANumberForTheMailItsAttachmentsAndMetadata()
+        public void NameClashGetsANumberForTheMailItsAttachmentsAndMetadata()
         {
             using (AddInRun run = WithReport())
             {
@@ -241,7 +241,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P1_TooLongPathIsShortenedBelowTheArchiveRoot()
+        public void TooLongPathIsShortenedBelowTheArchiveRoot()
         {
             using (AddInRun run = new AddInRun())
             {
@@ -257,7 +257,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P2_FolderTreeIsGatheredAndItsFirstMailArchivedUnlicensed()
+        public void FolderTreeIsGatheredAndItsFirstMailArchivedUnlicensed()
         {
             using (AddInRun run = WithReport())
             {
@@ -272,7 +272,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P5_SelectedAttachmentIsArchivedWithItsMetadata()
+        public void SelectedAttachmentIsArchivedWithItsMetadata()
         {
             using (AddInRun run = WithReport())
             {
@@ -287,7 +287,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P9_AlfrescoExportDropsEmlFilesWithTemplateMetadataAndNumbersClashes()
+        public void AlfrescoExportDropsEmlFilesWithTemplateMetadataAndNumbersClashes()
         {
             using (AddInRun run = WithReport())
             {
@@ -316,7 +316,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P12_UnlicensedRunShowsTheMessageAndArchivesOnlyTheFirstMail()
+        public void UnlicensedRunShowsTheMessageAndArchivesOnlyTheFirstMail()
         {
             using (AddInRun run = WithReport())
             {

@@ -6,7 +6,7 @@ using static AddIn.Tests.AddInRun;
 namespace AddIn.Tests
 {
     /// <summary>
-    /// P5, the selected attachments archived through the add-in's start: the attachment beside its
+    /// The selected attachments archived through the add-in's start: the attachment beside its
     /// metadata file, and handed to the external command.
     /// </summary>
     public class AttachmentArchiveTests
@@ -14,7 +14,7 @@ namespace AddIn.Tests
         [Theory]
         [InlineData("none")]
         [InlineData("Legal")]
-        public void P5_AttachmentOfTheMetadataTypeIsArchivedBesideItsMetadata(string profile)
+        public void AttachmentOfTheMetadataTypeIsArchivedBesideItsMetadata(string profile)
         {
             using (AddInRun run = new AddInRun())
             {
@@ -30,7 +30,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P5_ExternalCommandGetsTheSubjectAsOneArgumentEvenWithPlaceholdersInIt()
+        public void ExternalCommandGetsTheSubjectAsOneArgumentEvenWithPlaceholdersInIt()
         {
             using (AddInRun run = new AddInRun())
             {
@@ -46,7 +46,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void P5_ExternalCommandThatCannotStartIsLoggedAndTheRunCarriesOn()
+        public void ExternalCommandThatCannotStartIsLoggedAndTheRunCarriesOn()
         {
             using (AddInRun run = new AddInRun())
             {

@@ -13,7 +13,7 @@ using Xunit;
 namespace BatchProcessing.Tests
 {
     /// <summary>
-    /// P7, background batch conversion: a user's settings root and jobs left in the processing
+    /// Background batch conversion: a user's settings root and jobs left in the processing
     /// folder as the add-in leaves them, BatchJobsProcessing with FoldersProcessing and ProcessJobs
     /// on their own threads, and the conversion server stand-in.
     /// </summary>

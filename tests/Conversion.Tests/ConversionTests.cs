@@ -9,7 +9,8 @@ using static PrepareFilesForProcessing.InteractiveJobsProcessing;
 namespace Conversion.Tests
 {
     /// <summary>
-    /// P3, P4, P6 and P8 from the add-in's start against the conversion server stand-in, in
+    /// Converting mails and attachments to PDF, merging them, and resuming the jobs left at
+    /// start-up, from the add-in's start against the conversion server stand-in, in
     /// background mode (the batch folder and BatchJobsProcessing) and interactive mode (Processing).
     /// Every run is unlicensed: the licence notice, then the first selected item only.
     /// </summary>

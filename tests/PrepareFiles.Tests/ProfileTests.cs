@@ -12,7 +12,7 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace PrepareFilesForProcessing.Tests
 {
-    /// <summary>P10: a conversion profile exported with its components as a .gfix and imported under a new name.</summary>
+    /// <summary>A conversion profile exported with its components as a .gfix and imported under a new name.</summary>
     public class ProfileTests
     {
         const string Components = "$gfi_components$";

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace PrepareFilesForProcessing.Tests
 {
-    /// <summary>P11: ProcessingSettings and AlfProcessingSettings written to and read from XML, with a login profile.</summary>
+    /// <summary>ProcessingSettings and AlfProcessingSettings written to and read from XML, with a login profile.</summary>
     public class SettingsTests
     {
         /// <summary>The key ProcessingSettings.GetLoginSettingsFromXml decodes the password with.</summary>
